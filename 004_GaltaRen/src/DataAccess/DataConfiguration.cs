@@ -1,0 +1,8 @@
+using Garvovex.ServiceUtils.Configuration;
+
+namespace GaltaRen.DataAccess
+{
+    public class DataConfiguration : PostgresConfiguration
+    {
+    }
+}

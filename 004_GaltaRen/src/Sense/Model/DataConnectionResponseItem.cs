@@ -1,0 +1,23 @@
+using System;
+
+using Newtonsoft.Json;
+
+using GaltaRen.Util;
+
+namespace GaltaRen.Sense.Model
+{
+    public class DataConnectionResponseItem
+    {
+        [JsonProperty("id")]
+        public Guid Id { get; set; }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("connectionstring")]
+        public string ConnectionString { get; set; }
+
+        [JsonProperty("type")]
+        public string Type { get; set; }
+    }
+}

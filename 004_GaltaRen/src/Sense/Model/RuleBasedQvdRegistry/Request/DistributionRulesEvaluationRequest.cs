@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+using Newtonsoft.Json;
+
+using GaltaRen.Util;
+
+namespace GaltaRen.Sense.Model.RuleBasedQvdRegistry.Request
+{
+    public class DistributionRulesEvaluationRequest
+    {
+        [JsonProperty("subjects")]
+        public List<DistributedSubject> Subjects { get; set; }
+
+        [JsonProperty("hostedResources")]
+        public List<DistributedHostedResource> HostedResources { get; set; }
+
+        [JsonProperty("privileges")]
+        public List<DistributedPrivileges> Privileges { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+using Newtonsoft.Json;
+
+using GaltaRen.Util;
+
+namespace GaltaRen.Sense.Model.RuleBasedQvdRegistry.Response
+{
+    public class DistributionResult
+    {
+        [JsonProperty("resourceType")]
+        public string ResourceType { get; set; }
+
+        [JsonProperty("resources")]
+        public List<DistributedResource> Resources { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace GaltaRen.Sense.Model.RuleBasedQvdRegistry.Response
+{
+    public class DistributionRulesEvaluationResponses : List<DistributionRulesEvaluationResponseItem>
+    {
+    }
+}

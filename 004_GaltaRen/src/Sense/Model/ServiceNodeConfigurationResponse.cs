@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace GaltaRen.Sense.Model
+{
+    public class ServiceNodeConfigurationResponse : List<ServiceNodeResponse>
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using Microsoft.Extensions.Configuration;
+
+namespace Garvovex.ServiceUtils.Configuration
+{
+    public static class ConfigurationSectionExtensions
+    {
+        public static T Create<T>(this IConfigurationSection section) where T : class, new()
+        {
+            var instance = new T();
+            section.Bind(instance);
+
+            return instance;
+        }
+        
+        public static T CreateOrDefault<T>(this IConfigurationSection section, T defaultValue = null) where T : class, new() => section.Get<T>() ?? defaultValue;
+        public static T CreateOrDefault<T>(this IConfiguration config, string section, T defaultValue = null) where T : class, new() => config.GetSection(section).CreateOrDefault(defaultValue);
+    }
+}

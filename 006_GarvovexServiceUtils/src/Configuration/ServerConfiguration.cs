@@ -1,0 +1,9 @@
+namespace Garvovex.ServiceUtils.Configuration
+{
+    public class ServerConfiguration : IServerConfiguration
+    {
+        public int Port { get; set; }
+
+        public SecurityConfiguration Tls { get; set; }
+    }
+}

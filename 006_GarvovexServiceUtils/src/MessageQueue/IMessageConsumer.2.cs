@@ -1,0 +1,14 @@
+using System;
+
+namespace Garvovex.ServiceUtils.MessageQueue
+{
+    /// <summary>
+    /// HandlerCount lets the owner see when the last handler is gone and dispose the consumer.
+    /// </summary>
+    public interface IMessageConsumer : IDisposable
+    {
+        int HandlerCount { get; }
+        void Signal();
+        void RemoveHandler(SubscriptionToken token);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Garvovex.ServiceUtils.MessageQueue
+{
+    public interface IMessageConsumer : IDisposable
+	{
+		int HandlerCount { get; }
+		void Signal();
+		void RemoveHandler(SubscriptionToken token);
+	}
+}

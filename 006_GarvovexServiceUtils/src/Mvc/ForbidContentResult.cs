@@ -1,0 +1,13 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace Garvovex.ServiceUtils.Mvc;
+
+/// <summary>
+/// Content result with HTTP 403 Forbidden and the message as the body.
+/// </summary>
+internal class ForbidContentResult : ContentResult {
+    public ForbidContentResult(string message) {
+        Content = message;
+        StatusCode = 403;
+    }
+}

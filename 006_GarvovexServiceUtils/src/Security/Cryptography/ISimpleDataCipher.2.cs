@@ -1,0 +1,11 @@
+namespace Garvovex.ServiceUtils.Security.Cryptography
+{
+    /// <summary>
+    /// Byte-in, byte-out cipher; Decrypt reverses Encrypt.
+    /// </summary>
+    public interface ISimpleDataCipher
+    {
+        byte[] Encrypt(byte[] input);
+        byte[] Decrypt(byte[] input);
+    }
+}

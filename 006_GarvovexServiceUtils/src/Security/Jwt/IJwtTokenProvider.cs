@@ -1,0 +1,7 @@
+namespace Garvovex.ServiceUtils.Security.Jwt
+{
+    public interface IJwtTokenProvider
+    {
+        string GetToken();
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.IdentityModel.Tokens;
+
+namespace Garvovex.ServiceUtils.Security.Jwt
+{
+    public interface ISecurityKeyProvider
+    {
+        SecurityKey GetKey(string token);
+
+        void SetKeys(string keys);
+    }
+}

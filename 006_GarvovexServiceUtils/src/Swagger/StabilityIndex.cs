@@ -1,0 +1,12 @@
+namespace Garvovex.ServiceUtils.Swagger
+{
+    /// <summary>
+    /// Marks API stability
+    /// </summary>
+    public enum StabilityIndex
+    {
+        Locked,
+        Stable,
+        Experimental
+    }
+}

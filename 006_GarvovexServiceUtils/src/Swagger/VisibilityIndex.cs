@@ -1,0 +1,11 @@
+namespace Garvovex.ServiceUtils.Swagger
+{
+    /// <summary>
+    /// Marks API visibility
+    /// </summary>
+    public enum VisibilityIndex
+    {
+        Private,
+        Public
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+using Garvovex.Installer.Utility.VersionInfo;
+
+namespace Garvovex.Installer.Utility.Interfaces
+{
+    public interface IPatchInfoHelper
+    {
+        /// <summary>
+        /// Builds the patch prerequisite list as PatchInfo entries.
+        /// </summary>
+        List<PatchInfo> CreatePatchPreRequisiteInfoList();
+    }
+}

@@ -1,0 +1,46 @@
+using Garvovex.Installer.Utility.Interfaces;
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+
+namespace Garvovex.Installer.Utility
+{
+  public class SystemDependencyManager : ISystemDependencyManager
+  {
+    public string GetMachineName()
+    {
+      return Environment.MachineName;
+    }
+
+    public string GetEnvironmentVariable(string name)
+    {
+      return Environment.GetEnvironmentVariable(name);
+    }
+
+    public string GetExecutingFilePath()
+    {
+      // Returns empty whenever the entry assembly or its location cannot be read.
+      try
+      {
+          return Assembly.GetEntryAssembly().Location;
+      }
+      catch
+      {
+          return string.Empty;
+      }
+    }
+
+    public bool IsProcessRunning(string processName)
+    {
+      // Expects the name without ".exe". Any instance in any session counts.
+      var isRunning = Process.GetProcessesByName(processName).Any();
+      return isRunning;
+    }
+
+    public void LaunchProgram(string path)
+    {
+      Process.Start(path);
+    }
+  }
+}
