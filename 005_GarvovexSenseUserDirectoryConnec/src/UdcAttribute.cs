@@ -28,7 +28,15 @@ namespace Garvovex.Sense.UserDirectoryConnector
         /// <summary>
         /// Custom type.
         /// </summary>
-        Custom
+        Custom,
+        /// <summary>
+        /// Group membership as read from a member-of attribute.
+        /// </summary>
+        MemberOf,
+        /// <summary>
+        /// A value of no reserved type.
+        /// </summary>
+        INVALID
     }
 
     /// <summary>

@@ -75,7 +75,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
             ConnectionCategory,
             cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_odbc_usertablename_setting),
             false,
-            SettingType.FilePath,
+            SettingType.String,
             DEFAULT_USERS_TABLE_NAME,
             true);
 
@@ -83,14 +83,14 @@ namespace Repository.UserDirectoryConnectors.ODBC
             ConnectionCategory,
             cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_odbc_attributestablename_setting),
             false,
-            SettingType.FilePath,
+            SettingType.String,
             DEFAULT_ATTRIBUTES_TABLE_NAME,
             true);
         protected readonly UdcSetting VisibleConnectionString = new UdcSetting(VISIBLE_CONNECTION_STRING,
             ConnectionCategory,
             cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_odbc_visibleconnectionstring_setting),
             false,
-            SettingType.FilePath,
+            SettingType.String,
             DEFAULT_VISIBLE_CONNECTION_STRING,
             true);
 
@@ -98,7 +98,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
             ConnectionCategory,
             cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_odbc_secretconnectionstring_setting),
             true,
-            SettingType.FilePath,
+            SettingType.String,
             DEFAULT_SECRET_CONNECTION_STRING,
             true);
 
@@ -106,7 +106,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
             ConnectionCategory,
             cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_odbc_synctimeout_setting),
             false,
-            SettingType.Numeric,
+            SettingType.Int,
             DEFAULT_SYNCH_TIMEOUT,
             true
         );
@@ -128,7 +128,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
                 ConnectionCategory,
                 cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_odbc_userdirectoryname_setting),
                 false,
-                SettingType.FilePath,
+                SettingType.String,
                 DefaultUserDirectoryName,
                 false);
         }
@@ -192,7 +192,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
                     {
                         using (var command = connection.CreateCommand())
                         {
-                            Log(LogType.Verbose, "ODBC dataReader have been successfully created");
+                            Log(LogType.Debug, "ODBC dataReader have been successfully created");
 
                             // The timeout setting is parsed here on every sync, so a value that is
                             // not an integer fails the sync rather than Setup.
@@ -351,7 +351,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
                         // Verify that the query to retrieve the header works
                     }
 
-                    Log(LogType.Verbose, "The " + fieldName + " field of the " + tableName + " table is verified successfully.");
+                    Log(LogType.Debug, "The " + fieldName + " field of the " + tableName + " table is verified successfully.");
                 }
             }
             catch (Exception exception)
@@ -376,7 +376,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
 
                 if (ValidateTableNames(new List<string> {UsersTableName, AttributesTableName}))
                 {
-                    Log(LogType.Verbose, "Tables verified.");
+                    Log(LogType.Debug, "Tables verified.");
                 }
                 else
                 {
@@ -397,10 +397,10 @@ namespace Repository.UserDirectoryConnectors.ODBC
             {
                 using (var connection = CreateConnection())
                 {
-                    Log(LogType.Verbose, "Connection creation verified.");
+                    Log(LogType.Debug, "Connection creation verified.");
                     connection.Open();
 
-                    Log(LogType.Verbose, "Connection open verified.");
+                    Log(LogType.Debug, "Connection open verified.");
                 }
             }
             catch (Exception exception)
