@@ -56,4 +56,5 @@ export TEST_ODBC_PG="Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=$TEST_PG_
 export TEST_ODBC_MARIADB="Driver={MariaDB Unicode};Server=127.0.0.1;Port=$TEST_MARIADB_PORT;Uid=root;Pwd=;"
 
 export TEST_WORK="$work"
+export PROTECTEDDATA_KEYS="$work/protecteddata-keys"
 dotnet test "${1:-Security.sln}"

@@ -41,7 +41,7 @@ namespace Garvovex.ServiceUtils.Http
             Func<string, X509Certificate> certificateProvider,
             Func<IReadOnlyDictionary<string, string>, Dictionary<string, string>> headerProvider,
             IDictionary<string, string> headers,
-            Policy<HttpResponseMessage> retryPolicy = null)
+            IAsyncPolicy<HttpResponseMessage> retryPolicy = null)
         {
             // Uses no server certificate validator, no cookies and the default timeout.
             return CreateRestClient(url, certificateProvider, null, headerProvider, headers, null, retryPolicy, null);
@@ -53,7 +53,7 @@ namespace Garvovex.ServiceUtils.Http
             Func<IReadOnlyDictionary<string, string>, Dictionary<string, string>> headerProvider,
             IDictionary<string, string> headers,
             IEnumerable<Cookie> cookies,
-            Policy<HttpResponseMessage> retryPolicy = null,
+            IAsyncPolicy<HttpResponseMessage> retryPolicy = null,
             TimeSpan? timeoutInSeconds = null)
         {
 

@@ -6,6 +6,8 @@ public class Message<T> {
     /// </summary>
     public Message(string topic, T payload) : this(string.Empty, topic, string.Empty, payload) { }
 
+    internal Message(string id, string topic, T payload) : this(id, topic, string.Empty, payload) { }
+
     internal Message(string id, string topic, string messageId, T payload) {
         Id = id;
         Topic = topic;

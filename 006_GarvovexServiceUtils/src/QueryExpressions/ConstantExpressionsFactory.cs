@@ -46,7 +46,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
 
         #region "Constant expressions factory"
 
-        public static Expression CreateConstantExpression(string value, Type propertyType)
+        public static Expression CreateConstantExpression(this string value, Type propertyType)
         {
             //Convert Constant
             object constant;

@@ -9,7 +9,7 @@ namespace Garvovex.ServiceUtils.Http.Extensions
         /// Wraps the current handler chain in a retry handler; a null policy means a single
         /// attempt.
         /// </summary>
-        public static HttpClientBuilder AddRetryPolicy(this HttpClientBuilder builder, Policy<System.Net.Http.HttpResponseMessage> policy)
+        public static HttpClientBuilder AddRetryPolicy(this HttpClientBuilder builder, IAsyncPolicy<System.Net.Http.HttpResponseMessage> policy)
         {
             builder.AddHandler(handler => new RetryHandler(policy ?? Policy.NoOpAsync<System.Net.Http.HttpResponseMessage>())
             {

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using Polly;
 using Polly.Retry;
+using Garvovex.ServiceUtils.Configuration;
 
 namespace Garvovex.ServiceUtils.Http.Handlers
 {
@@ -23,7 +24,7 @@ namespace Garvovex.ServiceUtils.Http.Handlers
             HttpStatusCode.GatewayTimeout
         };
 
-        public static RetryPolicy<HttpResponseMessage> Create(
+        public static AsyncRetryPolicy<HttpResponseMessage> Create(
             int maxRetries,
             int retryTimeMs,
             Action<HttpResponseMessage, int, int, Exception> onRetry = null,
@@ -38,6 +39,28 @@ namespace Garvovex.ServiceUtils.Http.Handlers
                     maxRetries,
                     retryAttempt => TimeSpan.FromMilliseconds(Math.Pow(2, retryAttempt) * retryTimeMs),
                     (result, timeSpan, retryCount, context) => onRetry?.Invoke(result.Result, retryCount, maxRetries, result.Exception));
+        }
+
+        /// <summary>
+        /// Retries results and exceptions whose status code is one of the retryable codes, with waits
+        /// of 2^n * retryTimeMs; onRetry is awaited before each wait.
+        /// </summary>
+        public static AsyncRetryPolicy<T1> Create<T1, T2>(
+            int maxRetries,
+            int retryTimeMs,
+            Func<T1, int, int, Exception, Task> onRetry = null,
+            params HttpStatusCode[] retryableStatusCodes)
+            where T1 : IRetryable
+            where T2 : Exception, IRetryable
+        {
+            var allRetryableStatusCodes = RetryableStatusCodes.Union(retryableStatusCodes);
+            return Policy
+                .Handle<T2>(ex => allRetryableStatusCodes.Contains(ex.StatusCode))
+                .OrResult<T1>(result => allRetryableStatusCodes.Contains(result.StatusCode))
+                .WaitAndRetryAsync(
+                    maxRetries,
+                    retryAttempt => TimeSpan.FromMilliseconds(Math.Pow(2, retryAttempt) * retryTimeMs),
+                    (result, timeSpan, retryCount, context) => onRetry?.Invoke(result.Result, retryCount, maxRetries, result.Exception) ?? Task.CompletedTask);
         }
 
         /// <summary>

@@ -10,9 +10,9 @@ namespace Garvovex.ServiceUtils.Http.Handlers
     /// </summary>
     public class RetryHandler : DelegatingHandler
     {
-        private readonly Policy<HttpResponseMessage> _policy;
+        private readonly IAsyncPolicy<HttpResponseMessage> _policy;
 
-        public RetryHandler(Policy<HttpResponseMessage> policy)
+        public RetryHandler(IAsyncPolicy<HttpResponseMessage> policy)
         {
             _policy = policy;
         }

@@ -31,7 +31,7 @@ namespace Garvovex.ServiceUtils.MessageQueue.Postgres
             {
                 connection.Notification += (s, e) => {
 
-                    var notification = JsonConvert.DeserializeObject<NotificationPayload>(e.AdditionalInformation);
+                    var notification = JsonConvert.DeserializeObject<NotificationPayload>(e.Payload);
 
                     _logger.LogDebug("Got message queue notification for topic '{topic}'.", notification.Topic);
 

@@ -7,4 +7,11 @@ namespace Garvovex.ServiceUtils.Persistence.Configuration
         int RetryTimeMs { get; set; }
     }
 
+    /// <summary>
+    /// Retry settings meant for one service (a marker, so each service can be handed its own).
+    /// </summary>
+    public interface IRetryPolicyConfiguration<TService> : IRetryPolicyConfiguration
+    {
+    }
+
 }

@@ -35,7 +35,7 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
     /// Opens a connection, retrying as configured in configuration.ConnectionRetryPolicy. Without
     /// that setting a no-op policy makes a single attempt.
     /// </summary>
-    public async Task<NpgsqlConnection> ConnectAsync(PostgresConfiguration configuration, CancellationToken token, ICertificateValidator validator = null) {
+    public async Task<NpgsqlConnection> ConnectAsync(PostgresConfiguration configuration, CancellationToken cancellationToken = default, ICertificateValidator validator = null) {
         IAsyncPolicy<NpgsqlConnection> policy = configuration.ConnectionRetryPolicy != null
             ? ConnectionRetryPolicy.Create(configuration.ConnectionRetryPolicy.MaxRetries, configuration.ConnectionRetryPolicy.RetryTimeMs,
                 (retryCount, maxRetries, exception) => _logger.LogInformation(
@@ -44,7 +44,7 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
 
         DbConnectionHandler dbConnectionHandler = new(policy);
 
-        NpgsqlConnection connection = await dbConnectionHandler.ConnectAsync(Create(configuration, token, validator), token);
+        NpgsqlConnection connection = await dbConnectionHandler.ConnectAsync(Create(configuration, cancellationToken, validator), cancellationToken);
         return connection;
     }
 
@@ -52,7 +52,7 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
     /// Builds the connection but does not open it. Stores the configuration and connection string
     /// on this instance, so ConnectionString reflects the latest call.
     /// </summary>
-    public NpgsqlConnection Create(PostgresConfiguration configuration, CancellationToken token, ICertificateValidator validator = null) {
+    public NpgsqlConnection Create(PostgresConfiguration configuration, CancellationToken cancellationToken = default, ICertificateValidator validator = null) {
         _configuration = configuration;
 
         DbConnectionStringBuilder dbConnectionStringBuilder = new(configuration, _buildLogger) {

@@ -11,8 +11,8 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
     /// </summary>
     public interface IDbConnectionFactory
     {
-        Task<NpgsqlConnection> ConnectAsync(PostgresConfiguration configuration, CancellationToken token, ICertificateValidator validator = null);
+        Task<NpgsqlConnection> ConnectAsync(PostgresConfiguration configuration, CancellationToken cancellationToken = default, ICertificateValidator validator = null);
 
-        NpgsqlConnection Create(PostgresConfiguration configuration, CancellationToken token, ICertificateValidator validator = null);
+        NpgsqlConnection Create(PostgresConfiguration configuration, CancellationToken cancellationToken = default, ICertificateValidator validator = null);
     }
 }

@@ -9,11 +9,11 @@ namespace Garvovex.ServiceUtils.QueryExpressions.ComparisonOperators;
 /// text throws InvalidExpressionException.
 /// </summary>
 internal static class ComparisonOperatorHelper {
-    public static bool IsComparisonOperator(string op) {
+    public static bool IsComparisonOperator(this string op) {
         return Enum.GetNames(typeof(ComparisonOperator)).Any(x => x.Equals(op, StringComparison.CurrentCultureIgnoreCase));
     }
 
-    public static ComparisonOperator GetComparisonOperator(string op) {
+    public static ComparisonOperator GetComparisonOperator(this string op) {
         if (!IsComparisonOperator(op)) {
             throw new InvalidExpressionException($"Invalid comparison operator: {op}");
         }
