@@ -227,10 +227,10 @@ namespace OdbcWrapper
                     _fetchWarnings++;
                 }
 
-                // The driver writes the number of rows in this batch into the 4-byte buffer
+                // The driver writes the number of rows in this batch into the 8-byte SQLULEN
                 // registered as SQL_ATTR_ROWS_FETCHED_PTR. This can be less than _fetchSize on the
                 // last batch.
-                _numFetchedRows = Marshal.ReadInt32(_numRowsPtr);
+                _numFetchedRows = (int)Marshal.ReadInt64(_numRowsPtr);
                 if (_numFetchedRows == 0)
                 {
                     _readComplete = true;
@@ -401,9 +401,9 @@ namespace OdbcWrapper
             SdkLogger.Info($"nativereader-preparebuffer NumColumns:{_numColumns}, RowBufferSize:{_rowBufferSize}, RowBufferWithOffSet:{_rowBufferSizeWithOffset}, Actual Fetch Size:{_fetchSize}", _callContext);
             
             // The row status array holds one 2-byte value per row in a batch, and the driver fills
-            // it on each fetch. The rows-fetched counter is a single 4-byte integer.
+            // it on each fetch. The rows-fetched counter is a single 8-byte SQLULEN.
             _rowStatusPtr = Marshal.AllocHGlobal(2 * _fetchSize);
-            _numRowsPtr = Marshal.AllocHGlobal(4);
+            _numRowsPtr = Marshal.AllocHGlobal(8);
 
             SqlReturnCode ret = (SqlReturnCode)Odbc64InteropWrapper.SQLSetStmtAttrW(_stmtHandle, (int)StatementAttribute.SQL_ATTR_ROWS_FETCHED_PTR, _numRowsPtr,
                 (int)0);

@@ -106,7 +106,7 @@ namespace OdbcWrapper
         {
             // The lookup compares driver names exactly. A name that differs from the map key only
             // in case or spacing is not unlocked.
-            if (_unlockFunctionsMap.ContainsKey(driverName))
+            if (driverName != null && _unlockFunctionsMap.ContainsKey(driverName))
                 _unlockFunctionsMap[driverName](stmtHandle, connectionString);
         }
 
@@ -199,11 +199,6 @@ namespace OdbcWrapper
                     Odbc64InteropWrapper.SQLFreeStmt(stmtHandle, 0);
                 }
 
-                if (doDispose)
-                {
-                    Odbc64InteropWrapper.SQLFreeEnv(environmentHandle);
-                }
-
                 if (doFreeHandle)
                 {
                     Odbc64InteropWrapper.SQLDisconnect(dbcHandle);
@@ -212,6 +207,11 @@ namespace OdbcWrapper
                 if (doFreeDbc)
                 {
                     Odbc64InteropWrapper.SQLFreeHandle(UtilsConstants.OdbcFlags.SqlHandleDbc, dbcHandle);
+                }
+
+                if (doDispose)
+                {
+                    Odbc64InteropWrapper.SQLFreeEnv(environmentHandle);
                 }
             }
         }
@@ -290,6 +290,8 @@ namespace OdbcWrapper
             IntPtr columnNameUnmanaged = System.Runtime.InteropServices.Marshal.AllocHGlobal(2560);
             IntPtr columnTypeUnmanaged = System.Runtime.InteropServices.Marshal.AllocHGlobal(2560);
             IntPtr typeUnmanaged = System.Runtime.InteropServices.Marshal.AllocHGlobal(2560);
+            // A NULL column leaves its buffer untouched, so the buffers start out as empty strings.
+            ZeroBuffers(2560, dbNameUnmanaged, ownerNameUnmanaged, tableNameUnmanaged, columnNameUnmanaged, columnTypeUnmanaged, typeUnmanaged);
             bool doDispose = false;
             bool doFreeDbc = false;
             bool doFreeHandle = false;
@@ -464,12 +466,7 @@ namespace OdbcWrapper
                     Odbc64InteropWrapper.SQLFreeStmt(stmtHandle, 0);
                 }
 
-                // Free environment, and connection handles
-                if (doDispose)
-                {
-                    Odbc64InteropWrapper.SQLFreeEnv(environmentHandle);
-                }
-
+                // Free connection, and environment handles
                 if (doFreeHandle)
                 {
                     Odbc64InteropWrapper.SQLDisconnect(dbcHandle);
@@ -478,6 +475,11 @@ namespace OdbcWrapper
                 if (doFreeDbc)
                 {
                     Odbc64InteropWrapper.SQLFreeHandle(UtilsConstants.OdbcFlags.SqlHandleDbc, dbcHandle);
+                }
+
+                if (doDispose)
+                {
+                    Odbc64InteropWrapper.SQLFreeEnv(environmentHandle);
                 }
 
                 // Free unmanaged column buffers
@@ -549,6 +551,7 @@ namespace OdbcWrapper
             IntPtr outpFkOwnerName = Marshal.AllocHGlobal(bufferLen);
             IntPtr outpFkTableName = Marshal.AllocHGlobal(bufferLen);
             IntPtr outpFkColumnName = Marshal.AllocHGlobal(bufferLen);
+            ZeroBuffers(bufferLen, outpPkCatalogName, outpPkOwnerName, outpPkTableName, outpPkColumnName, outpFkCatalogName, outpFkOwnerName, outpFkTableName, outpFkColumnName);
 
             bool doDispose = false;
             bool doFreeDbc = false;
@@ -657,12 +660,7 @@ namespace OdbcWrapper
                     Odbc64InteropWrapper.SQLFreeStmt(stmtHandle, 0);
                 }
 
-                // Free environment, and connection handles
-                if (doDispose)
-                {
-                    Odbc64InteropWrapper.SQLFreeEnv(environmentHandle);
-                }
-
+                // Free connection, and environment handles
                 if (doFreeHandle)
                 {
                     Odbc64InteropWrapper.SQLDisconnect(dbcHandle);
@@ -671,6 +669,11 @@ namespace OdbcWrapper
                 if (doFreeDbc)
                 {
                     Odbc64InteropWrapper.SQLFreeHandle(UtilsConstants.OdbcFlags.SqlHandleDbc, dbcHandle);
+                }
+
+                if (doDispose)
+                {
+                    Odbc64InteropWrapper.SQLFreeEnv(environmentHandle);
                 }
 
                 // Free unmanaged column buffers
@@ -693,14 +696,21 @@ namespace OdbcWrapper
 
         /// <summary>
         /// Binds one result column to a caller-owned buffer. The buffer must stay allocated until
-        /// fetching ends, and the length indicator is discarded.
+        /// fetching ends; its last 8 bytes hold the length indicator the driver writes on each fetch.
         /// </summary>
         private static void SqlBindInternal(IntPtr stmtHandle, IntPtr targetColumn, short columnType, int columnBufferLength, ushort columnNumber, IntPtr environmentHandle, IntPtr dbcHandle)
         {
-            IntPtr indp;
+            int dataLength = columnBufferLength - sizeof(long);
 
-            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, columnNumber, columnType, targetColumn, columnBufferLength, out indp)))
+            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, columnNumber, columnType, targetColumn, (long)dataLength, targetColumn + dataLength)))
                 throw new Exception($"ODBC Wrapper: Unable to bind SQL column ({columnNumber}): {GetSqlError(environmentHandle, dbcHandle, stmtHandle)}");
+        }
+
+        private static void ZeroBuffers(int length, params IntPtr[] buffers)
+        {
+            var zeros = new byte[length];
+            foreach (var buffer in buffers)
+                Marshal.Copy(zeros, 0, buffer, length);
         }
 
         /// <summary>
