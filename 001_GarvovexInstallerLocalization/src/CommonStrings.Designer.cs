@@ -289,6 +289,12 @@ namespace Garvovex.Installer.Localization {
             }
         }
         
+        public static string PROGRESS_UNPACKING_FILES {
+            get {
+                return ResourceManager.GetString("PROGRESS_UNPACKING_FILES", resourceCulture);
+            }
+        }
+        
         public static string PROGRESS_UNREGISTER_PACKAGE {
             get {
                 return ResourceManager.GetString("PROGRESS_UNREGISTER_PACKAGE", resourceCulture);

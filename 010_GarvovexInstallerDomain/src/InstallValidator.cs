@@ -2,7 +2,6 @@ using System;
 using Garvovex.Installer.Domain.Entity;
 using Garvovex.Installer.Domain.Interfaces;
 using Garvovex.Installer.Localization;
-using Garvovex.Installer.Localization.Interfaces;
 using Garvovex.Installer.Utility.Interfaces;
 using Garvovex.Installer.Utility.Logging;
 using Garvovex.Installer.Utility.Registration;

@@ -12,12 +12,12 @@ namespace Garvovex.Installer.Utility
         {
             // Each call gets a new GUID folder under the temp path, so two managers never share an
             // unpack folder. The folder is not created here.
-            return new FileOperationManager(GetUnpackFolder(), GetBackupFolder(id), staticFolders);
+            return new FileOperationManger(GetUnpackFolder(), GetBackupFolder(id), staticFolders);
         }
 
         public IFileOperationManager CreateFileOperationManager(string id, Dictionary<string, string> staticFolders, string unpackLocation)
         {
-            return new FileOperationManager(unpackLocation, GetBackupFolder(id), staticFolders);
+            return new FileOperationManger(unpackLocation, GetBackupFolder(id), staticFolders);
         }
 
         private string GetBackupFolder(string id)

@@ -118,5 +118,15 @@ namespace Garvovex.Installer.Utility
                 return null;
             }
         }
+
+        public bool IsProductInstalled(string productCode)
+        {
+            return new ProductInstallation(productCode).IsInstalled;
+        }
+
+        public bool OtherPatchInstalled(string patchCode)
+        {
+            return PatchInstallation.GetPatches(patchCode, null, null, UserContexts.All, PatchStates.Applied).Any();
+        }
     }
 }

@@ -7,8 +7,9 @@ namespace Garvovex.Installer.Utility.Interfaces
     public interface IPatchInfoHelper
     {
         /// <summary>
-        /// Builds the patch prerequisite list as PatchInfo entries.
+        /// Builds the patch prerequisite list as PatchReleaseInfo entries.
         /// </summary>
-        List<PatchInfo> CreatePatchPreRequisiteInfoList();
+        List<PatchReleaseInfo> CreatePatchPreRequisiteInfoList();
+        List<ConnectorInfo> ConnectorInfos { get; }
     }
 }

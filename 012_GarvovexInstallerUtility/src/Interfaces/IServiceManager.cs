@@ -10,8 +10,9 @@ namespace Garvovex.Installer.Utility.Interfaces
         /// <summary>
         /// reportAction is called to report progress, which allows the UI progress to advance.
         /// </summary>
-        bool StopServices(List<string> services, Action reportAction);
+        bool StopServices(List<string> services, Action reportAction, int timeoutInSeconds);
         bool StartServices(List<string> services, Action reportAction);
         bool ServiceIsStarted(string serviceName);
+        bool ServicesAreStopped(List<string> services);
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ServiceProcess;
 
 namespace Garvovex.Installer.Utility.Interfaces
@@ -16,5 +17,6 @@ namespace Garvovex.Installer.Utility.Interfaces
         /// Returns the services installed on this machine.
         /// </summary>
         ServiceController[] GetServices();
+        bool ServicesAreStopped(List<string> services);
     }
 }

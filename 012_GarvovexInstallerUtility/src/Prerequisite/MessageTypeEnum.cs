@@ -9,6 +9,7 @@ namespace Garvovex.Installer.Utility.Prerequisite
         Information,
         Warning,
         Error,
-        Failure
+        Failure,
+        Success
     }
 }
