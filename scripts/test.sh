@@ -55,6 +55,16 @@ export ODBCSYSINI="$work/odbc"
 export TEST_ODBC_PG="Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=$TEST_PG_PORT;Database=postgres;Uid=postgres;Pwd=x;"
 export TEST_ODBC_MARIADB="Driver={MariaDB Unicode};Server=127.0.0.1;Port=$TEST_MARIADB_PORT;Uid=root;Pwd=;"
 
+# slapd: 002's example directory (dc=example,dc=org, memberof overlay), anonymous reads
+export TEST_LDAP_PORT=$(free_port)
+mkdir -p "$work/ldap"
+sed "s|@WORK@|$work/ldap|g" 002_RepositoryUserDirectoryConnector/ldap/slapd.conf > "$work/slapd.conf"
+slapd -f "$work/slapd.conf" -h "ldap://127.0.0.1:$TEST_LDAP_PORT/"
+for i in $(seq 1 40); do ldapsearch -x -H "ldap://127.0.0.1:$TEST_LDAP_PORT/" -b "" -s base >/dev/null 2>&1 && break; sleep 0.25; done
+pids+=($(cat "$work/ldap/slapd.pid"))
+ldapadd -x -H "ldap://127.0.0.1:$TEST_LDAP_PORT/" -D cn=admin,dc=example,dc=org -w secret \
+  -f 002_RepositoryUserDirectoryConnector/ldap/example.ldif >/dev/null
+
 export TEST_WORK="$work"
 export PROTECTEDDATA_KEYS="$work/protecteddata-keys"
 dotnet test "${1:-Security.sln}"

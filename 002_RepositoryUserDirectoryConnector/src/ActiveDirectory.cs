@@ -30,7 +30,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 GenericLDAP.NodeAttributeCategory,
                 cultureInfo => cultureInfo.Localize(() => Localization.QRS.repository_userdirectoryconnectors_ldap_nodetypeuser_setting),
                 false,
-                SettingType.Required,
+                SettingType.String,
                 "person",
                 true);
 
@@ -45,7 +45,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 GenericLDAP.AdvancedCategory,
                 cultureInfo => cultureInfo.Localize(() => Localization.QRS.repository_userdirectoryconnectors_ldap_useoptimizedquery_setting),
                 false,
-                SettingType.Boolean,
+                SettingType.Bool,
                 "true",
                 false);
 
@@ -53,7 +53,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             try
             {
                 AuthenticationTypes authenticationTypes = this.GetAuthenticationTypes();
-                this.Log(LogType.VerboseFile, string.Format("ActiveDirectory: AuthenticationTypes:{0}", authenticationTypes));
+                this.Log(LogType.Debug, string.Format("ActiveDirectory: AuthenticationTypes:{0}", authenticationTypes));
 
                 List<LDAPNode> globalRootNodes =
                     Instantiator.NewNode("GC:", null, null, authenticationTypes).Children;
@@ -139,12 +139,12 @@ namespace Repository.UserDirectoryConnectors.LDAP
                             }
                             catch (DirectoryServicesCOMException e)
                             {
-                                this.Log(LogType.ErrorFile, "Exception while fetching LDAPNode distinguishedName:" + e.Message);
+                                this.Log(LogType.Error, "Exception while fetching LDAPNode distinguishedName:" + e.Message);
                                 throw new UdcException(() => Localization.QRS.repository_userdirectoryconnectors_ldap_ldaproot_error_setting_up_connection);
                             }
                         }
 
-                        this.Log(LogType.VerboseLogger, "Finding nCName: " + domainName);
+                        this.Log(LogType.Debug, "Finding nCName: " + domainName);
                     }
 
                     try
@@ -155,11 +155,11 @@ namespace Repository.UserDirectoryConnectors.LDAP
                         // http://msdn2.microsoft.com/en-us/library/ms677029.aspx
                         // ms-DS-SPN-Suffixes however appears not to store any
                         // usable/accessible information on newly installed AD servers
-                        this.Log(LogType.VerboseLogger, "Looking up node: " + cnPartitions);
+                        this.Log(LogType.Debug, "Looking up node: " + cnPartitions);
 
                         using (LDAPNode root = LDAPRoot.FindEntry(cnPartitions, this))
                         {
-                            this.Log(LogType.VerboseLogger, "Searching for netbiosname...");
+                            this.Log(LogType.Debug, "Searching for netbiosname...");
 
                             // OneLevel limits the search to direct children of CN=Partitions. Only
                             // entries with a NetBIOS name count, which in practice means domain
@@ -180,13 +180,13 @@ namespace Repository.UserDirectoryConnectors.LDAP
                                     string netBios = result.Properties[NetBiosName][0].ToString().ToLower();
                                     string nCName = result.Properties[ldapDisplayName][0].ToString().ToLower();
 
-                                    this.Log(LogType.VerboseLogger, "Search hit: " + result.Path + " with netbiosname " + netBios + " and ncname: " + nCName);
+                                    this.Log(LogType.Debug, "Search hit: " + result.Path + " with netbiosname " + netBios + " and ncname: " + nCName);
                                     // Every partition is checked, so if several match, the last
                                     // one wins. If none match, domainQualifier stays null and
                                     // FindRoot returns null rather than throwing.
                                     if (domainName == nCName)
                                     {
-                                        this.Log(LogType.VerboseLogger, "Setting netbiosname " + netBios + " as domain qualifier");
+                                        this.Log(LogType.Debug, "Setting netbiosname " + netBios + " as domain qualifier");
                                         domainQualifier = netBios;
                                     }
                                 }
@@ -195,19 +195,19 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     }
                     catch (Exception problemSearchingForNetbiosname)
                     {
-                        this.Log(LogType.ErrorFile, "Exception while searching for netbiosname: " + problemSearchingForNetbiosname.Message);
+                        this.Log(LogType.Error, "Exception while searching for netbiosname: " + problemSearchingForNetbiosname.Message);
                         throw new UdcException(() => Localization.QRS.repository_userdirectoryconnectors_ldap_ldaproot_error_setting_up_connection);
                     }
 
                     // The domain Netbiosname will be used by the user qualifier
                     if (domainQualifier == null)
                     {
-                        this.Log(LogType.ErrorFile, "No netbiosname found!");
+                        this.Log(LogType.Error, "No netbiosname found!");
                     }
                 } 
                 catch (Exception problemConfiguringUdc)
                 {
-                    this.Log(LogType.ErrorFile, "Exception while initializing " + adPath + ": " + problemConfiguringUdc.Message);
+                    this.Log(LogType.Error, "Exception while initializing " + adPath + ": " + problemConfiguringUdc.Message);
                     throw;
                 }
 
@@ -217,7 +217,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
             catch (Exception e)
             {
-                this.Log(LogType.WarningFile, "Setup of ActiveDirectory UDC not successful: " + e.Message);
+                this.Log(LogType.Warn, "Setup of ActiveDirectory UDC not successful: " + e.Message);
                 throw;
             }
         }

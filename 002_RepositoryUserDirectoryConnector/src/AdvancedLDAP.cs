@@ -38,16 +38,16 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 {"host", GetUdc("Host", ConnectionCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_host_setting), false, SettingType.String, "company.com:port", false)},
                 {"username", GetUdc("User name", ConnectionCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_username_setting), false, SettingType.String, "")},
                 {"password", GetUdc("Password", ConnectionCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_password_setting), true, SettingType.String, "")},
-                {"timeout", GetUdc("Connection timeout in seconds", ConnectionCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_timeout_setting), false, SettingType.Number, "500")},
+                {"timeout", GetUdc("Connection timeout in seconds", ConnectionCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_timeout_setting), false, SettingType.Int, "500")},
                 {"baseDn", GetUdc("Base DN", ConnectionCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_basedn_setting), false, SettingType.String, "cn=builtin,dc=company,dc=com")},
-                { "pageSize", GetUdc("Page size", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_pagesize_setting), false, SettingType.Number, "")},
-                { "useOptimizedQuery", GetUdc("Use optimized query", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_useoptimizedquery_setting), false, SettingType.Checkbox, "false", false)},
-                { "syncTimeout", GetUdc("Synchronization timeout in seconds", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_timeout_setting), false, SettingType.Number, "400")},
+                { "pageSize", GetUdc("Page size", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_pagesize_setting), false, SettingType.Int, "")},
+                { "useOptimizedQuery", GetUdc("Use optimized query", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_useoptimizedquery_setting), false, SettingType.Bool, "false", false)},
+                { "syncTimeout", GetUdc("Synchronization timeout in seconds", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_timeout_setting), false, SettingType.Int, "400")},
                 { "authType", GetUdc("Auth type", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_authtype_setting), false, SettingType.String, "")},
                 { "flags", GetUdc("Flags", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_flags_setting), false, SettingType.String, "")},
                 { "lcFlags", GetUdc("Locator Flags", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_locatorflags_setting), false, SettingType.String, "")},
-                { "filter", GetUdc("LDAP Filter", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_searchldapfilter_setting), false, SettingType.Text, "")},
-                { "protocol", GetUdc("Protocol Version", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_protocolversion_setting), false, SettingType.Number, "3")},
+                { "filter", GetUdc("LDAP Filter", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_searchldapfilter_setting), false, SettingType.LargeString, "")},
+                { "protocol", GetUdc("Protocol Version", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_protocolversion_setting), false, SettingType.Int, "3")},
                 { "sasl", GetUdc("Sasl Method", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_saslmethod_setting), false, SettingType.String, "")},
                 { "certPath", GetUdc("Certificate path", AdvancedCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_certificatepath_setting), false, SettingType.String, "")},
                 { "node", GetUdc("Attribute name of node type", AttributesCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_type_setting), false, SettingType.String, "objectClass")},
@@ -65,7 +65,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             // setting value do not reach the generated queries.
             UserNodeType = (string)_settings["node"];
 
-            Log(LogType.INFO, "AdvancedLDAP: Settings initiated");
+            Log(LogType.Info, "AdvancedLDAP: Settings initiated");
         }
 
         public string UserDirectoryTypeLocalizedName => string.Empty;
@@ -95,7 +95,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
         {
             try
             {
-                Log(LogType.INFO, "AdvancedLDAP:SyncUsers start : "+ _settings["host"].Value);
+                Log(LogType.Info, "AdvancedLDAP:SyncUsers start : "+ _settings["host"].Value);
 
                 // bool.Parse throws on anything but "true" or "false" (case-insensitive), so an
                 // empty or mistyped value fails the whole sync.
@@ -107,7 +107,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
 
                 var ldapSearcher = Instantiator.Init(_settings, _logger);
 
-                Log(LogType.INFO, "AdvancedLDAP:Instantiator::Init done:: " + _settings["host"].Value);
+                Log(LogType.Info, "AdvancedLDAP:Instantiator::Init done:: " + _settings["host"].Value);
                                 
 
                 // The first query adds users to the list and returns the group DNs found, which
@@ -140,7 +140,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             {
                 // Logged at INFO level, then rethrown unchanged so the caller still sees the
                 // failure.
-                Log(LogType.INFO, "AdvancedLDAP: Error: " + ex.Message + " @ " + ex.StackTrace);
+                Log(LogType.Info, "AdvancedLDAP: Error: " + ex.Message + " @ " + ex.StackTrace);
                 throw;
             }
         }
@@ -173,27 +173,27 @@ namespace Repository.UserDirectoryConnectors.LDAP
         private HashSet<string> FetchEntitiesFromLdap(AdvancedLdapSearcher ldapSearcher, string query, List<UdcEntity> udcEntities)
         {
             var groupDns = new HashSet<string>();
-            Log(LogType.INFO, "AdvancedLDAP:NewConnection establishing:: " + _settings["host"].Value);
+            Log(LogType.Info, "AdvancedLDAP:NewConnection establishing:: " + _settings["host"].Value);
             // A new connection is opened and disposed for each query, so every pass of group
             // resolution reconnects.
             using (var ldapConnection = ldapSearcher.CreateAdvancedLadpConnection())
             {
-                Log(LogType.INFO, "AdvancedLDAP:performing SendRequest:: " + _settings["host"].Value);
+                Log(LogType.Info, "AdvancedLDAP:performing SendRequest:: " + _settings["host"].Value);
                 var response = ldapConnection.SendRequest(query);
                 // A null response yields no entities and an empty DN set, which also ends the
                 // group-resolution loop.
                 if (response == null)
                 {
-                    Log(LogType.INFO, "AdvancedLDAP: No response !");
+                    Log(LogType.Info, "AdvancedLDAP: No response !");
                     return groupDns;
                 }
-                Log(LogType.INFO, $"AdvancedLDAP: Request result code: { response.ResultCode }, Entries:{response.Count}");
+                Log(LogType.Info, $"AdvancedLDAP: Request result code: { response.ResultCode }, Entries:{response.Count}");
 
                 // Adds converted entries to the shared list and returns the group DNs they
                 // reference.
                 groupDns = response.ConvertToUdcEntities(udcEntities, _settings);
 
-                Log(LogType.INFO, $"AdvancedLDAP: Finished returning {udcEntities.Count} entities");
+                Log(LogType.Info, $"AdvancedLDAP: Finished returning {udcEntities.Count} entities");
             }
 
             return groupDns;
@@ -257,7 +257,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             // Only logs; the query is still built with an empty group value.
             if (string.IsNullOrWhiteSpace((string)_settings["groupId"]))
             {
-                this.Log(LogType.WARN, "Group type is empty; not doing group resolution for " + this.UserDirectoryName);
+                this.Log(LogType.Warn, "Group type is empty; not doing group resolution for " + this.UserDirectoryName);
             }
 
             // Narrow mode matches only groups listing one of the given DNs, e.g.
@@ -278,7 +278,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             string groupQuery = "";
             if (string.IsNullOrWhiteSpace((string)_settings["groupId"]))
             {
-                this.Log(LogType.WARN, "Group type is empty; not doing group resolution for " + this.UserDirectoryName);
+                this.Log(LogType.Warn, "Group type is empty; not doing group resolution for " + this.UserDirectoryName);
             }
             else
             {

@@ -10,8 +10,6 @@ namespace Repository.UserDirectoryConnectors.LDAP
     using Garvovex.Sense.UserDirectoryConnector;
     using Garvovex.Sense.UserDirectoryConnector.Exceptions;
 
-    using Repository.UserDirectoryConnectors.LDAP.ConnectorGenerics;
-    using Repository.UserDirectoryConnectors.LDAP.ErrorMessages;
     using Repository.UserDirectoryConnectors.LDAP.Support;
     using Repository.UserDirectoryConnectors.LDAP.Wrappers;
     using Repository.Localization;
@@ -59,28 +57,28 @@ namespace Repository.UserDirectoryConnectors.LDAP
         public GenericLDAP()
         {
             Instantiator = new LDAPInstantiator();
-            Filter = new UdcSetting("LDAP Filter", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_filter_setting), false, SettingType.DropdownLDAPFilter, string.Empty);
+            Filter = new UdcSetting("LDAP Filter", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_filter_setting), false, SettingType.String, string.Empty);
 
-            NodeAccountName = new UdcSetting("Attribute name of account", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attraccount_setting), false, SettingType.Textbox, "sAMAccountName");
-            NodeEmail = new UdcSetting("Attribute name of email", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attremail_setting), false, SettingType.Textbox, "mail");
-            NodeFullName = new UdcSetting("Attribute name of display name", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrfullname_setting), false, SettingType.Textbox, "name");
-            NodeMember = new UdcSetting("Attribute name of members of node", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrmember_setting), false, SettingType.Textbox, "member");
-            NodeMemberOf = new UdcSetting("Attribute name of group membership", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrmemberof_setting), false, SettingType.Textbox, "memberOf");
-            NodeType = new UdcSetting("Attribute name of node type", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrnodetype_setting), false, SettingType.Textbox, "objectClass");
+            NodeAccountName = new UdcSetting("Attribute name of account", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attraccount_setting), false, SettingType.String, "sAMAccountName");
+            NodeEmail = new UdcSetting("Attribute name of email", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attremail_setting), false, SettingType.String, "mail");
+            NodeFullName = new UdcSetting("Attribute name of display name", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrfullname_setting), false, SettingType.String, "name");
+            NodeMember = new UdcSetting("Attribute name of members of node", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrmember_setting), false, SettingType.String, "member");
+            NodeMemberOf = new UdcSetting("Attribute name of group membership", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrmemberof_setting), false, SettingType.String, "memberOf");
+            NodeType = new UdcSetting("Attribute name of node type", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrnodetype_setting), false, SettingType.String, "objectClass");
             // This copies the node type setting's value when the connector is built. Later edits
             // to NodeType do not reach the user clauses built from UserNodeType.
             UserNodeType = (string)NodeType;
-            NodeTypeGroup = new UdcSetting("Attribute value of node type identifying a group", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_nodetypegroup_setting), false, SettingType.Textbox, "group");
-            NodeTypeUser = new UdcSetting("Attribute value of node type identifying a user", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_nodetypeuser_setting), false, SettingType.Textbox, "inetOrgPerson");
+            NodeTypeGroup = new UdcSetting("Attribute value of node type identifying a group", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_nodetypegroup_setting), false, SettingType.String, "group");
+            NodeTypeUser = new UdcSetting("Attribute value of node type identifying a user", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_nodetypeuser_setting), false, SettingType.String, "inetOrgPerson");
 
-            Password = new UdcSetting("Password", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_password_setting), true, SettingType.Textbox, string.Empty);
-            Path = new UdcSetting("Path", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_path_setting), false, SettingType.Textbox, "ldap://company.domain.com", false);
-            SyncTimeoutInSeconds = new UdcSetting("Synchronization timeout in seconds", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_synctimeout_setting), false, SettingType.NumberTextbox, "240");
-            PageSize = new UdcSetting("Page size", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_pagesize_setting), false, SettingType.NumberTextbox, "2000");
-            UserDirectoryNameSetting = new UdcSetting("User directory name", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_udname_setting), false, SettingType.Textbox, string.Empty, false);
-            UserName = new UdcSetting("User name", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_username_setting), false, SettingType.Textbox, string.Empty);
-            UseOptimizedQuery = new UdcSetting("Use optimized query", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_useoptimizedquery_setting), false, SettingType.CheckBox, "false", false);
-            AuthenticationType = new UdcSetting("Auth type", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_AuthType_setting), false, SettingType.Textbox, string.Empty);
+            Password = new UdcSetting("Password", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_password_setting), true, SettingType.String, string.Empty);
+            Path = new UdcSetting("Path", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_path_setting), false, SettingType.String, "ldap://company.domain.com", false);
+            SyncTimeoutInSeconds = new UdcSetting("Synchronization timeout in seconds", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_synctimeout_setting), false, SettingType.Int, "240");
+            PageSize = new UdcSetting("Page size", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_pagesize_setting), false, SettingType.Int, "2000");
+            UserDirectoryNameSetting = new UdcSetting("User directory name", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_udname_setting), false, SettingType.String, string.Empty, false);
+            UserName = new UdcSetting("User name", ConnectionCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_username_setting), false, SettingType.String, string.Empty);
+            UseOptimizedQuery = new UdcSetting("Use optimized query", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_useoptimizedquery_setting), false, SettingType.Bool, "false", false);
+            AuthenticationType = new UdcSetting("Auth type", AdvancedCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_AuthType_setting), false, SettingType.String, string.Empty);
         }
 
         protected internal virtual LDAPInstantiator Instantiator { get; }
@@ -97,7 +95,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             // it.
             if (_ldapRoot is null)
             {
-                Log(LogType.ERROR, QRS.repository_userdirectoryconnectors_ldap_genericldap_ldap_root_is_null);
+                Log(LogType.Error, QRS.repository_userdirectoryconnectors_ldap_genericldap_ldap_root_is_null);
                 throw new UdcException(()=>QRS.repository_userdirectoryconnectors_ldap_genericldap_ldap_root_is_null);
             }
 
@@ -173,7 +171,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     // to the unresolved set, so it never starts another group round.
                     if (resultingEntities.ContainsKey(synced.ExternalId))
                     {
-                        Log(LogType.WARN, $"Duplicate entity with userId '{synced.ExternalId}' found in UDC '{(string)UserDirectoryNameSetting}' skipping this one");
+                        Log(LogType.Warn, $"Duplicate entity with userId '{synced.ExternalId}' found in UDC '{(string)UserDirectoryNameSetting}' skipping this one");
                         continue;
                     }
 
@@ -184,7 +182,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 }
                 catch (Exception e)
                 {
-                    Log(LogType.ERROR, $"Node initialization exception: {e.Message}");
+                    Log(LogType.Error, $"Node initialization exception: {e.Message}");
                 }
             }
             return unresolvedMemberDns;
@@ -244,7 +242,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
         {
             if (string.IsNullOrWhiteSpace((string)NodeTypeGroup))
             {
-                Log(LogType.WARN, $"Group type is empty; not doing group resolution for {UserDirectoryName}");
+                Log(LogType.Warn, $"Group type is empty; not doing group resolution for {UserDirectoryName}");
             }
 
             if (!fetchAllGroups)
@@ -267,7 +265,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             if (string.IsNullOrWhiteSpace((string)NodeTypeGroup))
             {
                 memberString = "";
-                Log(LogType.WARN, $"Group type is empty; not doing group resolution for {UserDirectoryName}");
+                Log(LogType.Warn, $"Group type is empty; not doing group resolution for {UserDirectoryName}");
             }
             else
             {
@@ -323,14 +321,14 @@ namespace Repository.UserDirectoryConnectors.LDAP
 
         private IEnumerable<LDAPResult> SearchForEntities(string query)
         {
-            Log(LogType.TRACE, $"query: '{query}'");
-            Log(LogType.TRACE, $"search for users from {_ldapRoot.WholePath} (subpath is {_ldapRoot.UserSubPath}) and groups from {_ldapRoot.RootEntry.Path}");
+            Log(LogType.Debug, $"query: '{query}'");
+            Log(LogType.Debug, $"search for users from {_ldapRoot.WholePath} (subpath is {_ldapRoot.UserSubPath}) and groups from {_ldapRoot.RootEntry.Path}");
 
             // Only these attributes are loaded for each result. Empty attribute names are dropped
             // so no blank property is requested.
             IEnumerable<string> props = new List<string> { (string)NodeType, (string)NodeFullName, (string)NodeEmail, (string)NodeAccountName, (string)NodeMemberOf, (string)NodeMember };
             props = props.Where(nodeProp => !string.IsNullOrEmpty(nodeProp));
-            Log(LogType.TRACE, $"properties to load for each node: {string.Join(",", props)}");
+            Log(LogType.Debug, $"properties to load for each node: {string.Join(",", props)}");
 
             using (LDAPSearcher searcher = Instantiator.NewSearcher(_ldapRoot.RootEntry, query, props.ToArray(), SearchScope.Subtree))
             {

@@ -60,7 +60,7 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
                 AddAttrs(udcAttributes, "distinguishedName", attributes["distinguishedName"]);
                 if (udcEntities.Any(entity => entity.ExternalId == searchResponseEntry.DistinguishedName))
                 {
-                    Log(LogType.Warning,
+                    Log(LogType.Warn,
                         "Duplicate entity with userId '" + searchResponseEntry.DistinguishedName +
                         "' found in UDC '" + settings["name"].Value + "' skipping this one");
                     continue;

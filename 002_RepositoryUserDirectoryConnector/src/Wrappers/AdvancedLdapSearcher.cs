@@ -163,17 +163,35 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
         private void SessionOptionsUpdate(LdapConnection ldapConnection, string[] flags, string[] locatorFlags,
             int protocolVersion)
         {
+            ldapConnection.SessionOptions.SecureSocketLayer = flags.Contains("securesocketlayer") || flags.Contains("ssl");
+            ldapConnection.SessionOptions.ProtocolVersion = protocolVersion;
+            X509Certificate2 certificate2 = null;
+            if (!string.IsNullOrEmpty(_settings["certPath"].Value))
+            {
+                var certPath = _settings["certPath"].Value;
+                certificate2 = X509Certificate2.GetCertContentType(certPath) == X509ContentType.Pkcs12
+                    ? X509CertificateLoader.LoadPkcs12FromFile(certPath, null)
+                    : X509CertificateLoader.LoadCertificateFromFile(certPath);
+            }
+            // The client certificate and the options below are taken only by the Windows LDAP
+            // client; libldap (Linux, macOS) rejects each of them.
+            if (!OperatingSystem.IsWindows())
+            {
+                return;
+            }
+            if (certificate2 != null)
+            {
+                ldapConnection.ClientCertificates.Add(certificate2);
+            }
             ldapConnection.SessionOptions.TcpKeepAlive = flags.Contains("tcpkeepalive");
             ldapConnection.SessionOptions.AutoReconnect = flags.Contains("autoreconnect");
             ldapConnection.SessionOptions.RootDseCache = flags.Contains("rootdsecache");
             ldapConnection.SessionOptions.Sealing = flags.Contains("sealing");
-            ldapConnection.SessionOptions.SecureSocketLayer = flags.Contains("securesocketlayer") || flags.Contains("ssl");
             ldapConnection.SessionOptions.Signing = flags.Contains("signing");
             if (!string.IsNullOrWhiteSpace(_settings["sasl"].Value))
             {
                 ldapConnection.SessionOptions.SaslMethod = _settings["sasl"].Value;
             }
-            ldapConnection.SessionOptions.ProtocolVersion = protocolVersion;
             ldapConnection.SessionOptions.LocatorFlag = LocatorFlags.None;
             var names = Enum.GetNames(typeof (LocatorFlags));
             foreach (var flagName in names)
@@ -184,12 +202,6 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
                 {
                     ldapConnection.SessionOptions.LocatorFlag = ldapConnection.SessionOptions.LocatorFlag | flagValue;
                 }
-            }
-            if (!string.IsNullOrEmpty(_settings["certPath"].Value))
-            {
-                X509Certificate2 certificate2 = new X509Certificate2();
-                certificate2.Import(_settings["certPath"].Value);
-                ldapConnection.ClientCertificates.Add(certificate2);
             }
             if (flags.Contains("certdebug"))
             {

@@ -15,12 +15,12 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
         /// </summary>
         public static string TryParse(string attributeValue)
         {
-            if (string.IsNullOrWhiteSpace(attributeValue) || attributeValue.Contains(DC) == false)
+            if (string.IsNullOrWhiteSpace(attributeValue) || attributeValue.Contains(DC, StringComparison.OrdinalIgnoreCase) == false)
             {
                 return "";
             }
             //DefaultNamingContext Example: DC=server,DC=domain
-            return attributeValue.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).First(s => s.Contains(DC)).Replace(DC, "");
+            return attributeValue.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).First(s => s.Contains(DC, StringComparison.OrdinalIgnoreCase)).Replace(DC, "", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -34,14 +34,14 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
                 throw new ArgumentNullException(nameof(attributeValue));
             }
 
-            if(attributeValue.Trim() == "" || attributeValue.Contains(DC) == false)
+            if(attributeValue.Trim() == "" || attributeValue.Contains(DC, StringComparison.OrdinalIgnoreCase) == false)
             {
                 throw new ArgumentException("Invalid attributeValue");
             }
 
 
             //DefaultNamingContext Example: DC=server,DC=domain
-            IEnumerable<string> s = attributeValue.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(part => part.Contains(DC)).Select(str => str.Replace(DC, ""));
+            IEnumerable<string> s = attributeValue.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(part => part.Contains(DC, StringComparison.OrdinalIgnoreCase)).Select(str => str.Replace(DC, "", StringComparison.OrdinalIgnoreCase));
 
             if(!s.Any())
             {
