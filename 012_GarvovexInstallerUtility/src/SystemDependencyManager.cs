@@ -40,7 +40,7 @@ namespace Garvovex.Installer.Utility
 
     public void LaunchProgram(string path)
     {
-      Process.Start(path);
+      Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
     }
   }
 }
