@@ -17,6 +17,8 @@ using Marten;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Garvovex.ServiceUtils.Services;
 using Garvovex.ServiceUtils.Swagger;
+using Garvovex.ServiceUtils.Validation.Extensions;
+using GaltaRen.Extensions;
 using Microsoft.AspNetCore.Mvc.Versioning;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Net.Http.Headers;
@@ -53,6 +55,73 @@ namespace GaltaRen
             // Fills the security configuration while Startup is constructed, before Configure
             // runs.
             StartupConfigurationService.ConfigureEnvironment(env, Configuration);
+        }
+
+        /// <summary>
+        /// Registers what the controllers and services take. The Marten store and session provider
+        /// are registered only when PostgreSQL is configured (with a password); until then the Obrefen
+        /// service connects after pg_setup.
+        /// </summary>
+        public void ConfigureServices(IServiceCollection services)
+        {
+            IMvcCoreBuilder mvcBuilder = services.AddMvcCore()
+                .AddApiExplorer()
+                .AddAuthorization()
+                .AddDataAnnotations()
+                .AddNewtonsoftJson(options =>
+                {
+                    options.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();
+                    options.SerializerSettings.Converters.Add(new StringEnumConverter());
+                });
+            services.AddApiVersioning(options =>
+            {
+                options.ReportApiVersions = true;
+                options.AssumeDefaultVersionWhenUnspecified = true;
+                options.DefaultApiVersion = new Microsoft.AspNetCore.Mvc.ApiVersion(1, 0);
+            });
+            services.AddVersionedApiExplorer(options =>
+            {
+                options.GroupNameFormat = "'v'VVV";
+                options.SubstituteApiVersionInUrl = true;
+            });
+            services.AddSwaggerGen(options =>
+            {
+                options.SwaggerDoc("v1", new OpenApiInfo { Title = "GaltaRen", Version = ApiVersion });
+                options.OperationFilter<SwaggerDefaultValues>();
+                options.OperationFilter<ApiGovernanceFilter>();
+            });
+            StartupConfigurationService.ConfigureServices(services, mvcBuilder);
+
+            services.AddMemoryCache();
+            services.AddSingleton<ISimpleMemoryCache>(sp => new SimpleMemoryCache(
+                new MemoryCache(new MemoryCacheOptions()), sp.GetRequiredService<ILogger<SimpleMemoryCache>>(), 60));
+            services.AddValidationService<ValidationService>();
+            services.AddSingleton<CertificatesProviderService>();
+            services.AddSingleton<IDbConnectionFactory>(sp => new DbConnectionFactory(
+                sp.GetRequiredService<CertificatesProviderService>(), sp.GetRequiredService<ILoggerFactory>())
+            {
+                Cipher = new MachineKeyDataCipher()
+            });
+            services.AddSingleton<IConfigurationModifier>(new ConfigurationModifier(Path.Combine(_environment.ContentRootPath, "appsettings.json")));
+
+            var postgres = Configuration.CreateOrDefault<PostgresConfiguration>("Postgres", null);
+            if (!string.IsNullOrEmpty(postgres?.Password))
+            {
+                services.AddSingleton<IDocumentStore>(sp => DocumentStore.For(options =>
+                {
+                    var connection = sp.GetRequiredService<IDbConnectionFactory>().Create(postgres);
+                    var dataSource = new NpgsqlDataSourceBuilder(connection.ConnectionString);
+                    dataSource.UseUserCertificateValidationCallback(connection.UserCertificateValidationCallback);
+                    options.Connection(dataSource.Build());
+                    options.DatabaseSchemaName = "galtaren";
+                }));
+                services.AddSingleton<ISessionProvider>(sp => new SessionProvider(() => new UnitOfWork(sp.GetRequiredService<IDocumentStore>())));
+            }
+            services.AddSingleton<ObrefenProxy.IObrefenConnectionService>(sp => new ObrefenProxy.ObrefenConnectionService(
+                sp.GetService<ISessionProvider>(), sp.GetRequiredService<IDbConnectionFactory>(), Configuration));
+            services.AddSingleton<IDataConnectionService, PGConnectionService>();
+            services.AddSingleton<IQrsConnectionService, QrsConnectionService>();
+            services.AddQrsHttpClient(Configuration.CreateOrDefault<QrsConfiguration>("QRS"));
         }
 
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env, Microsoft.Extensions.Hosting.IHostApplicationLifetime appLifetime, IApiVersionDescriptionProvider provider)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using Marten;
 using GaltaRen.Model;
 
 namespace GaltaRen.DataAccess
@@ -35,25 +36,25 @@ namespace GaltaRen.DataAccess
 
         public async Task<T> GetById(Guid id)
         {
-            var item = await Task.Run(() => Query.FirstOrDefault(x => x.Id == id));
+            var item = await Query.FirstOrDefaultAsync(x => x.Id == id);
             return item;
         }
 
         public async Task<IEnumerable<T>> GetAllRaw()
         {
-            var items = await Task.Run(() => Query.ToList());
+            var items = await Query.ToListAsync();
             return items;
         }
 
         public async Task<IEnumerable<T>> GetAll(int? top = PagingConstants.DefaultPageSize, int? skip = PagingConstants.NoSkip)
         {
-            var items = await Task.Run(() => Query.OrderBy(a => a.ModifiedDate).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToList());
+            var items = await Query.OrderBy(a => a.ModifiedDate).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToListAsync();
             return items;
         }
 
         public async Task<IEnumerable<T>> GetWhere(Expression<Func<T, bool>> expression, int? top = PagingConstants.DefaultPageSize, int? skip = PagingConstants.NoSkip)
         {
-            var items = await Task.Run(() => Query.Where(expression).OrderBy(a=>a.Id).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToList());
+            var items = await Query.Where(expression).OrderBy(a=>a.Id).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToListAsync();
             return items;
         }
     }

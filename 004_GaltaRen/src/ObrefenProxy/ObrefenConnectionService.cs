@@ -77,10 +77,12 @@ namespace GaltaRen.ObrefenProxy
             {
                 documentStore = DocumentStore.For(config =>
                 {
-                    config.Connection(() =>
-                    {
-                        return _factory.Create(postgresConfig);
-                    });
+                    // Marten takes a data source: built from the factory's connection, with its
+                    // certificate validation.
+                    var connection = _factory.Create(postgresConfig);
+                    var dataSource = new Npgsql.NpgsqlDataSourceBuilder(connection.ConnectionString);
+                    dataSource.UseUserCertificateValidationCallback(connection.UserCertificateValidationCallback);
+                    config.Connection(dataSource.Build());
                     config.DatabaseSchemaName = "galtaren";
                 });
             }

@@ -2,7 +2,6 @@ using System;
 
 using Newtonsoft.Json;
 
-using GaltaRen.Util;
 
 namespace GaltaRen.Sense.Model
 {

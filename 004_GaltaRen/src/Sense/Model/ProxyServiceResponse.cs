@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Newtonsoft.Json;
 
-using GaltaRen.Util;
 
 namespace GaltaRen.Sense.Model
 {
