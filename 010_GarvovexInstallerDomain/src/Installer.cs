@@ -232,7 +232,7 @@ namespace Garvovex.Installer.Domain
         private List<FileAction> ReverseFileActions(List<FileAction> fileActions, IFileOperationManager fileOperationManager, bool hasUi, ref bool rollback)
         {
             Logger.AppendToLog($"Reversing {fileActions.Count} files...");
-            _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_INSTALLING_FILES);
+            _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_UNINSTALLING_FILES);
             var successfulFileActions = new List<FileAction>();
             for (var i = 0; i < fileActions.Count && !rollback; i++)
             {

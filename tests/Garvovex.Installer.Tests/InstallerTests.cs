@@ -74,6 +74,8 @@ namespace Garvovex.Installer.Tests
             Assert.Equal(new[] { Service }, _services.Stopped);
             Assert.Contains(Service, _services.Started);
 
+            var progressTexts = new List<string>();
+            _messages.UpdateProgressTextReceived += (s, e) => progressTexts.Add(e.ProgressText);
             var uninstall = CreateInstaller().Uninstall(_manifest, serviceTimeoutInSeconds: 0);
 
             Assert.True(uninstall.Success, uninstall.ErrorMessage);
@@ -82,6 +84,7 @@ namespace Garvovex.Installer.Tests
             Assert.Equal("to remove", File.ReadAllText(RemovedFile));
             Assert.Null(_registry.GetRelatedInstallation(_manifest.ProductName));
             Assert.True(_factory.RemovalScheduled);
+            Assert.Contains(CommonStrings.PROGRESS_UNINSTALLING_FILES, progressTexts);
         }
 
         [Fact]
