@@ -97,7 +97,7 @@ public class QvOdbcConnectorTests
     public void RedshiftCertificateIsCopiedWhenItsVariableIsSet()
     {
         const string folder = "/opt/garvovex/redshift/lib";
-        var created = !Directory.Exists(folder);
+        var created = new[] { "/opt/garvovex", "/opt/garvovex/redshift", folder }.FirstOrDefault(d => !Directory.Exists(d));
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "root.1"), "certificate");
         try
@@ -111,8 +111,8 @@ public class QvOdbcConnectorTests
         {
             File.Delete(Path.Combine(folder, "root.1"));
             File.Delete(Path.Combine(folder, "root.crt"));
-            if (created)
-                Directory.Delete("/opt/garvovex", true);
+            if (created != null)
+                Directory.Delete(created, true);
         }
     }
 
