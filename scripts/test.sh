@@ -67,4 +67,5 @@ ldapadd -x -H "ldap://127.0.0.1:$TEST_LDAP_PORT/" -D cn=admin,dc=example,dc=org 
 
 export TEST_WORK="$work"
 export PROTECTEDDATA_KEYS="$work/protecteddata-keys"
+export GALTAREN_MASTER_KEY_FILE="$work/master.key"
 dotnet test "${1:-Security.sln}"
