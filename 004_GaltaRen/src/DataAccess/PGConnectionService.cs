@@ -30,7 +30,7 @@ namespace GaltaRen.DataAccess
 
         public async Task<DataConfiguration> GetConnectionConfiguration()
         {
-            var task = new Task<DataConfiguration>(() => _configuration.CreateOrDefault<DataConfiguration>("Postgres"));
+            var task = new Task<DataConfiguration>(() => _configuration.CreateOrDefault<DataConfiguration>("Postgres", new DataConfiguration()));
             task.Start();
             var result = await task;
 
@@ -39,7 +39,7 @@ namespace GaltaRen.DataAccess
 
         public async Task<bool> SaveConfiguration(DataConfiguration cfg)
         {
-            var pgConfig = _configuration.CreateOrDefault<PostgresConfiguration>("Postgres");
+            var pgConfig = _configuration.CreateOrDefault<PostgresConfiguration>("Postgres", new PostgresConfiguration());
             pgConfig.Host = cfg.Host;
             pgConfig.Database = cfg.Database;
             pgConfig.Username = cfg.Username;
@@ -55,7 +55,7 @@ namespace GaltaRen.DataAccess
         {
             try
             {
-                var pgConfig = _configuration.CreateOrDefault<PostgresConfiguration>("Postgres");
+                var pgConfig = _configuration.CreateOrDefault<PostgresConfiguration>("Postgres", new PostgresConfiguration());
                 pgConfig.Host = cfg.Host;
                 pgConfig.Database = cfg.Database;
                 pgConfig.Username = cfg.Username;

@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using Garvovex.ServiceUtils.Http.Extensions;
 using Garvovex.ServiceUtils.Configuration;
 using Garvovex.ServiceUtils.Services;
 
@@ -14,6 +17,7 @@ public class QrsConnectionService : IQrsConnectionService
     private readonly IConfiguration _configuration;
     private readonly IConfigurationModifier _modifier;
     private readonly CertificatesProviderService _certificatesProviderService;
+    private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger _logger;
     
     private const string GarvovexSenseXrfHeader = "X-Garvovex-XrfKey";
@@ -31,11 +35,12 @@ public class QrsConnectionService : IQrsConnectionService
     };
 
 
-    public QrsConnectionService(IConfiguration cfg, IConfigurationModifier mod, CertificatesProviderService cert, ILoggerFactory factory)
+    public QrsConnectionService(IConfiguration cfg, IConfigurationModifier mod, CertificatesProviderService cert, IHttpClientFactory httpClientFactory, ILoggerFactory factory)
     {
         _configuration = cfg;
         _modifier = mod;
         _certificatesProviderService = cert;
+        _httpClientFactory = httpClientFactory;
         _logger = factory.CreateLogger<IQrsConnectionService>();
     }
     
@@ -65,13 +70,28 @@ public class QrsConnectionService : IQrsConnectionService
         return r;
     }
 
+    /// <summary>
+    /// Asks the QRS at cfg.Url for "about" through the service's own QRS client (its headers,
+    /// certificates and retries); true only when the answer holds a buildVersion, false on any error.
+    /// </summary>
     public async Task<bool> TestConfiguration(IQrsConfiguration cfg)
     {
-        var task = new Task<bool>(() =>
+        try
         {
+            var client = _httpClientFactory.CreateClient(nameof(IQrsRestClient)).SetBaseAddress(cfg.Url);
+            var xrfKey = XrfValue(16);
+            using var request = new HttpRequestMessage(HttpMethod.Get, $"about?{GarvovexSenseXrfParameter}={xrfKey}");
+            // The same key goes in the query string and in the header; the QRS refuses the request
+            // unless the two match.
+            request.Headers.Add(GarvovexSenseXrfHeader, xrfKey);
+            using var response = await client.SendAsync(request);
+            var about = JObject.Parse(await response.Content.ReadAsStringAsync());
+            return !string.IsNullOrEmpty((string?)about["buildVersion"]);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning("QrsConnectionService.TestConfiguration::{url} failed: {message}", cfg.Url, ex.Message);
             return false;
-        });
-        task.Start();
-        return await task;
+        }
     }
 }
