@@ -36,6 +36,7 @@ public static class Program
                 k.Listen(IPAddress.Loopback, int.Parse(cfg["Qrs:HubPort"] ?? "4243"), l => l.UseHttps(cert));
             }
         });
+        builder.Services.AddSingleton(store);
         var app = builder.Build();
 
         app.Use(async (ctx, next) =>
