@@ -28,17 +28,13 @@ public sealed class StandIns : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        var now = DateTimeOffset.UtcNow;
         using var caKey = RSA.Create(2048);
-        var caRequest = new CertificateRequest("CN=GaltaRen tests CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var caRequest = new CertificateRequest($"CN=GaltaRen tests CA {Guid.NewGuid():N}", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var ca = caRequest.CreateSelfSigned(now.AddDays(-1), now.AddDays(2));
         _ca = X509CertificateLoader.LoadCertificate(ca.RawData);
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-        {
-            root.Open(OpenFlags.ReadWrite);
-            root.Add(_ca);
-        }
 
         using var hubKey = RSA.Create(2048);
         var hubRequest = new CertificateRequest("CN=localhost", hubKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -47,13 +43,13 @@ public sealed class StandIns : IAsyncLifetime
         names.AddIpAddress(IPAddress.Loopback);
         hubRequest.CertificateExtensions.Add(names.Build());
         hubRequest.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var hub = hubRequest.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(1), RandomNumberGenerator.GetBytes(8));
+        using var hub = hubRequest.Create(ca, now.AddHours(-1), now.AddDays(1), RandomNumberGenerator.GetBytes(8));
         File.WriteAllText(Path.Combine(Dir, "hub.pem"), hub.ExportCertificatePem());
         File.WriteAllText(Path.Combine(Dir, "hub.key"), hubKey.ExportPkcs8PrivateKeyPem());
 
         using var serverKey = RSA.Create(2048);
         using var server = new CertificateRequest("CN=localhost", serverKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            .CreateSelfSigned(now.AddDays(-1), now.AddDays(1));
         ServerCertificatePem = server.ExportCertificatePem();
         File.WriteAllText(Path.Combine(Dir, "galtaren.pem"), ServerCertificatePem);
         File.WriteAllText(Path.Combine(Dir, "galtaren.key"), serverKey.ExportRSAPrivateKeyPem());
@@ -66,6 +62,11 @@ public sealed class StandIns : IAsyncLifetime
         _obrefen = Stubs.Obrefen.Program.Build(["--Obrefen:Port=0", "--Obrefen:SessionTimeoutSeconds=2"]);
         await _obrefen.StartAsync();
         ObrefenUrl = _obrefen.Urls.Single() + "/qdc";
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(_ca);
+        }
     }
 
     /// <summary>A GaltaRen host with its own appsettings.json (a copy, which pg_setup and qrs_setup rewrite) in a new folder.</summary>
