@@ -184,6 +184,7 @@ public class SetupRouteTests : IClassFixture<StandIns>, IDisposable
         {
             Assert.Equal(HttpStatusCode.Forbidden, (await Client(_factory, user).PostAsJsonAsync("/v1/setup/qrs_test", body)).StatusCode);
         }
+        Assert.Equal(HttpStatusCode.Forbidden, (await Client(_factory, null).GetAsync("/v1/obrefen/catalog/items")).StatusCode);
         var plain = Client(_factory, @"CORP\admin", "http");
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync("/v1/setup/setup?section=qrs")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync("/v1/setup/ui/setup.html")).StatusCode);

@@ -45,7 +45,7 @@ namespace GaltaRen.Controllers
             if (!HttpContext.Request.Headers.TryGetValue("x-garvovex-user", out var user))
             {
                 _logger.LogError("Failed to extract user from x-garvovex-user header");
-                return Forbid();
+                return StatusCode((int)HttpStatusCode.Forbidden);
             }
 
             var config = await _connectionService.GetConnectionConfiguration();
@@ -72,7 +72,7 @@ namespace GaltaRen.Controllers
                 if (dataConn == null || dataConn.Count == 0)
                 {
                     _logger.LogError("Failed to retrieve data connections for user");
-                    return Forbid();
+                    return StatusCode((int)HttpStatusCode.Forbidden);
                 }
             }
             catch (Exception ex)
