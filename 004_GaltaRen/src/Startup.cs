@@ -136,7 +136,7 @@ namespace GaltaRen
                 // cacheable.
                 context.Response.OnStarting(() =>
                 {
-                    context.Response.Headers.Add(HeaderNames.CacheControl, "no-store, no-cache, max-age=0");
+                    context.Response.Headers[HeaderNames.CacheControl] = "no-store, no-cache, max-age=0";
                     return Task.CompletedTask;
                 });
                 await nextMiddleware();

@@ -17,6 +17,7 @@ public class StartupTests : IClassFixture<GaltaRenFactory>
         string swagger = await client.GetStringAsync("/swagger/v1/swagger.json");
         Assert.Contains("/v1/setup/pg_setup", swagger, StringComparison.OrdinalIgnoreCase);
         Assert.Contains("/health", swagger, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/swagger/index.html")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/v1/setup/setup?section=qrs")).StatusCode);
     }
 }
