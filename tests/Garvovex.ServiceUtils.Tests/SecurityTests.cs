@@ -70,7 +70,9 @@ public class SecurityTests
 
         Assert.True(validator.Validate(leaf, NewChain(), SslPolicyErrors.RemoteCertificateChainErrors));
         Assert.False(validator.Validate(leaf, NewChain(), SslPolicyErrors.RemoteCertificateNameMismatch));
-        Assert.False(new PinnedCertificateValidator(() => other).Validate(leaf, NewChain(), SslPolicyErrors.RemoteCertificateChainErrors));
+        X509Chain chainToRoot = NewChain();
+        chainToRoot.ChainPolicy.ExtraStore.Add(root);
+        Assert.False(new PinnedCertificateValidator(() => other).Validate(leaf, chainToRoot, SslPolicyErrors.RemoteCertificateChainErrors));
     }
 
     [Fact]
