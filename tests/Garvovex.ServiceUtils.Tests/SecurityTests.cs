@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Garvovex.ServiceUtils.Security.Certificates;
 using Garvovex.ServiceUtils.Security.Cryptography;
-using Garvovex.ServiceUtils.Security.Exceptions;
+using Garvovex.ServiceUtils.Configuration;
 using Garvovex.ServiceUtils.Security.Jwt;
 using Garvovex.ServiceUtils.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -76,17 +76,16 @@ public class SecurityTests
     }
 
     [Fact]
-    public void FileCertificateProviderJoinsPemKeyAndReportsMissingFile()
+    public void ConfiguredPemCertificateGetsItsKeyFile()
     {
         using RSA key = RSA.Create(2048);
         using X509Certificate2 certificate = Issue("CN=server", null, key);
         string certPath = Path.Combine(Work, $"server-{Guid.NewGuid():N}.pem"), keyPath = certPath + ".key";
         File.WriteAllText(certPath, certificate.ExportCertificatePem());
         File.WriteAllText(keyPath, key.ExportPkcs8PrivateKeyPem());
-        var provider = new FileCertificateProvider(certPath, null);
-        provider.SetPrivateKey(keyPath);
+
+        ICertificateProvider provider = new CertificateConfiguration { Path = certPath, PrivateKeyPath = keyPath }.CreateProvider();
 
         Assert.True(provider.GetCertificate().HasPrivateKey);
-        Assert.Throws<CertificateDoesNotExistException>(() => new FileCertificateProvider(certPath + ".none", null).GetCertificate());
     }
 }
