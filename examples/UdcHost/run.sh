@@ -32,5 +32,5 @@ case "$mode" in
     dotnet run --project examples/UdcHost -- AdvancedLDAP "Host=127.0.0.1:$port" "Base DN=dc=example,dc=org" \
       "User directory name=example" "Attribute name of account=uid" "Attribute name of display name=cn" \
       "Attribute value of node type identifying a group=groupOfNames" "$@" ;;
-  *) echo "usage: bash examples/UdcHost/run.sh odbc|ldap [user ...]" >&2; exit 2 ;;
+  *) rmdir "$work"; echo "usage: bash examples/UdcHost/run.sh odbc|ldap [user ...]" >&2; exit 2 ;;
 esac
