@@ -84,8 +84,10 @@ CREATE TRIGGER sensemq_added AFTER INSERT ON sensemq FOR EACH ROW EXECUTE FUNCTI
         await Task.Delay(500);
 
         await using (NpgsqlConnection publisher = await factory.ConnectAsync(config.Postgres))
-        await using (var insert = new NpgsqlCommand("INSERT INTO sensemq (topic, target, data) VALUES ('greeting', 'tests', @data)", publisher))
+        await using (var insert = new NpgsqlCommand("INSERT INTO sensemq (topic, target, data) VALUES (@topic, @target, @data)", publisher))
         {
+            insert.Parameters.AddWithValue("topic", "greeting");
+            insert.Parameters.AddWithValue("target", config.Target);
             insert.Parameters.AddWithValue("data", "{\"text\":\"hello\"}");
             await insert.ExecuteNonQueryAsync();
         }
