@@ -107,14 +107,8 @@ namespace GaltaRen
             var postgres = Configuration.CreateOrDefault<PostgresConfiguration>("Postgres", null);
             if (!string.IsNullOrEmpty(postgres?.Password))
             {
-                services.AddSingleton<IDocumentStore>(sp => DocumentStore.For(options =>
-                {
-                    var connection = sp.GetRequiredService<IDbConnectionFactory>().Create(postgres);
-                    var dataSource = new NpgsqlDataSourceBuilder(connection.ConnectionString);
-                    dataSource.UseUserCertificateValidationCallback(connection.UserCertificateValidationCallback);
-                    options.Connection(dataSource.Build());
-                    options.DatabaseSchemaName = "galtaren";
-                }));
+                services.AddSingleton<IDocumentStore>(sp => ObrefenProxy.ObrefenConnectionService.CreateDocumentStore(
+                    sp.GetRequiredService<IDbConnectionFactory>(), postgres));
                 services.AddSingleton<ISessionProvider>(sp => new SessionProvider(() => new UnitOfWork(sp.GetRequiredService<IDocumentStore>())));
             }
             services.AddSingleton<ObrefenProxy.IObrefenConnectionService>(sp => new ObrefenProxy.ObrefenConnectionService(

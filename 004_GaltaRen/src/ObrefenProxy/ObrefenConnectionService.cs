@@ -75,16 +75,7 @@ namespace GaltaRen.ObrefenProxy
             IDocumentStore documentStore = null;
             try
             {
-                documentStore = DocumentStore.For(config =>
-                {
-                    // Marten takes a data source: built from the factory's connection, with its
-                    // certificate validation.
-                    var connection = _factory.Create(postgresConfig);
-                    var dataSource = new Npgsql.NpgsqlDataSourceBuilder(connection.ConnectionString);
-                    dataSource.UseUserCertificateValidationCallback(connection.UserCertificateValidationCallback);
-                    config.Connection(dataSource.Build());
-                    config.DatabaseSchemaName = "galtaren";
-                });
+                documentStore = CreateDocumentStore(_factory, postgresConfig);
             }
             catch (Exception e)
             {
@@ -93,6 +84,20 @@ namespace GaltaRen.ObrefenProxy
             }
 
             _sessionProvider = new SessionProvider(() => new UnitOfWork(documentStore));
+        }
+
+        public static IDocumentStore CreateDocumentStore(IDbConnectionFactory factory, PostgresConfiguration postgresConfig)
+        {
+            return DocumentStore.For(config =>
+            {
+                // Marten takes a data source: built from the factory's connection, with its
+                // certificate validation.
+                var connection = factory.Create(postgresConfig);
+                var dataSource = new Npgsql.NpgsqlDataSourceBuilder(connection.ConnectionString);
+                dataSource.UseUserCertificateValidationCallback(connection.UserCertificateValidationCallback);
+                config.Connection(dataSource.Build());
+                config.DatabaseSchemaName = "galtaren";
+            });
         }
 
         public async Task SetServer(string url, string user, string password, string certPath, bool authModeDisable)
