@@ -46,33 +46,39 @@ public class PostgresTests
         Assert.Throws<ArgumentException>(() => factory.Create(new PostgresConfiguration { Host = "127.0.0.1" }));
     }
 
-    [Fact]
-    public async Task SubscriberReceivesInsertedMessage()
+    private static async Task<ServiceProvider> QueueServices(DbConnectionFactory factory, EventSourceConfiguration config)
     {
-        var config = new EventSourceConfiguration { Postgres = Config(), Target = "tests", NotificationTimeout = 30 };
-        var factory = new DbConnectionFactory(NullLoggerFactory.Instance) { Debug = true };
         await using (NpgsqlConnection setup = await factory.ConnectAsync(config.Postgres))
         await using (var command = setup.CreateCommand())
         {
-            command.CommandText = @"
-CREATE TABLE IF NOT EXISTS sensemq (id bigserial PRIMARY KEY, topic text NOT NULL, target text NOT NULL,
-    data text NOT NULL, createddate timestamptz NOT NULL DEFAULT now());
-CREATE OR REPLACE FUNCTION sensemq_notify() RETURNS trigger AS $$
-BEGIN
-    PERFORM pg_notify('messageadded', json_build_object('topic', NEW.topic, 'target', NEW.target)::text);
-    RETURN NEW;
-END $$ LANGUAGE plpgsql;
-DROP TRIGGER IF EXISTS sensemq_added ON sensemq;
-CREATE TRIGGER sensemq_added AFTER INSERT ON sensemq FOR EACH ROW EXECUTE FUNCTION sensemq_notify();";
+            command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sensemq.sql"));
             await command.ExecuteNonQueryAsync();
         }
 
-        using ServiceProvider services = new ServiceCollection()
+        return new ServiceCollection()
             .AddLogging()
             .AddSingleton<IDbConnectionFactory>(factory)
             .AddSingleton(config)
             .AddMessageQueue()
             .BuildServiceProvider();
+    }
+
+    private static async Task Publish(DbConnectionFactory factory, EventSourceConfiguration config, string topic, string data)
+    {
+        await using NpgsqlConnection publisher = await factory.ConnectAsync(config.Postgres);
+        await using var insert = new NpgsqlCommand("INSERT INTO sensemq (topic, target, data) VALUES (@topic, @target, @data)", publisher);
+        insert.Parameters.AddWithValue("topic", topic);
+        insert.Parameters.AddWithValue("target", config.Target);
+        insert.Parameters.AddWithValue("data", data);
+        await insert.ExecuteNonQueryAsync();
+    }
+
+    [Fact]
+    public async Task SubscriberReceivesInsertedMessage()
+    {
+        var config = new EventSourceConfiguration { Postgres = Config(), Target = "tests", NotificationTimeout = 30 };
+        var factory = new DbConnectionFactory(NullLoggerFactory.Instance) { Debug = true };
+        using ServiceProvider services = await QueueServices(factory, config);
         var queue = services.GetRequiredService<IMessageQueue>();
         var received = new TaskCompletionSource<Message<Dictionary<string, string>>>();
         queue.Subscribe<Dictionary<string, string>>("greeting", message =>
@@ -83,18 +89,34 @@ CREATE TRIGGER sensemq_added AFTER INSERT ON sensemq FOR EACH ROW EXECUTE FUNCTI
         queue.Start();
         await Task.Delay(500);
 
-        await using (NpgsqlConnection publisher = await factory.ConnectAsync(config.Postgres))
-        await using (var insert = new NpgsqlCommand("INSERT INTO sensemq (topic, target, data) VALUES (@topic, @target, @data)", publisher))
-        {
-            insert.Parameters.AddWithValue("topic", "greeting");
-            insert.Parameters.AddWithValue("target", config.Target);
-            insert.Parameters.AddWithValue("data", "{\"text\":\"hello\"}");
-            await insert.ExecuteNonQueryAsync();
-        }
+        await Publish(factory, config, "greeting", "{\"text\":\"hello\"}");
 
         Message<Dictionary<string, string>> got = await received.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("hello", got.Payload["text"]);
         Assert.Equal("greeting", got.Topic);
+        queue.Stop();
+    }
+
+    [Fact]
+    public async Task UnreadablePayloadIsDroppedAndDoesNotHoldBackLaterMessages()
+    {
+        var config = new EventSourceConfiguration { Postgres = Config(), Target = "tests", NotificationTimeout = 1 };
+        var factory = new DbConnectionFactory(NullLoggerFactory.Instance) { Debug = true };
+        using ServiceProvider services = await QueueServices(factory, config);
+        await Publish(factory, config, "unreadable", "not json");
+        await Publish(factory, config, "unreadable", "{\"text\":\"after\"}");
+
+        var queue = services.GetRequiredService<IMessageQueue>();
+        var received = new TaskCompletionSource<Message<Dictionary<string, string>>>();
+        queue.Subscribe<Dictionary<string, string>>("unreadable", message =>
+        {
+            received.TrySetResult(message);
+            return Task.CompletedTask;
+        });
+        queue.Start();
+
+        Message<Dictionary<string, string>> got = await received.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal("after", got.Payload["text"]);
         queue.Stop();
     }
 }

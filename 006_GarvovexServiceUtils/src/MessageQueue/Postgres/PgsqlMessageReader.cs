@@ -49,6 +49,8 @@ namespace Garvovex.ServiceUtils.MessageQueue.Postgres
                     return message;
                 }
 
+            // A payload that could not be read (logged by ReadMessage) is deleted too, or it would stay first in line.
+            await transaction.CommitAsync(token);
             return null;
         }
 
