@@ -23,6 +23,8 @@ namespace OdbcWrapper
 
         void UnlockSimbaDriver(string connectionString);
 
+        void UnlockConnection(OdbcConnection connection, string connectionString, string driverName);
+
         void AddApplicationToSnowlakeConnection(OdbcConnection connection, string applicationName);
     }
 

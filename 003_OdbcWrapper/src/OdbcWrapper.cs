@@ -57,6 +57,12 @@ namespace OdbcWrapper
 
         public abstract void UnlockSimbaDriver(string connectionString);
 
+        /// <summary>
+        /// Runs the unlock routine of the driver name on a statement of the caller's open connection,
+        /// as the metadata calls run it on theirs.
+        /// </summary>
+        public abstract void UnlockConnection(OdbcConnection connection, string connectionString, string driverName);
+
         public abstract void AddApplicationToSnowlakeConnection(OdbcConnection connection, string applicationName);
 
         protected abstract void UnlockDriver(IntPtr stmtHandle, string driverName, string connectionString);

@@ -97,6 +97,21 @@ namespace OdbcWrapper
             throw new NotImplementedException();
         }
 
+        public override void UnlockConnection(OdbcConnection connection, string connectionString, string driverName)
+        {
+            IntPtr dbcHandle = Utils.GetInternalField<IntPtr>(Utils.GetInternalProperty<object>(connection, "ConnectionHandle"), "handle");
+            if ((SqlReturnCode)Odbc32InteropWrapper.SQLAllocHandle(3 /*SQL_HANDLE_STMT*/, dbcHandle.ToInt32(), out IntPtr stmtHandle) != SqlReturnCode.SqlSuccess)
+                throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_allocate_SQL_statement_handle__ + GetSqlError(IntPtr.Zero, dbcHandle, stmtHandle));
+            try
+            {
+                UnlockDriver(stmtHandle, driverName, connectionString);
+            }
+            finally
+            {
+                Odbc32InteropWrapper.SQLFreeHandle(3 /*SQL_HANDLE_STMT*/, stmtHandle);
+            }
+        }
+
         private string GetSqlError(IntPtr environmentHandle, IntPtr dbcHandle, IntPtr stmtHandle)
         {
             StringBuilder stateBuffer = new StringBuilder(10000);

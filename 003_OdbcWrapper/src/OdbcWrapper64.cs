@@ -634,14 +634,14 @@ namespace OdbcWrapper
                     {
                         TableRelationsInfo item = new TableRelationsInfo
                         {
-                            PkCatalogName = Marshal.PtrToStringUni(outpPkCatalogName),
-                            PkOwnerName = Marshal.PtrToStringUni(outpPkOwnerName),
-                            PkTableName = Marshal.PtrToStringUni(outpPkTableName),
-                            PkColumnName = Marshal.PtrToStringUni(outpPkColumnName),
-                            FkCatalogName = Marshal.PtrToStringUni(outpFkCatalogName),
-                            FkOwnerName = Marshal.PtrToStringUni(outpFkOwnerName),
-                            FkTableName = Marshal.PtrToStringUni(outpFkTableName),
-                            FkColumnName = Marshal.PtrToStringUni(outpFkColumnName)
+                            PkCatalogName = ReadBoundString(outpPkCatalogName, bufferLen),
+                            PkOwnerName = ReadBoundString(outpPkOwnerName, bufferLen),
+                            PkTableName = ReadBoundString(outpPkTableName, bufferLen),
+                            PkColumnName = ReadBoundString(outpPkColumnName, bufferLen),
+                            FkCatalogName = ReadBoundString(outpFkCatalogName, bufferLen),
+                            FkOwnerName = ReadBoundString(outpFkOwnerName, bufferLen),
+                            FkTableName = ReadBoundString(outpFkTableName, bufferLen),
+                            FkColumnName = ReadBoundString(outpFkColumnName, bufferLen)
                         };
 
                         // A relation that spans several columns yields one item per column pair.
@@ -706,6 +706,14 @@ namespace OdbcWrapper
                 throw new Exception($"ODBC Wrapper: Unable to bind SQL column ({columnNumber}): {GetSqlError(environmentHandle, dbcHandle, stmtHandle)}");
         }
 
+        /// <summary>
+        /// Reads a column bound by SqlBindInternal: null when its length indicator says SQL_NULL_DATA.
+        /// </summary>
+        private static string ReadBoundString(IntPtr buffer, int bufferLength)
+        {
+            return Marshal.ReadInt64(buffer + bufferLength - sizeof(long)) == -1 ? null : Marshal.PtrToStringUni(buffer);
+        }
+
         private static void ZeroBuffers(int length, params IntPtr[] buffers)
         {
             var zeros = new byte[length];
@@ -743,6 +751,21 @@ namespace OdbcWrapper
         public override void UnlockSimbaDriver(string connectionString)
         {
             UnlockSimbaDriver(IntPtr.Zero, connectionString);
+        }
+
+        public override void UnlockConnection(OdbcConnection connection, string connectionString, string driverName)
+        {
+            IntPtr dbcHandle = Utils.GetInternalField<IntPtr>(Utils.GetInternalProperty<object>(connection, "ConnectionHandle"), "handle");
+            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLAllocHandle(UtilsConstants.OdbcFlags.SqlHandleStmt, dbcHandle, out IntPtr stmtHandle)))
+                throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_allocate_SQL_statement_handle__ + GetSqlError(IntPtr.Zero, dbcHandle, stmtHandle));
+            try
+            {
+                UnlockDriver(stmtHandle, driverName, connectionString);
+            }
+            finally
+            {
+                Odbc64InteropWrapper.SQLFreeHandle(UtilsConstants.OdbcFlags.SqlHandleStmt, stmtHandle);
+            }
         }
     }
 }

@@ -80,6 +80,10 @@ public class OdbcWrapperTests : IClassFixture<OdbcDatabases>
         Assert.Contains(_db.Name, _wrapper.GetDatabaseNames(_db.Maria, "mysql", "mysql"));
         Assert.Empty(_wrapper.GetDatabaseOwners(_db.Maria, "mysql", "mysql"));
         Assert.Equal(new[] { "child", "parent" }, _wrapper.GetTablesAndViews(_db.Maria, "mysql", _db.Name, null, "mysql").OrderBy(x => x));
+        var relation = Assert.Single(_wrapper.GetTableRelations(_db.Maria, _db.Name, null, "parent", "mysql"));
+        Assert.Equal("id (parent) -> parent_id (child)", relation.ToString());
+        Assert.Null(relation.FkOwnerName);
+        Assert.Single(_wrapper.GetTableRelations(_db.Maria, _db.Name, null, "child", "mysql"));
     }
 
     [Theory]

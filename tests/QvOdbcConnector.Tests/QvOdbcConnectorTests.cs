@@ -82,6 +82,17 @@ public class QvOdbcConnectorTests
         Assert.Contains("No Such Driver", answers.Single().GetProperty("error").GetString());
     }
 
+    [Fact]
+    public void DriverUnlockRefusesTestConnectionAndSelectForSimbaAndProgressTypes()
+    {
+        var (exitCode, answers, _) = Run(new[] { "databricks", "db2" }.SelectMany(type => new object[] {
+            new { request = "testConnection", connectionString = Pg, connectionType = type },
+            new { request = "select", connectionString = Pg, connectionType = type, query = "select 1" } }));
+        Assert.Equal(1, exitCode);
+        Assert.Equal(4, answers.Count);
+        Assert.All(answers, answer => Assert.True(answer.TryGetProperty("error", out _)));
+    }
+
     [Theory]
     [InlineData(null, 3)]
     [InlineData("emptyconfiguration=true", 0)]

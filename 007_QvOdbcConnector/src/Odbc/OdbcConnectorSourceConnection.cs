@@ -10,6 +10,13 @@ namespace Garvovex.Connectors.Odbc
     /// </summary>
     public class OdbcConnectorSourceConnection : ISourceConnection
     {
+        private readonly OdbcEnvironmentManager _environmentManager;
+
+        public OdbcConnectorSourceConnection(OdbcEnvironmentManager environmentManager)
+        {
+            _environmentManager = environmentManager;
+        }
+
         public string ConnectionString { get; set; }
 
         public string ConnectionType { get; set; }
@@ -18,6 +25,15 @@ namespace Garvovex.Connectors.Odbc
         {
             var connection = new OdbcConnection(ConnectionString);
             connection.Open();
+            try
+            {
+                _environmentManager.OdbcWrapper.UnlockConnection(connection, ConnectionString, ConnectionType);
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
             return connection;
         }
     }
