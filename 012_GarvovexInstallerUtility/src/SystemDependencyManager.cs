@@ -20,10 +20,10 @@ namespace Garvovex.Installer.Utility
 
     public string GetExecutingFilePath()
     {
-      // Returns empty whenever the entry assembly or its location cannot be read.
+      // The running program's file (the installer's exe); empty whenever it cannot be read.
       try
       {
-          return Assembly.GetEntryAssembly().Location;
+          return Environment.ProcessPath ?? string.Empty;
       }
       catch
       {

@@ -88,6 +88,15 @@ namespace Garvovex.Installer.Tests
         }
 
         [Fact]
+        public void InstallKeepsTheRunningProgramInThePackageCacheAsItsUninstaller()
+        {
+            Assert.True(CreateInstaller().Install(_manifest, serviceTimeoutInSeconds: 0).Success);
+
+            var cached = Path.Combine(Root, "cache", _manifest.Id, Path.GetFileName(Environment.ProcessPath));
+            Assert.Equal(File.ReadAllBytes(Environment.ProcessPath), File.ReadAllBytes(cached));
+        }
+
+        [Fact]
         public void FailedFileActionRollsBackTheAppliedOnes()
         {
             _manifest.FileActions.Add(new FailingFileAction { RootFolder = "InstallDir", RelativePath = "/bin/other.txt" });

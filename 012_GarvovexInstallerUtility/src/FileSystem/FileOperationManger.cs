@@ -227,7 +227,7 @@ namespace Garvovex.Installer.Utility.FileSystem
                     Checksum = checksum,
                     ProductName = fileVersionInfo.ProductName,
                     ProductVersion = fileVersionInfo.ProductVersion,
-                    Name = fileVersionInfo.OriginalFilename,
+                    Name = Path.GetFileName(path),
                     Comments = fileVersionInfo.Comments,
                     CompanyName = fileVersionInfo.CompanyName,
                     Copyright = fileVersionInfo.LegalCopyright,
@@ -252,8 +252,8 @@ namespace Garvovex.Installer.Utility.FileSystem
             {
                 try
                 {
-                    // The cached copy is named from the OriginalFilename resource, not from the
-                    // file's name on disk.
+                    // The cached copy keeps the running program's file name (a .NET exe's
+                    // OriginalFilename resource names its .dll).
                     File.Copy(installationFile.Path, Path.Combine(this.backupFolder, installationFile.Name), true);
                     return true;
                 }

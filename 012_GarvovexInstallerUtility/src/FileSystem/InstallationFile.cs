@@ -19,7 +19,7 @@ namespace Garvovex.Installer.Utility.FileSystem
         public string CompanyName { get; set; }
         public string Comments { get; set; }
         /// <summary>
-        /// Not set by CreateInstallationFile; Name holds the original file name instead.
+        /// Not set by CreateInstallationFile; Name holds the file's name instead.
         /// </summary>
         public string Filename { get; set; }
         public string Publisher { get; set; }
