@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 using Garvovex.Installer.Domain;
 using Garvovex.Installer.Domain.Entity;
 using Garvovex.Installer.UI.Entities;
@@ -71,8 +73,13 @@ namespace Garvovex.Installer.UI.Start
                 default:
                     var configuration = validator.ValidateUiInstall(manifest);
                     var prerequisiteValidator = new PrerequisiteValidator(registryManager, systemDependencyManager);
-                    var messages = prerequisiteValidator.DetectRiskyProcesses();
-                    messages.AddRange(prerequisiteValidator.DoServiceStateValidation(manifest.Services.Select(x => x.Name).ToList()));
+                    System.Func<List<ValidationMessageEntity>> checkPrerequisites = () =>
+                    {
+                        var found = prerequisiteValidator.DetectRiskyProcesses();
+                        found.AddRange(prerequisiteValidator.DoServiceStateValidation(manifest.Services.Select(x => x.Name).ToList()));
+                        return found;
+                    };
+                    var messages = checkPrerequisites();
                     var uiConfiguration = new InitInstallUiConfiguration
                     {
                         IsInstall = configuration.InstallOperation == InstallOperation.Install,
@@ -93,7 +100,14 @@ namespace Garvovex.Installer.UI.Start
                         messageManager.RaiseInstallationFinished(uiConfiguration.IsInstall, manifest.DisplayName,
                             uiConfiguration.ProductName, result.Success, result.ErrorMessage, result.Warning);
                     });
+                    // While the prerequisite screen is shown, the checks run again every few seconds, so
+                    // closing a risky program or enabling a service unblocks Next.
+                    var prerequisiteTimer = new DispatcherTimer { Interval = System.TimeSpan.FromSeconds(3) };
+                    prerequisiteTimer.Tick += (s, a) => messageManager.RaiseUpdatePrerequisites(checkPrerequisites());
+                    messageManager.NavigateToWelcomeViewReceived += (s, a) => prerequisiteTimer.Stop();
+                    messageManager.UiCancelledReceived += (s, a) => prerequisiteTimer.Stop();
                     ShowWindow(messageManager, uiConfiguration);
+                    if (uiConfiguration.ViewType == ViewTypes.Install) prerequisiteTimer.Start();
                     break;
             }
         }
@@ -123,6 +137,8 @@ namespace Garvovex.Installer.UI.Start
             messageManager.UiCancelledReceived += (s, a) => Shutdown();
             messageManager.UiFinishedReceived += (s, a) => Shutdown();
             var window = new MainWindow { DataContext = locator.MainViewModel };
+            // The progress screen has no cancel: the window stays open until the installation has finished.
+            window.Closing += (s, a) => a.Cancel = locator.MainViewModel.ActiveViewModel == locator.ProgressViewModel;
             window.Closed += (s, a) => Shutdown();
             window.Show();
         }
