@@ -61,8 +61,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 { "customAttributes", GetUdc("Custom Attributes", AttributesCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_customattributes_setting), false, SettingType.String, "")},
             };
 
-            // The node-type attribute name is read once here, so later changes to the "node"
-            // setting value do not reach the generated queries.
+            // The node-type attribute name is read here and read again at the start of each
+            // sync, so later changes to the "node" setting value reach the generated queries.
             UserNodeType = (string)_settings["node"];
 
             Log(LogType.Info, "AdvancedLDAP: Settings initiated");
@@ -100,6 +100,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 // bool.Parse throws on anything but "true" or "false" (case-insensitive), so an
                 // empty or mistyped value fails the whole sync.
                 var useOptimizedQuery = bool.Parse(_settings["useOptimizedQuery"].Value);
+
+                UserNodeType = (string)_settings["node"];
 
                 var ldapQuery = useOptimizedQuery ? this.GenerateUserQuery(usersToFilterOn) : this.GenerateGenericQuery(usersToFilterOn);
 
@@ -307,8 +309,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             string query;
-            // Unlike the optimized path, the filter setting is wrapped as written, with no removal
-            // of outer parentheses.
+            // As in the optimized path, one outer pair of parentheses is removed before the filter
+            // setting is wrapped.
             var isFilterSettingEmpty = string.IsNullOrWhiteSpace((string)_settings["filter"]);
             if (isFilterSettingEmpty && !hasUsersToFilter)
             {
@@ -316,7 +318,12 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
             else
             {
-                var querySafeFilter = isFilterSettingEmpty ? "" : "(" + (string)_settings["filter"] + ")";
+                var rawFilterSetting = (string)_settings["filter"];
+                if (!isFilterSettingEmpty && rawFilterSetting.StartsWith("(") && rawFilterSetting.EndsWith(")"))
+                {
+                    rawFilterSetting = rawFilterSetting.Substring(1, rawFilterSetting.Length - 2);
+                }
+                var querySafeFilter = isFilterSettingEmpty ? "" : "(" + rawFilterSetting + ")";
                 // The user filter applies only to the user clause; the group clause sits beside
                 // it, outside the AND.
                 query = "(&" + queryBase + querySafeFilter + ")" + $"{groupQuery}";
