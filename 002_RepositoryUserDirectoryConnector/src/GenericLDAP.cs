@@ -38,6 +38,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
         internal UdcSetting NodeMember { get; set; }
         internal UdcSetting NodeMemberOf { get; set; }
         internal UdcSetting NodeType { get; set; }
+        // Attribute name of the user clauses when it differs from NodeType (ActiveDirectory); null
+        // means the NodeType setting's current value.
         internal string UserNodeType { get; set; }
         internal UdcSetting NodeTypeGroup { get; set; }
         internal UdcSetting NodeTypeUser { get; set; }
@@ -65,9 +67,6 @@ namespace Repository.UserDirectoryConnectors.LDAP
             NodeMember = new UdcSetting("Attribute name of members of node", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrmember_setting), false, SettingType.String, "member");
             NodeMemberOf = new UdcSetting("Attribute name of group membership", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrmemberof_setting), false, SettingType.String, "memberOf");
             NodeType = new UdcSetting("Attribute name of node type", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_attrnodetype_setting), false, SettingType.String, "objectClass");
-            // This copies the node type setting's value when the connector is built. Later edits
-            // to NodeType do not reach the user clauses built from UserNodeType.
-            UserNodeType = (string)NodeType;
             NodeTypeGroup = new UdcSetting("Attribute value of node type identifying a group", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_nodetypegroup_setting), false, SettingType.String, "group");
             NodeTypeUser = new UdcSetting("Attribute value of node type identifying a user", NodeAttributeCategory, (cultureInfo) => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_ldap_nodetypeuser_setting), false, SettingType.String, "inetOrgPerson");
 
@@ -195,7 +194,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 throw new UdcException(new UdcLocalizedResource(()=>QRS.repository_userdirectoryconnectors_ldap_genericldap_user_attribute_is_empty, UserDirectoryName));
             }
 
-            string generatedQuery = $"({UserNodeType}={(string)NodeTypeUser})";
+            string generatedQuery = $"({UserNodeType ?? (string)NodeType}={(string)NodeTypeUser})";
 
             bool nameFilterSpecifiedInCall = toFilterOn != null && toFilterOn.Length > 0;
             if (nameFilterSpecifiedInCall)
@@ -277,7 +276,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 throw new UdcException(new UdcLocalizedResource(()=>QRS.repository_userdirectoryconnectors_ldap_genericldap_user_attribute_is_empty, UserDirectoryName));
             }
 
-            string userString = $"({UserNodeType}={(string)NodeTypeUser})";
+            string userString = $"({UserNodeType ?? (string)NodeType}={(string)NodeTypeUser})";
 
             bool nameFilterSpecifiedInCall = usersToFilterOn != null && usersToFilterOn.Length > 0;
             if (nameFilterSpecifiedInCall)
