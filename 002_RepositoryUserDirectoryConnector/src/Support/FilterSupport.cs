@@ -15,12 +15,12 @@ namespace Repository.UserDirectoryConnectors.LDAP.Support
             {
                 if (openEscapeCharacters > 0 && c != '\\')
                 {
-                    // An odd number of backslashes leaves the last one unpaired. Example: "\\A"
-                    // adds one more backslash and outputs "\\\A", while "\A" is passed through
+                    // An odd number of backslashes leaves the last one unpaired. Example: "\G"
+                    // adds one more backslash and outputs "\\G", while "\A" is passed through
                     // unchanged.
                     if (openEscapeCharacters % 2 != 0)
                     {
-                        if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'F'))
+                        if (!((c >= '0' && c <= '9') || (c >= 'A' && c <= 'F')))
                         {
                             fixedString += "\\";
                         }
