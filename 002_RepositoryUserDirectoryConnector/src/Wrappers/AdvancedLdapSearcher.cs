@@ -64,9 +64,9 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             }
             _props = mapping.Where(nodeProp => !string.IsNullOrEmpty(nodeProp)).ToArray();
             _lcFlags = (_settings["lcFlags"].Value ?? "").ToLower(CultureInfo.InvariantCulture)
-                .Split(new char[] {','});
+                .Split(new char[] {','}).Select(f => f.Trim()).ToArray();
             _flags = (_settings["flags"].Value ?? "").ToLower(CultureInfo.InvariantCulture)
-                .Split(new char[] {','});
+                .Split(new char[] {','}).Select(f => f.Trim()).ToArray();
             ThrowIfInvalidFlag(_flags);
             _authType = GetAuthType(_settings["authType"].Value, _settings["username"].Value);
             _ldapDirIdentifier = new LdapDirectoryIdentifier(_settings["host"].Value, !_flags.Contains("no_fqdn"),
@@ -227,7 +227,7 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             {
                 return _authTypeColl[authentication];
             }
-            return userName.Length > 0 ? AuthType.Basic : AuthType.Anonymous;
+            return !string.IsNullOrEmpty(userName) ? AuthType.Basic : AuthType.Anonymous;
         }
 
         internal void Log(LogType type, string msg)
