@@ -49,10 +49,10 @@ namespace OdbcWrapper
         public static extern short SQLSetEnvAttr(IntPtr envHandle, int attribute, IntPtr attrValue, int stringLength);
 
         /// <summary>
-        /// Cdecl here differs from the default StdCall of every other import in this class; a
+        /// StdCall here matches the default of every other import in this class; a
         /// mismatched convention unbalances the stack on x86.
         /// </summary>
-        [DllImport(Target, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Target, CallingConvention = CallingConvention.StdCall)]
         public static extern short SQLBindCol(IntPtr statementHandle, ushort columnNumber, ushort targetType,IntPtr targetValue, int bufferLength, out IntPtr strLenOrInd);
 
         [DllImport(Target, CharSet = CharSet.Ansi)]
