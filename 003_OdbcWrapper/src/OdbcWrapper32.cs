@@ -276,9 +276,15 @@ namespace OdbcWrapper
                 }
 
                 // SQLFetch rewrites the five bound buffers on every row, so each value is copied
-                // out at once and ended with "\n". The loop stops only on SQL_NO_DATA (100); every
-                // other return code, errors included, counts as a row.
-                while (Odbc32InteropWrapper.SQLFetch(stmtHandle) != 100 /*SQL_NO_DATA*/ )
+                // out at once and ended with "\n". The loop stops on SQL_NO_DATA (100) or any
+                // error; only success codes count as a row. Each buffer starts empty so a NULL
+                // column reads as an empty string.
+                Marshal.WriteByte(col1Ptr, 0);
+                Marshal.WriteByte(col2Ptr, 0);
+                Marshal.WriteByte(col3Ptr, 0);
+                Marshal.WriteByte(col4Ptr, 0);
+                Marshal.WriteByte(col5Ptr, 0);
+                while (IsOk((SqlReturnCode)Odbc32InteropWrapper.SQLFetch(stmtHandle)))
                 {
                     col3Buf.Append(Marshal.PtrToStringAnsi(col3Ptr));
                     col3Buf.Append("\n");
@@ -294,6 +300,12 @@ namespace OdbcWrapper
 
                     col5Buf.Append(Marshal.PtrToStringAnsi(col5Ptr));
                     col5Buf.Append("\n");
+
+                    Marshal.WriteByte(col1Ptr, 0);
+                    Marshal.WriteByte(col2Ptr, 0);
+                    Marshal.WriteByte(col3Ptr, 0);
+                    Marshal.WriteByte(col4Ptr, 0);
+                    Marshal.WriteByte(col5Ptr, 0);
                 }
             }
             finally
