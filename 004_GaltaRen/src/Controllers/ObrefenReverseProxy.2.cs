@@ -156,10 +156,12 @@ namespace GaltaRen.Controllers
 
                 // we can safely assume that if this integration does not "work" auto redirect will be true at times since OBREFEN "talks" http but will happile auto-redirect to http
                 handler.AllowAutoRedirect = false;
-                var httpClient = new HttpClient(handler);
-                httpClient.DefaultRequestHeaders.Add("Cookie", authCookie);
+                using (var httpClient = new HttpClient(handler))
+                {
+                    httpClient.DefaultRequestHeaders.Add("Cookie", authCookie);
 
-                return await httpClient.GetAsync(obrefenUri);
+                    return await httpClient.GetAsync(obrefenUri);
+                }
             }
 
             // how many times we retry in case where something failed (for example session has expired)
@@ -177,6 +179,7 @@ namespace GaltaRen.Controllers
                         // it is unlikley that OBREFEN decides to throw us a different content type
                         
                         var contentType = response.Content.Headers.ContentType.ToString();
+                        response.Dispose();
 
                         return Content(responseBody, contentType);
                     }
@@ -185,6 +188,7 @@ namespace GaltaRen.Controllers
                     // we will only retry once, in the case session has expired
                     case HttpStatusCode.Found:
                     {
+                        response.Dispose();
                         if (--retryCount >= 0)
                         {
                             _logger.LogWarning("Call to OBREFEN server was re-directed,  assuming session has expired and trying again...");
@@ -197,7 +201,8 @@ namespace GaltaRen.Controllers
 
                     default:
                         _logger.LogError("Call to OBREFEN server failed with code: {0}", response.StatusCode);
-                        return Content(response.StatusCode.ToString(), "application/json; charset=UTF-8");
+                        response.Dispose();
+                        return new ContentResult { Content = response.StatusCode.ToString(), ContentType = "application/json; charset=UTF-8", StatusCode = (int)response.StatusCode };
                 }
             }
 
