@@ -82,10 +82,10 @@ namespace GaltaRen.Controllers
             }
 
             NameValueCollection query = HttpUtility.ParseQueryString(HttpContext.Request.QueryString.ToUriComponent());
-            query.Add("qsInstallId", string.IsNullOrEmpty(_overwrites?.InstallId) ? centralNode.ServiceCluster.Id.ToString() : _overwrites.InstallId);
-            query.Add("qsUserName", userName);
-            query.Add("connectionGUIDs", string.IsNullOrEmpty(_overwrites?.DataConnections) ? string.Join(",", dataConn.Where(dc => dc.Type == "folder").Select(dc => dc.Id).ToArray()) : _overwrites.DataConnections);
-            var newuri = new Uri(config.Server, $"{config.Server.AbsolutePath}/{path}?{query}");
+            query.Set("qsInstallId", string.IsNullOrEmpty(_overwrites?.InstallId) ? centralNode.ServiceCluster.Id.ToString() : _overwrites.InstallId);
+            query.Set("qsUserName", userName);
+            query.Set("connectionGUIDs", string.IsNullOrEmpty(_overwrites?.DataConnections) ? string.Join(",", dataConn.Where(dc => dc.Type == "folder").Select(dc => dc.Id).ToArray()) : _overwrites.DataConnections);
+            var newuri = new Uri(config.Server, $"{config.Server.AbsolutePath.TrimEnd('/')}/{path?.TrimStart('/')}?{query}");
 
             Func<Uri, string, Task<HttpResponseMessage>> obrefenCall = async (obrefenUri, authCookie) =>
             {
@@ -117,10 +117,12 @@ namespace GaltaRen.Controllers
                     AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
                     AllowAutoRedirect = false
                 };
-                var httpClient = new HttpClient(handler);
-                httpClient.DefaultRequestHeaders.Add("Cookie", authCookie);
+                using (var httpClient = new HttpClient(handler))
+                {
+                    httpClient.DefaultRequestHeaders.Add("Cookie", authCookie);
 
-                return await httpClient.GetAsync(obrefenUri);
+                    return await httpClient.GetAsync(obrefenUri);
+                }
             };
 
             int retryCount = 1;
