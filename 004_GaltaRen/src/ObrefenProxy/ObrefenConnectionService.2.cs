@@ -180,6 +180,11 @@ namespace GaltaRen.ObrefenProxy
                 {
                     ServerCertificateCustomValidationCallback = (HttpRequestMessage message, X509Certificate2 cert, X509Chain chain, SslPolicyErrors sslPolicyErrors) =>
                     {
+                        if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                        {
+                            return false;
+                        }
+
                         if (sslPolicyErrors == SslPolicyErrors.None)
                         {
                             return true;
@@ -219,7 +224,7 @@ namespace GaltaRen.ObrefenProxy
                         { "Mode","cors"}
                     });
 
-                var loginurl = new Uri(host, host.AbsolutePath + "/login");
+                var loginurl = new Uri(host, host.AbsolutePath.TrimEnd('/') + "/login");
                 var response = await client.GetAsync(loginurl);
                 // xsrf token
                 string token = string.Empty;
@@ -228,12 +233,12 @@ namespace GaltaRen.ObrefenProxy
                 {
                     var cookies = response.Headers.GetValues("Set-Cookie");
                     var xsrfCookie = string.Empty;
-                    foreach (var cookie in cookies.First().Split(';', StringSplitOptions.RemoveEmptyEntries))
+                    foreach (var cookie in cookies.SelectMany(c => c.Split(';', StringSplitOptions.RemoveEmptyEntries)))
                     {
                         // Get XSRF-TOKEN
                         if (cookie.IndexOf("XSRF-TOKEN") >= 0)
                         {
-                            token = cookie.Substring(11);
+                            token = cookie.Trim().Substring(11);
                             result.Add(token);
                         }
                         xsrfCookie += cookie + "; ";
@@ -287,6 +292,11 @@ namespace GaltaRen.ObrefenProxy
                 {
                     ServerCertificateCustomValidationCallback = (HttpRequestMessage message, X509Certificate2 cert, X509Chain chain, SslPolicyErrors sslPolicyErrors) =>
                     {
+                        if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                        {
+                            return false;
+                        }
+
                         if (sslPolicyErrors == SslPolicyErrors.None)
                         {
                             return true;
@@ -336,7 +346,7 @@ namespace GaltaRen.ObrefenProxy
                 }
                 else
                 {
-                    url += $"?j_username={Uri.EscapeDataString(user ?? string.Empty)}&j_password={Uri.EscapeDataString(password ?? string.Empty)}";
+                    // credentials are sent in the request body
                 }
                 // add CSRF
                 if (token.Count > 1)
@@ -347,7 +357,7 @@ namespace GaltaRen.ObrefenProxy
                     }
                     else
                     {
-                        url += "&";
+                        url += "?";
                     }
                     url += $"_csrf={token[0]}";
                     client.DefaultRequestHeaders.Add("Cookie", token[1]);
@@ -358,6 +368,11 @@ namespace GaltaRen.ObrefenProxy
 
                 // body
                 var parameters = new Dictionary<string, string>();
+                if (!AuthModeDisable)
+                {
+                    parameters.Add("j_username", user ?? string.Empty);
+                    parameters.Add("j_password", password ?? string.Empty);
+                }
 
                 // start login
                 HttpResponseMessage response = null;
@@ -392,17 +407,18 @@ namespace GaltaRen.ObrefenProxy
                         // extract session cookie
                         foreach (var cookie in cookies)
                         {
-                            sessionCookie = cookie.Split(';', StringSplitOptions.RemoveEmptyEntries)[0];
+                            var part = cookie.Split(';', StringSplitOptions.RemoveEmptyEntries)[0];
                             // change cookie name
-                            if (sessionCookie.IndexOf("XSRF-TOKEN") >= 0)
+                            if (part.IndexOf("XSRF-TOKEN") >= 0)
                             {
-                                sessionCookie.Replace("XSRF-TOKEN", "X-XSRF-TOKEN");
+                                part.Replace("XSRF-TOKEN", "X-XSRF-TOKEN");
                             }
+                            sessionCookie += string.IsNullOrEmpty(sessionCookie) ? part : "; " + part;
                         }
 
                         // login suceeds, get QRC session cookie
                         // set absolute url
-                        login_url = new Uri($"{response.RequestMessage.RequestUri.Scheme}://{response.RequestMessage.RequestUri.Authority}{redirectUrl.OriginalString}");
+                        login_url = redirectUrl.IsAbsoluteUri ? redirectUrl : new Uri($"{response.RequestMessage.RequestUri.Scheme}://{response.RequestMessage.RequestUri.Authority}{redirectUrl.OriginalString}");
 
                         // check validity of redirect url
                         client.AddHeaders(new Dictionary<string, string>() { { "Cookie", sessionCookie } });
@@ -435,6 +451,12 @@ namespace GaltaRen.ObrefenProxy
             ObrefenServer svr;
             using (var uow = _sessionProvider.CreateUnitOfWork())
                 svr = await uow.ObrefenServer.GetById(_id);
+
+            if (svr == null)
+            {
+                _configuration = new ObrefenConnectionConfiguration();
+                return;
+            }
 
             var decrypted = Decrypt(svr.Password);
 
