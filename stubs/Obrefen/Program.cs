@@ -42,7 +42,7 @@ public static class Program
             return Results.Content("<html><body><form method=\"post\" action=\"j_spring_security_check\">Login</form></body></html>", "text/html");
         });
 
-        app.MapMethods(basePath + "/j_spring_security_check", ["GET", "POST"], (HttpContext ctx) =>
+        app.MapMethods(basePath + "/j_spring_security_check", ["GET", "POST"], async (HttpContext ctx) =>
         {
             string csrf = ctx.Request.Query["_csrf"], cookie = ctx.Request.Cookies["XSRF-TOKEN"];
             if (csrf == null || csrf != cookie || !xsrfTokens.TryRemove(csrf, out _))
@@ -57,7 +57,10 @@ public static class Program
             }
             else
             {
-                string name = ctx.Request.Query["j_username"], password = ctx.Request.Query["j_password"];
+                // Like a servlet's request parameters: the form body, else the query string.
+                var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
+                string name = form?["j_username"].FirstOrDefault() ?? ctx.Request.Query["j_username"],
+                    password = form?["j_password"].FirstOrDefault() ?? ctx.Request.Query["j_password"];
                 user = name != null && accounts.TryGetValue(name, out var stored) && stored == password ? name : null;
             }
             var session = NewToken();

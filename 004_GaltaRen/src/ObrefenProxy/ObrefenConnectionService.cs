@@ -148,7 +148,7 @@ namespace GaltaRen.ObrefenProxy
                         {
                             return true;
                         }
-                        if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+                        if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
                         {
                             var customChain = new X509Chain { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck,
                                                         VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority } };
@@ -177,7 +177,7 @@ namespace GaltaRen.ObrefenProxy
                                              {"Accept","*/*"},
                                              {"Mode","cors"},
                                          });
-                Uri loginUrl = new Uri(host, host.AbsolutePath + "/login");
+                Uri loginUrl = new Uri(host, host.AbsolutePath.TrimEnd('/') + "/login");
                 var response = await client.GetAsync(loginUrl);
                 var csrfToken = string.Empty;
                 if (response.StatusCode == HttpStatusCode.OK)
@@ -224,7 +224,7 @@ namespace GaltaRen.ObrefenProxy
                         {
                             return true;
                         }
-                        if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+                        if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
                         {
                             var customChain = new X509Chain
                             {
@@ -259,6 +259,7 @@ namespace GaltaRen.ObrefenProxy
                                              {"Accept","*/*"},
                                              {"Mode","cors"},
                                          });
+                Dictionary<string, string> content = new Dictionary<string, string>();
                 string url = string.Format("{0}/j_spring_security_check", host);
                 if (authModeDisable)
                 {
@@ -266,24 +267,16 @@ namespace GaltaRen.ObrefenProxy
                 }
                 else
                 {
-                    url += string.Format("?j_username={0}&j_password={1}", Uri.EscapeDataString(user ?? string.Empty), Uri.EscapeDataString(password ?? string.Empty));
+                    content["j_username"] = user ?? string.Empty;
+                    content["j_password"] = password ?? string.Empty;
                 }
 
                 if (token.Count > 1)
                 {
-                    if (!authModeDisable)
-                    {
-                        url += "&";
-                    }
-                    else
-                    {
-                        url += "?";
-                    }
-                    url += string.Format("_csrf={0}", token[0]);
+                    url += string.Format("?_csrf={0}", token[0]);
                     client.DefaultRequestHeaders.Add("Cookie", token[1]);
                 }
                 Uri loginUrl = new Uri(url);
-                Dictionary<string, string> content = new Dictionary<string, string>();
 
                 HttpResponseMessage httpResponse = null;
                 if (authModeDisable)
@@ -312,7 +305,7 @@ namespace GaltaRen.ObrefenProxy
                         {
                             sessionCookie = cookie.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
                         }
-                        url = httpResponse.RequestMessage.RequestUri.Scheme + "://" + httpResponse.RequestMessage.RequestUri.Authority + location.OriginalString;
+                        url = new Uri(httpResponse.RequestMessage.RequestUri, location).AbsoluteUri;
                         client.AddHeaders(new Dictionary<string, string> { { "Cookie", sessionCookie } });
                         httpResponse = await client.GetAsync(new Uri(url));
                         sessionCookie = httpResponse.IsSuccessStatusCode ? sessionCookie : string.Empty;
