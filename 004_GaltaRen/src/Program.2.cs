@@ -53,7 +53,7 @@ namespace GaltaRen
       // Scripts must be able to set the log path. If a log path has been specified in configuration file
       // use it but override it if a path has been passed in.
       var c = config.Build();
-      var configuredPath = Environment.ExpandEnvironmentVariables(c["Server:Environment:LOGPATH"]);
+      var configuredPath = Environment.ExpandEnvironmentVariables(c["Server:Environment:LOGPATH"] ?? string.Empty);
       // Removing 9 characters strips the "/LogPath=" prefix; "/LogPath=C:\logs" yields "C:\logs".
       // Only the first such argument counts, and the match is case-sensitive.
       var pathFromCommandline = args.FirstOrDefault(s => s.StartsWith("/LogPath="))?.Remove(0, 9);
