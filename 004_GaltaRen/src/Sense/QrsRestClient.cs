@@ -627,12 +627,17 @@ namespace GaltaRen.Sense
          // The FQUserName extension returns [directory, userId]
          // so need to reverse these in order to call QRS GET using 'filter' parameter
          return !string.IsNullOrEmpty(userNameParts[0]) && !string.IsNullOrEmpty(userNameParts[1])
-                   ? string.Format("userId eq '{0}' and userDirectory eq '{1}'", userNameParts[1], userNameParts[0])
+                   ? string.Format("userId eq '{0}' and userDirectory eq '{1}'", EscapeFilterValue(userNameParts[1]), EscapeFilterValue(userNameParts[0]))
                    : !string.IsNullOrEmpty(userNameParts[0])
-                      ? string.Format("userDirectory eq '{0}'", userNameParts[0])
+                      ? string.Format("userDirectory eq '{0}'", EscapeFilterValue(userNameParts[0]))
                       : !string.IsNullOrEmpty(userNameParts[1])
-                         ? string.Format("userId eq '{0}'", userNameParts[1])
+                         ? string.Format("userId eq '{0}'", EscapeFilterValue(userNameParts[1]))
                          : string.Empty;
+      }
+
+      private static string EscapeFilterValue(string value)
+      {
+         return value.Replace("'", "''");
       }
 
       /// <summary>
