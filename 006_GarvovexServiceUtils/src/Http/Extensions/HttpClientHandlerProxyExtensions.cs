@@ -66,9 +66,9 @@ public static class HttpClientHandlerProxyExtensions
 	{
 		// We assume that Proxy details may use NTLM authentication from calling service (hence no need to update the header explicitly).
 		var credentials = new NetworkCredential(userId, password);
-		// The same credentials go to both the proxy and the target server.
+		// The credentials go to the proxy only, never to the target server.
 		handler.Proxy.Credentials = credentials;
-		handler.Credentials = credentials;
+		handler.DefaultProxyCredentials = credentials;
 	}
 
 	private static bool IsNetworkCredentialsRequired(string userId, string password)
