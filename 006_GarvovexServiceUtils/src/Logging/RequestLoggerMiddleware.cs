@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Serilog.Context;
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -17,6 +19,13 @@ namespace Garvovex.ServiceUtils.Logging
     {
         private static readonly int MaxReadSize = 1024 * 1024; // 1 MB
         private static readonly int ReadBufferSize = 4096; // 4 KB
+
+        private static readonly HashSet<string> RedactedHeaders = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "Authorization",
+            "Proxy-Authorization",
+            "Cookie",
+        };
 
         private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
         {
@@ -83,8 +92,8 @@ namespace Garvovex.ServiceUtils.Logging
                 context.Request.Path,
                 QueryString = context.Request.QueryString.Value,
                 context.Request.Protocol,
-                Headers = context.Request.Headers.ToDictionary(kv => kv.Key, kv => string.Join("; ", kv.Value)),
-                Cookies = context.Request.Cookies.ToDictionary(kv => kv.Key, kv => string.Join("; ", new[] { kv.Value })),
+                Headers = context.Request.Headers.ToDictionary(kv => kv.Key, kv => RedactedHeaders.Contains(kv.Key) ? "[redacted]" : string.Join("; ", kv.Value)),
+                Cookies = context.Request.Cookies.ToDictionary(kv => kv.Key, kv => "[redacted]"),
                 ContentSize = context.Request.ContentLength.GetValueOrDefault(),
                 ContentType = context.Request.ContentType,
             };
