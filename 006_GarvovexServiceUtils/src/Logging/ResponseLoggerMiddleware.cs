@@ -39,13 +39,19 @@ namespace Garvovex.ServiceUtils.Logging
             
             context.Response.Body = new MemoryStream();
             
-            await _next(context);
-            
-            var responseBody = await ReadBodyAsString(context);
-            LogResponse(context, responseBody);
+            try
+            {
+                await _next(context);
 
-            await context.Response.Body.CopyToAsync(bodyStream);
-            context.Response.Body = bodyStream;
+                var responseBody = await ReadBodyAsString(context);
+                LogResponse(context, responseBody);
+
+                await context.Response.Body.CopyToAsync(bodyStream);
+            }
+            finally
+            {
+                context.Response.Body = bodyStream;
+            }
         }
 
         private static async Task<string> ReadBodyAsString(HttpContext context)
