@@ -9,7 +9,20 @@ namespace Garvovex.ServiceUtils.Logging.Serilog.Enrichers
     {
         public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
         {
-            logEvent.AddPropertyIfAbsent(propertyFactory.CreateProperty("EventType", string.Concat(logEvent.MessageTemplate.Text.GetHashCode().ToString("X8"))));
+            logEvent.AddPropertyIfAbsent(propertyFactory.CreateProperty("EventType", string.Concat(ComputeStableHash(logEvent.MessageTemplate.Text).ToString("X8"))));
+        }
+
+        private static uint ComputeStableHash(string text)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (char c in text)
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+                return hash;
+            }
         }
     }
 
