@@ -23,6 +23,7 @@ namespace Garvovex.ServiceUtils.MessageQueue
         private readonly IDictionary<string, IMessageConsumer> _consumers = new ConcurrentDictionary<string, IMessageConsumer>();
 
         private CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly List<IMessageConsumer> _stoppedConsumers = new List<IMessageConsumer>();
         private bool _started;
         private bool _disposed;
 
@@ -46,6 +47,18 @@ namespace Garvovex.ServiceUtils.MessageQueue
             // that source afterwards.
             Task.Run(Listen, _cts.Token);
 
+            lock (_consumers)
+            {
+                foreach (var consumer in _stoppedConsumers)
+                {
+                    if (_consumers.Values.Contains(consumer))
+                    {
+                        consumer.Run(_cts.Token);
+                    }
+                }
+                _stoppedConsumers.Clear();
+            }
+
             _started = true;
         }
 
@@ -62,8 +75,12 @@ namespace Garvovex.ServiceUtils.MessageQueue
             }
             _cts.Dispose();
             // A fresh token source lets Start be called again. Consumers already running keep the
-            // old token, which has been cancelled.
+            // old token, which has been cancelled, until Start runs them again with the new token.
             _cts = new CancellationTokenSource();
+            lock (_consumers)
+            {
+                _stoppedConsumers.AddRange(_consumers.Values);
+            }
             _started = false;
         }
 
