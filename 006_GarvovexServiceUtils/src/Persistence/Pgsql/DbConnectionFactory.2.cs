@@ -89,8 +89,9 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
             ConnectionString = connectionStringBuilder.Build();
 
             // An explicitly passed validator takes precedence over the default one.
-            _validator = validator ?? GetCertificateValidator();
-            if (_validator is null)
+            var currentValidator = validator ?? GetCertificateValidator();
+            _validator = currentValidator;
+            if (currentValidator is null)
             {
                 return new NpgsqlConnection(ConnectionString);
             }
@@ -101,7 +102,7 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
             {
                 return new NpgsqlConnection(ConnectionString)
                 {
-                    UserCertificateValidationCallback = (_, cert, chain, errors) => _validator.Validate(cert, chain, errors)
+                    UserCertificateValidationCallback = (_, cert, chain, errors) => currentValidator.Validate(cert, chain, errors)
                 };
             }
 
