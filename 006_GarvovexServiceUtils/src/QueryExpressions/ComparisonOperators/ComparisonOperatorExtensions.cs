@@ -84,12 +84,16 @@ internal static class ComparisonOperatorExtensions {
     }
 
     /// <summary>
-    /// Only string against string is case-insensitive. Every other pairing, string arrays included,
-    /// falls back to NotEqual.
+    /// Only string against string is case-insensitive. A string array on the left means "array does
+    /// not contain the value". Every other pairing falls back to NotEqual.
     /// </summary>
     private static Expression CreateNotEqualsExpression(Expression left, Expression right) {
         if (left.Type == typeof(string) && right.Type == typeof(string)) {
             return CreateStringComparisonExpression(left, right, EqualsMethod, true);
+        }
+
+        if (left.Type == typeof(string[]) && right.Type == typeof(string)) {
+            return Expression.Not(Expression.Call(EnumerableContainsMethod, left, right));
         }
 
         return Expression.NotEqual(left, right);
