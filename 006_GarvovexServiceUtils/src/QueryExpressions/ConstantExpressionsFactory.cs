@@ -99,6 +99,12 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                 }
             }
 
+            // A Nullable<T> property gets a constant of its own type, so the two can be compared.
+            if (propertyType != null && Nullable.GetUnderlyingType(propertyType) != null)
+            {
+                return Expression.Constant(constant, propertyType);
+            }
+
             // The constant takes the parsed value's runtime type, e.g. Int16 for an unquoted 10
             // with no property type.
             return Expression.Constant(constant);
@@ -112,6 +118,8 @@ namespace Garvovex.ServiceUtils.QueryExpressions
 
         private static bool TryConvertValue(string value, Type conversionType, out object result)
         {
+            conversionType = Nullable.GetUnderlyingType(conversionType) ?? conversionType;
+
             // Names match case-insensitively; numeric text parses too, even when no member has
             // that value.
             if (conversionType.IsEnum)
