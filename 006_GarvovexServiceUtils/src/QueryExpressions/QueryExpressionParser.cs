@@ -509,7 +509,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
         /// <summary>
         /// Builds nested Any calls: "orders.items.sku == 'x'" becomes x.orders.Any(o =&gt;
         /// o.items.Any(i =&gt; i.sku == "x")). Plain segments become member access. The element
-        /// type is the property type's first generic argument.
+        /// type is an array's element type, otherwise the property type's first generic argument.
         /// </summary>
         private static Expression CreateAnyExpression(
             Expression source,
@@ -523,12 +523,17 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                 ? GetInterfacesProperty(source.Type, firstPart, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public)
                 : source.Type.GetProperty(firstPart);
 
+            if (propertyInfo == null)
+                throw new InvalidExpressionException("Unknown property: " + firstPart);
+
             var propertyType = propertyInfo.PropertyType;
 
             if (propertyType != typeof(string) && typeof(System.Collections.IEnumerable).IsAssignableFrom(propertyType))
             {
                 // is IEnumerable
-                var elementType = propertyType.GetGenericArguments().First();
+                var elementType = propertyType.IsArray
+                    ? propertyType.GetElementType()
+                    : propertyType.GetGenericArguments().First();
 
                 var parameter = Expression.Parameter(elementType);
                 // The two-parameter overload, Any(source, predicate), closed over the element
