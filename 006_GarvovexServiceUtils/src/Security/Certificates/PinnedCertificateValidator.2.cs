@@ -52,7 +52,8 @@ namespace Garvovex.ServiceUtils.Security.Certificates
         {            
             // With no remote certificate there is nothing to match against, so this falls through
             // to the logged failure.
-            if (!errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable))
+            if (!errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable) &&
+                !errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
             {
                 // The cast assumes the provider returns an X509Certificate2 instance; any other
                 // certificate type throws here.
