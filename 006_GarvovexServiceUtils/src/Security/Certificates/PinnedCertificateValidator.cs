@@ -120,12 +120,11 @@ namespace Garvovex.ServiceUtils.Security.Certificates
                     chain.Build(cert);
                 }
 
-                // The statuses are checked by position. A chain is accepted with no status, with
-                // UntrustedRoot alone, or with UntrustedRoot followed by InvalidBasicConstraints.
+                // The statuses are checked by position. A chain is accepted with no status or with
+                // UntrustedRoot alone.
                 // Any other status or order falls through to the rejection below.
                 if (chain.ChainStatus.Length == 0 ||
-                    (chain.ChainStatus.Length == 1 && chain.ChainStatus[0].Status == X509ChainStatusFlags.UntrustedRoot) || 
-                    (chain.ChainStatus.Length == 2 && chain.ChainStatus[0].Status == X509ChainStatusFlags.UntrustedRoot && chain.ChainStatus[1].Status == X509ChainStatusFlags.InvalidBasicConstraints))
+                    (chain.ChainStatus.Length == 1 && chain.ChainStatus[0].Status == X509ChainStatusFlags.UntrustedRoot))
                 {
                     // The last chain element is the root. Matching its thumbprint to the pinned
                     // one accepts only that exact certificate, not any root with the same name.
