@@ -38,7 +38,9 @@ namespace Garvovex.ServiceUtils.Security.Cryptography
                 }
                 else
                 {
-                    asymmetricKeyParameter = ((AsymmetricCipherKeyPair)pemReader.ReadObject()).Public;
+                    object pemObject = pemReader.ReadObject();
+                    var keyPair = pemObject as AsymmetricCipherKeyPair;
+                    asymmetricKeyParameter = keyPair != null ? keyPair.Public : (AsymmetricKeyParameter)pemObject;
                 }
             }
 
