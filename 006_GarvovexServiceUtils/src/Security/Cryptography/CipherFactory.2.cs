@@ -50,8 +50,8 @@ namespace Garvovex.ServiceUtils.Security.Cryptography
         /// <returns>An <see cref="IBufferedCipher"/> class.</returns>
         public IBufferedCipher CreateCipher(bool encrypt)
         {
-            // The cipher and its parameters are cached, so later calls return the same object and
-            // the same IV.
+            // The cipher and its parameters are cached, so later calls return the same object;
+            // each encryption that needs an IV gets a fresh one.
             IBufferedCipher cipher = GetBufferedCipher();
             if (cipher == null)
             {
@@ -145,7 +145,7 @@ namespace Garvovex.ServiceUtils.Security.Cryptography
         {
             // Cached parameters are reused even for a different encrypt flag, so one instance
             // should serve only one direction.
-            if (_parameters != null)
+            if (_parameters != null && !(encrypt && _parameters is ParametersWithIV))
             {
                 return _parameters;
             }
@@ -271,6 +271,11 @@ namespace Garvovex.ServiceUtils.Security.Cryptography
             if (underlyingCipher == null && _algorithmInfo.Name != CipherName.None)
             {
                 throw new ArgumentException("Unknown algorithm name/mode/padding: " + _algorithmInfo);
+            }
+
+            if (underlyingCipher == null)
+            {
+                return null;
             }
 
             // Padding adds PKCS7 bytes on encrypt and removes them on decrypt; without padding the
