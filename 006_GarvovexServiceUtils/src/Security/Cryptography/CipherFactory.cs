@@ -33,6 +33,7 @@ public class CipherFactory
 
     public IBufferedCipher CreateCipher(bool encrypt)
     {
+        _bufferedCipher = null;
         var cipher = GetBufferedCipher();
         if (cipher == null)
         {
@@ -104,7 +105,7 @@ public class CipherFactory
 
     private ICipherParameters GetCipherParameters(bool encrypt)
     {
-        if (_parameters != null)
+        if (_parameters != null && !(_parameters is ParametersWithIV))
         {
             return _parameters;
         }
@@ -218,6 +219,11 @@ public class CipherFactory
         if (blockCipher == null && _algorithmInfo.Name != CipherName.None)
         {
             throw new ArgumentException("Unknown algorithm name/mode/padding: " + _algorithmInfo?.ToString());
+        }
+
+        if (blockCipher == null)
+        {
+            return null;
         }
 
         _bufferedCipher = padding != null
