@@ -77,7 +77,7 @@ namespace Garvovex.Installer.Domain
                 var uninstallOldPatchSuccessful = _patchUninstaller.UninstallOldPatch();
                 if (!uninstallOldPatchSuccessful)
                 {
-                    return new InstallationResult { Success = false, ErrorMessage = CommonStrings.UNINSTALL_OLD_PATCH_FAILED };
+                    return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.UNINSTALL_OLD_PATCH_FAILED }, startServices, hasUi);
                 }
 
                 _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_OLD_PATCH_UNINSTALLED);
@@ -89,20 +89,20 @@ namespace Garvovex.Installer.Domain
             var lockedBy = DryRunInstall(installManifest, fileOperationManager, ref failedDryRun);
             if (failedDryRun)
             {
-                return new InstallationResult { Success = false, ErrorMessage = lockedBy.Any() ? string.Format(CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED_LOCKING, string.Join(",", lockedBy)) : CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = lockedBy.Any() ? string.Format(CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED_LOCKING, string.Join(",", lockedBy)) : CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED }, startServices, hasUi);
             }
 
             var unpackSuccessful = UnpackPayload(fileOperationManager);
             if (!unpackSuccessful)
             {
-                return new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_UNPACK };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_UNPACK }, startServices, hasUi);
             }
 
             var successfullyAppliedFileActions = ApplyFileActions(installManifest.FileActions, fileOperationManager, hasUi, ref rollback);
             if (rollback)
             {
                 RollbackInstall(successfullyAppliedFileActions, fileOperationManager);
-                return new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_APPLY_FILE_ACTIONS };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_APPLY_FILE_ACTIONS }, startServices, hasUi);
             }
 
             _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_REGISTER_PACKAGE);
@@ -110,7 +110,7 @@ namespace Garvovex.Installer.Domain
             if (!registerSuccessful)
             {
                 RollbackInstall(successfullyAppliedFileActions, fileOperationManager);
-                return new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_REGISTER };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_REGISTER }, startServices, hasUi);
             }
 
             fileOperationManager.RemoveUnpackedInstallerPayload();
@@ -158,14 +158,14 @@ namespace Garvovex.Installer.Domain
             var lockedProcesses = DryRunUninstall(installManifest, fileOperationManager, ref failedDryRun);
             if (failedDryRun)
             {
-                return new InstallationResult { Success = false, ErrorMessage = lockedProcesses.Any() ? string.Format(CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED_LOCKING, string.Join(",", lockedProcesses)) : CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = lockedProcesses.Any() ? string.Format(CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED_LOCKING, string.Join(",", lockedProcesses)) : CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED }, startServices, hasUi);
             }
 
             var successfullyAppliedFileActions = ReverseFileActions(installManifest.FileActions, fileOperationManager, hasUi, ref rollback);
             if (rollback)
             {
                 RollbackUninstall(successfullyAppliedFileActions, fileOperationManager);
-                return new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_APPLY_FILE_ACTIONS };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_APPLY_FILE_ACTIONS }, startServices, hasUi);
             }
 
             _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_UNREGISTER_PACKAGE);
@@ -173,7 +173,7 @@ namespace Garvovex.Installer.Domain
             if (!registerSuccessful)
             {
                 RollbackUninstall(successfullyAppliedFileActions, fileOperationManager);
-                return new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_UNREGISTER };
+                return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_UNREGISTER }, startServices, hasUi);
             }
 
             if (startServices || hasUi)
@@ -335,6 +335,15 @@ namespace Garvovex.Installer.Domain
                 });
                 _services = services;
             }
+        }
+
+        private InstallationResult RestartServicesAfterFailure(InstallationResult result, bool startServices, bool hasUi)
+        {
+            if (startServices || hasUi)
+            {
+                StartServices(_services);
+            }
+            return result;
         }
 
         private bool StartServices(List<ServiceEntity> services)
