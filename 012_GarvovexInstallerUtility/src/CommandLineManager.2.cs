@@ -63,10 +63,10 @@ namespace Garvovex.Installer.Utility
                     customCommandlineConfiguration.StartServices = true;
 
                 // First argument starting with "log" wins. "log=C:\a.log" gives "C:\a.log". "log"
-                // without '=' throws IndexOutOfRangeException, and a value is cut at any second
+                // without '=' is ignored, and a value is cut at any second
                 // '='.
                 string logArgument = commandLineArguments.FirstOrDefault(x => x.StartsWith(LogPath));
-                if (!string.IsNullOrEmpty(logArgument))
+                if (!string.IsNullOrEmpty(logArgument) && logArgument.IndexOf('=') >= 0)
                 {
                     customCommandlineConfiguration.LogPath = logArgument.Split('=')[1];
                 }
@@ -81,7 +81,7 @@ namespace Garvovex.Installer.Utility
                 // Checked last, so unpack replaces every other operation, including Incompatible.
                 // Its value is split on '=' like log.
                 string unpackArgument = commandLineArguments.FirstOrDefault(x => x.StartsWith(Unpack));
-                if (!string.IsNullOrEmpty(unpackArgument))
+                if (!string.IsNullOrEmpty(unpackArgument) && unpackArgument.IndexOf('=') >= 0)
                 {
                     customCommandlineConfiguration.UnpackPath = unpackArgument.Split('=')[1];
                     customCommandlineConfiguration.LaunchOperation = CommandLineInstallOperationEnum.Unpack;
