@@ -56,7 +56,7 @@ namespace Garvovex.Installer.Utility
             // second '=', e.g. "log=C:\x.txt" gives "C:\x.txt".
             if (!string.IsNullOrEmpty(logArgument = commandLineArguments.FirstOrDefault(x => x.StartsWith(LogPath))))
             {
-                commandLineConfiguration.LogPath = logArgument.Split('=')[1];
+                if (logArgument.Contains("=")) commandLineConfiguration.LogPath = logArgument.Split('=')[1];
             }
 
             // Placed after both assignments so it overrides either of them.
@@ -65,6 +65,7 @@ namespace Garvovex.Installer.Utility
             string unpackArgument;
             if (!string.IsNullOrEmpty(unpackArgument = commandLineArguments.FirstOrDefault(x => x.StartsWith(Unpack))))
             {
+                if (!unpackArgument.Contains("=")) return new CommandlineConfiguration { LaunchOperation = CommandLineInstallOperationEnum.Help };
                 commandLineConfiguration.UnpackPath = unpackArgument.Split('=')[1];
                 // Set last, so unpack replaces any operation chosen above, Incompatible included.
                 commandLineConfiguration.LaunchOperation = CommandLineInstallOperationEnum.Unpack;
