@@ -386,7 +386,11 @@ namespace Garvovex.Installer.Utility.Registration
 
                 // Writing the default value first makes Registry.SetValue create the product key
                 // before the named values are added.
-                WriteKey(key, path, productName, "", "", RegistryValueKind.String);
+                if (string.IsNullOrEmpty(WriteKey(key, path, productName, "", "", RegistryValueKind.String)))
+                {
+                    Logger.AppendToLog("Error! Could not add to Program and Features.");
+                    return false;
+                }
                 WriteKey(key, path, productName, "DisplayIcon", iconPath, RegistryValueKind.String);
                 WriteKey(key, path, productName, "DisplayName", displayName, RegistryValueKind.String);
                 WriteKey(
