@@ -136,7 +136,7 @@ namespace Garvovex.Installer.Utility.Registration
         {
             try
             {
-                RegistryKey localRegistry = baseKey.OpenSubKey(subKey);
+                RegistryKey localRegistry = baseKey.OpenSubKey(subKey, true);
                 if (localRegistry != null)
                 {
                     string[] subKeys = localRegistry.GetSubKeyNames();
