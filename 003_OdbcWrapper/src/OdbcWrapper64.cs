@@ -428,10 +428,10 @@ namespace OdbcWrapper
                 if (!IsOk(returnCode))
                     throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_execute_SQLTables__ + GetSqlError(environmentHandle, dbcHandle, stmtHandle));
 
-                // Any value other than no-data continues the loop, so fetch errors are treated
-                // like rows. The bound buffers are read after each fetch and keep the previous
-                // row's text when a column is NULL.
-                while (Odbc64InteropWrapper.SQLFetch(stmtHandle) != UtilsConstants.OdbcFetchResults.SqlNoData)
+                // The loop stops on no-data or any error; only success codes count as a row. The
+                // bound buffers are read after each fetch and keep the previous row's text when a
+                // column is NULL.
+                while (IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLFetch(stmtHandle)))
                 {
                     // Every row appends all five columns, each followed by a newline, so one row
                     // contributes exactly one line to each builder.
@@ -630,7 +630,7 @@ namespace OdbcWrapper
                 // A failing call throws. An empty result only leaves the list empty.
                 if (IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLForeignKeysW(stmtHandle, pkCatalogName, pkCatalogNameLen, pkOwnerName, pkOwnerNameLen, pkTableName, pkTableNameLen, fkCatalogName, fkCatalogNameLen, fkOwnerName, fkOwnerNameLen, fkTableName, fkTableNameLen)))
                 {
-                    while (Odbc64InteropWrapper.SQLFetch(stmtHandle) != UtilsConstants.OdbcFetchResults.SqlNoData)
+                    while (IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLFetch(stmtHandle)))
                     {
                         TableRelationsInfo item = new TableRelationsInfo
                         {
