@@ -64,9 +64,8 @@ namespace GaltaRen
             // Builds a temporary configuration from the sources added so far.
             var configBuilt = config.Build();
             
-            // Server:Environment:LOGPATH must be present, because ExpandEnvironmentVariables
-            // throws on null.
-            var logPath = Environment.ExpandEnvironmentVariables(configBuilt["Server:Environment:LOGPATH"]);
+            // A missing Server:Environment:LOGPATH reads as an empty path.
+            var logPath = Environment.ExpandEnvironmentVariables(configBuilt["Server:Environment:LOGPATH"] ?? string.Empty);
 
             // "/LogPath=" is 9 characters, so "/LogPath=logs" yields "logs". The first match wins,
             // the match is case-sensitive, and the override is not expanded.
