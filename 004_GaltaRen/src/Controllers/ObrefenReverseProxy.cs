@@ -148,7 +148,7 @@ namespace GaltaRen.Controllers
                         }
                     default:
                         _logger.LogError("Call to OBREFEN server failed with code: {0}", response.StatusCode);
-                        return Content(response.StatusCode.ToString(), "application/json; charset=UTF-8");
+                        return new ContentResult { Content = response.StatusCode.ToString(), ContentType = "application/json; charset=UTF-8", StatusCode = (int)response.StatusCode };
                 }
             }
 
