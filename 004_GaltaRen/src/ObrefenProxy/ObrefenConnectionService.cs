@@ -184,12 +184,12 @@ namespace GaltaRen.ObrefenProxy
                 {
                     IEnumerable<string> cookieValues = response.Headers.GetValues("Set-Cookie");
                     var res = string.Empty;
-                    var values = cookieValues.First().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    var values = cookieValues.SelectMany(c => c.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                     foreach (var val in values)
                     {
                         if (val.IndexOf("XSRF-TOKEN") >= 0)
                         {
-                            csrfToken = val.Substring(11);
+                            csrfToken = val.Trim().Substring(11);
                             result.Add(csrfToken);
                         }
                         res += val + "; ";
@@ -303,7 +303,8 @@ namespace GaltaRen.ObrefenProxy
                     {
                         foreach (var cookie in cookies)
                         {
-                            sessionCookie = cookie.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
+                            var part = cookie.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
+                            sessionCookie += string.IsNullOrEmpty(sessionCookie) ? part : "; " + part;
                         }
                         url = new Uri(httpResponse.RequestMessage.RequestUri, location).AbsoluteUri;
                         client.AddHeaders(new Dictionary<string, string> { { "Cookie", sessionCookie } });
