@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace Garvovex.ServiceUtils.MessageQueue
 {
@@ -7,5 +8,6 @@ namespace Garvovex.ServiceUtils.MessageQueue
 		int HandlerCount { get; }
 		void Signal();
 		void RemoveHandler(SubscriptionToken token);
+		void Run(CancellationToken token);
 	}
 }

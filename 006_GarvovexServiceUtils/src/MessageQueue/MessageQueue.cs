@@ -20,6 +20,7 @@ public class MessageQueue : IMessageQueue {
     /// </summary>
     private readonly IDictionary<string, IMessageConsumer> _consumers = new ConcurrentDictionary<string, IMessageConsumer>();
     private CancellationTokenSource _cts = new();
+    private readonly List<IMessageConsumer> _stoppedConsumers = new();
     private bool _started;
     private bool _disposed;
 
@@ -42,13 +43,23 @@ public class MessageQueue : IMessageQueue {
 
         _logger.LogInformation("Starting message queue listener.");
         Task.Run(Listen, _cts.Token);
+
+        lock (_consumers) {
+            foreach (IMessageConsumer consumer in _stoppedConsumers) {
+                if (_consumers.Values.Contains(consumer)) {
+                    consumer.Run(_cts.Token);
+                }
+            }
+            _stoppedConsumers.Clear();
+        }
+
         _started = true;
     }
 
     /// <summary>
     /// Cancels the listener and every consumer loop running on the current token. A fresh source
     /// then lets a later Start or new subscriptions get a live token. Existing consumers stay
-    /// registered, but their loops have ended.
+    /// registered; their loops have ended until Start runs them again on the new token.
     /// </summary>
     public void Stop() {
         ThrowIfDisposed();
@@ -63,6 +74,9 @@ public class MessageQueue : IMessageQueue {
 
         _cts.Dispose();
         _cts = new CancellationTokenSource();
+        lock (_consumers) {
+            _stoppedConsumers.AddRange(_consumers.Values);
+        }
         _started = false;
     }
 
