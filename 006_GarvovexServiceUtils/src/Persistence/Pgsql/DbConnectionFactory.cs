@@ -64,14 +64,15 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
 
         // A validator passed in takes precedence over GetCertificateValidator. The callback is
         // attached only when Security.Enable is true; otherwise the connection gets no callback.
-        _validator = validator ?? GetCertificateValidator();
-        if (_validator == null) {
+        ICertificateValidator? currentValidator = validator ?? GetCertificateValidator();
+        _validator = currentValidator;
+        if (currentValidator == null) {
             return new NpgsqlConnection(ConnectionString);
         }
 
         if (_configuration.Security is { Enable: true }) {
             return new NpgsqlConnection(ConnectionString) {
-                UserCertificateValidationCallback = (_, cert, chain, errors) => _validator.Validate(cert, chain, errors)
+                UserCertificateValidationCallback = (_, cert, chain, errors) => currentValidator.Validate(cert, chain, errors)
             };
         }
 
