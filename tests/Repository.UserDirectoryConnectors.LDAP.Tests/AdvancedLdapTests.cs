@@ -55,6 +55,9 @@ public class AdvancedLdapTests
     {
         Assert.Equal(["group cn=sales", "group cn=staff", "user uid=alice", "user uid=carol"],
             Names(Connector().SyncUsers("alice", "carol")));
+        Assert.Equal(["group cn=sales", "group cn=staff", "user uid=bob"], Names(Connector(("LDAP Filter", "(uid=bob)")).SyncUsers()));
+        Assert.Equal(["user uid=alice"],
+            Names(Connector(("Attribute name of node type", "uid"), ("Attribute value of node type identifying a user", "alice")).SyncUsers()));
 
         var certificate = Path.Combine(Environment.GetEnvironmentVariable("TEST_WORK")!, "client.pem");
         using (var key = RSA.Create(2048))

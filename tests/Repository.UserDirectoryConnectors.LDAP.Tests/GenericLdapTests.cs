@@ -122,6 +122,11 @@ public class GenericLdapTests
         Assert.Equal(["Email:alice@example.org"], entities[0].Attributes.Select(a => a.Type + ":" + a.Id));
         Assert.False(entities[1].IsUser);
         Assert.Equal([$"INVALID:uid=alice,{People}"], entities[1].Attributes.Select(a => a.Type + ":" + a.Id));
+
+        var renamed = Connector(directory, ("Attribute name of node type", "objectCategory"));
+        renamed.Setup(null);
+        renamed.SyncUsers();
+        Assert.Equal("(|(objectCategory=inetOrgPerson)(objectCategory=groupOfNames))", directory.Queries[^1]);
     }
 
     [Fact]
@@ -175,6 +180,7 @@ public class GenericLdapTests
     public void FiltersAreEscapedAndDomainNamesParsedInAnyCase()
     {
         Assert.Equal(@"cn=a\28b\29\2A", FilterSupport.EscapeFilter("cn=a(b)*"));
+        Assert.Equal(@"a\2Ab\\G", FilterSupport.EscapeFilter(@"a\2Ab\G"));
         Assert.Equal("example", DomainNameParser.Parse("uid=alice,ou=people,dc=example,dc=org"));
         Assert.Equal("server", DomainNameParser.TryParse("CN=x,DC=server,DC=domain"));
         Assert.Equal("", DomainNameParser.TryParse("cn=x,o=org"));
