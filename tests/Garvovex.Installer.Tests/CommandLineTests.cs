@@ -12,6 +12,8 @@ namespace Garvovex.Installer.Tests
         [InlineData("install uninstall", CommandLineInstallOperationEnum.Incompatible, false, null, null)]
         [InlineData("install /?", CommandLineInstallOperationEnum.Help, false, null, null)]
         [InlineData("install uninstall unpack=/tmp/u", CommandLineInstallOperationEnum.Unpack, false, null, "/tmp/u")]
+        [InlineData("install log", CommandLineInstallOperationEnum.Install, false, null, null)]
+        [InlineData("unpack", CommandLineInstallOperationEnum.Help, false, null, null)]
         public void CommandLineChoosesTheMode(string arguments, CommandLineInstallOperationEnum operation, bool startServices,
             string logPath, string unpackPath)
         {

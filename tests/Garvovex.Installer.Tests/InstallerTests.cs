@@ -100,8 +100,9 @@ namespace Garvovex.Installer.Tests
         public void FailedFileActionRollsBackTheAppliedOnes()
         {
             _manifest.FileActions.Add(new FailingFileAction { RootFolder = "InstallDir", RelativePath = "/bin/other.txt" });
+            _services.Started.Add(Service);
 
-            var result = CreateInstaller().Install(_manifest, serviceTimeoutInSeconds: 0);
+            var result = CreateInstaller().Install(_manifest, startServices: true, serviceTimeoutInSeconds: 0);
 
             Assert.False(result.Success);
             Assert.Equal(CommonStrings.INSTALLATION_ERROR_COULD_NOT_APPLY_FILE_ACTIONS, result.ErrorMessage);
@@ -109,6 +110,7 @@ namespace Garvovex.Installer.Tests
             Assert.Equal("original", File.ReadAllText(ReplacedFile));
             Assert.Equal("to remove", File.ReadAllText(RemovedFile));
             Assert.Empty(_registry.Installations);
+            Assert.Contains(Service, _services.Started);
         }
 
         [Fact]
