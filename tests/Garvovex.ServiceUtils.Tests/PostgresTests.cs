@@ -94,6 +94,13 @@ public class PostgresTests
         Message<Dictionary<string, string>> got = await received.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("hello", got.Payload["text"]);
         Assert.Equal("greeting", got.Topic);
+
+        queue.Stop();
+        queue.Start();
+        await Task.Delay(500);
+        received = new TaskCompletionSource<Message<Dictionary<string, string>>>();
+        await Publish(factory, config, "greeting", "{\"text\":\"again\"}");
+        Assert.Equal("again", (await received.Task.WaitAsync(TimeSpan.FromSeconds(20))).Payload["text"]);
         queue.Stop();
     }
 

@@ -16,6 +16,9 @@ public class QueryAndRetryTests
     {
         public string Name { get; set; }
         public int Age { get; set; }
+        public int? Rank { get; set; }
+        public string[] Tags { get; set; }
+        public Person[] Friends { get; set; }
     }
 
     public class Reply : IRetryable
@@ -38,6 +41,24 @@ public class QueryAndRetryTests
 
         Assert.Equal(new[] { "ann", "bob" }, people.Where(filter).Select(p => p.Name));
         Assert.Throws<InvalidExpressionException>(() => parser.FromFilter<Person>("age bigger 25"));
+        Assert.Throws<InvalidExpressionException>(() => parser.FromFilter<Person>("Friends.Nick eq 'x'"));
+    }
+
+    [Fact]
+    public void FilterComparesNullableArrayAndNestedArrayProperties()
+    {
+        var people = new[]
+        {
+            new Person { Name = "ann", Rank = 1, Tags = ["admin"], Friends = [new Person { Name = "bob" }] },
+            new Person { Name = "bob", Tags = [], Friends = [] }
+        };
+        var parser = new QueryExpressionParser();
+        string[] Select(string query) =>
+            people.Where((Func<Person, bool>)parser.ToLambda<Person>(parser.FromFilter<Person>(query)).Compile()).Select(p => p.Name).ToArray();
+
+        Assert.Equal(["ann"], Select("rank eq 1"));
+        Assert.Equal(["bob"], Select("tags ne 'admin'"));
+        Assert.Equal(["ann"], Select("Friends.Name eq 'bob'"));
     }
 
     [Fact]

@@ -54,6 +54,10 @@ public class SecurityTests
 
         Assert.NotEqual(plain, encrypted);
         Assert.Equal(plain, decryptor.CreateCipher(false).DoFinal(encrypted));
+        var first = encryptor.CreateCipher(true);
+        byte[] firstIv = encryptor.InitializationVector;
+        Assert.NotSame(first, encryptor.CreateCipher(true));
+        Assert.NotEqual(firstIv, encryptor.InitializationVector);
         Assert.Throws<ArgumentException>(() => new CipherAlgorithmInfo(CipherName.AES, 100));
     }
 
@@ -73,6 +77,7 @@ public class SecurityTests
         X509Chain chainToRoot = NewChain();
         chainToRoot.ChainPolicy.ExtraStore.Add(root);
         Assert.False(new PinnedCertificateValidator(() => other).Validate(leaf, chainToRoot, SslPolicyErrors.RemoteCertificateChainErrors));
+
     }
 
     [Fact]
