@@ -111,7 +111,7 @@ namespace GaltaRen.Controllers
             queryParams.Set("connectionGUIDs", string.IsNullOrEmpty(_overwrites?.DataConnections) ? string.Join(",", connections.Where(dc => dc.Type == "folder").Select(dc => dc.Id).ToArray()) : _overwrites.DataConnections);
 
             // if we have reached this point we have everything we need to "call" OBREFEN
-            var uri = new Uri(config.Server, config.Server.AbsolutePath + "/" + path + "?" + queryParams);
+            var uri = new Uri(config.Server, config.Server.AbsolutePath.TrimEnd('/') + "/" + path + "?" + queryParams);
 
             async Task<HttpResponseMessage> obrefenCall(Uri obrefenUri, string authCookie)
             {
