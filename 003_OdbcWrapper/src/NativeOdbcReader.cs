@@ -153,8 +153,7 @@ namespace OdbcWrapper
             // in place.
             if (Config.Timeout > 0)
             {
-                IntPtr qtimeout = new IntPtr(Config.Timeout); 
-                ret = (SqlReturnCode)Odbc64InteropWrapper.SQLSetStmtAttrW(_stmtHandle, (int)StatementAttribute.SQL_ATTR_QUERY_TIMEOUT, qtimeout, (int)0);
+                ret = (SqlReturnCode)Odbc64InteropWrapper.SQLSetStmtAttrW(_stmtHandle, (int)StatementAttribute.SQL_ATTR_QUERY_TIMEOUT, new IntPtr(Config.Timeout), 0);
                 if (!IsOk(ret))
                 {
                     ThrowOdbcException("Unable to set query timeout", ret);
@@ -349,9 +348,9 @@ namespace OdbcWrapper
                 if(!_typeCache.TryGetValue(type, out typeName)) {
                     // This value may vary based on type
                     short stringLength;
-                    long cadlen = 0;
+                    long numericAttribute = 0;
                     ret = (SqlReturnCode)Odbc64InteropWrapper.SQLColAttributeW(_stmtHandle, (ushort)i, 14, buffer,
-                        (short) buffer.Capacity, out stringLength, out cadlen);
+                        (short) buffer.Capacity, out stringLength, out numericAttribute);
                     // Unlike most calls here, this throws directly, so the failure is not written
                     // to the connector log through ThrowOdbcException.
                     if (ret != SqlReturnCode.SqlSuccess)
@@ -406,7 +405,7 @@ namespace OdbcWrapper
             _numRowsPtr = Marshal.AllocHGlobal(8);
 
             SqlReturnCode ret = (SqlReturnCode)Odbc64InteropWrapper.SQLSetStmtAttrW(_stmtHandle, (int)StatementAttribute.SQL_ATTR_ROWS_FETCHED_PTR, _numRowsPtr,
-                (int)0);
+                0);
             if (!IsOk(ret))
             {
                 ThrowOdbcException("Unable to set SQL_ATTR_ROWS_FETCHED_PTR", ret);
@@ -807,7 +806,7 @@ namespace OdbcWrapper
                             break;
 
                         case SqlDataTypes.SQL_GUID:
-                            row[colIndex] = GetGuid((byte*)pColumnBuffer);
+                            row[colIndex] = GetGuid(pColumnBuffer);
                             break;
 
                         default:
@@ -833,7 +832,7 @@ namespace OdbcWrapper
             const int UUID_BYTES_LEN = 16;
 
             byte[] data = new byte[UUID_BYTES_LEN];
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < UUID_BYTES_LEN; i++)
             {
                 data[i] = buffer[i];
             }

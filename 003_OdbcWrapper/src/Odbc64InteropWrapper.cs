@@ -73,7 +73,7 @@ namespace OdbcWrapper
         public static extern short SQLSetEnvAttr(nint envHandle, int attribute, int attrValue, int stringLength);
 
         [DllImport(Target, EntryPoint = "SQLSetStmtAttrW", ExactSpelling = true, SetLastError = true, CallingConvention = DefaultCallingConvention)]
-        public static extern short SQLSetStmtAttrW(nint envHandle, int attribute, nint attrValue, int stringLength);
+        public static extern short SQLSetStmtAttrW(nint statementHandle, int attribute, nint attrValue, int stringLength);
 
         /// <summary>
         /// rowNumber is ulong to match a 64-bit SQLSETPOSIROW; declaring it narrower would shift
@@ -83,7 +83,7 @@ namespace OdbcWrapper
         public static extern short SQLSetPos(nint stmtHandle, ulong rowNumber, ushort operation, ushort lockType);
 
         [DllImport(Target, EntryPoint = "SQLGetStmtAttrW", ExactSpelling = true, SetLastError = true, CallingConvention = DefaultCallingConvention)]
-        public static extern short SQLGetStmtAttrW(nint envHandle, int attribute, out nint attrValue, int bufferLength, out int stringLength);
+        public static extern short SQLGetStmtAttrW(nint statementHandle, int attribute, out nint attrValue, int bufferLength, out int stringLength);
 
         [DllImport(Target, EntryPoint = "SQLBindCol", CallingConvention = DefaultCallingConvention)]
         public static extern short SQLBindCol(nint statementHandle, ushort columnNumber, short targetType, nint  targetValue,
@@ -137,14 +137,14 @@ namespace OdbcWrapper
                                               [MarshalAs(UnmanagedType.LPWStr)] string catalogName, short nameLength1,
                                               [MarshalAs(UnmanagedType.LPWStr)] string schemaName, short nameLength2,
                                               [MarshalAs(UnmanagedType.LPWStr)] string tableName, short nameLength3,
-                                              [MarshalAs(UnmanagedType.LPWStr)] string columnName, short nameLength4);
+                                              [MarshalAs(UnmanagedType.LPWStr)] string tableType, short nameLength4);
 
         [DllImport(Target, EntryPoint = "SQLColumnsW", ExactSpelling = true, CharSet = (CharSet.Unicode), CallingConvention = DefaultCallingConvention)]
         public static extern short SQLColumnsW(nint statementHandle,
                                               [MarshalAs(UnmanagedType.LPWStr)] string catalogName, short nameLength1,
                                               [MarshalAs(UnmanagedType.LPWStr)] string schemaName, short nameLength2,
                                               [MarshalAs(UnmanagedType.LPWStr)] string tableName, short nameLength3,
-                                              [MarshalAs(UnmanagedType.LPWStr)] string tableType, short nameLength4);
+                                              [MarshalAs(UnmanagedType.LPWStr)] string columnName, short nameLength4);
 
         /// <summary>
         /// Returns a result set describing the data types the driver supports; dataType selects one

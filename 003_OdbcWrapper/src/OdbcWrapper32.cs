@@ -114,17 +114,17 @@ namespace OdbcWrapper
 
         private string GetSqlError(IntPtr environmentHandle, IntPtr dbcHandle, IntPtr stmtHandle)
         {
-            StringBuilder stateBuffer = new StringBuilder(10000);
-            StringBuilder nativeBuffer = new StringBuilder(10000);
+            StringBuilder messageBuffer = new StringBuilder(10000);
+            StringBuilder sqlStateBuffer = new StringBuilder(10000);
             int nativeCode;
             short messageTextLengthPointer;
 
             // The value returned is the text written into the buffer passed in the message-text
             // position. Both buffers are given 10000 characters of capacity to match the length
             // limit passed to the call.
-            Odbc32InteropWrapper.SQLError(environmentHandle, dbcHandle, stmtHandle, nativeBuffer, out nativeCode, stateBuffer, 10000, out messageTextLengthPointer);
+            Odbc32InteropWrapper.SQLError(environmentHandle, dbcHandle, stmtHandle, sqlStateBuffer, out nativeCode, messageBuffer, 10000, out messageTextLengthPointer);
 
-            return stateBuffer.ToString();
+            return messageBuffer.ToString();
         }
 
         /// <summary>

@@ -92,13 +92,13 @@ namespace OdbcWrapper
             // Reads the native connection handle from OdbcConnection's non-public ConnectionHandle
             // property and its handle field, by reflection. The connection must already be open
             // for that handle to exist.
-            IntPtr stmtHandle = Utils.GetInternalField<IntPtr>(Utils.GetInternalProperty<object>(connection, "ConnectionHandle"), "handle");
+            IntPtr dbcHandle = Utils.GetInternalField<IntPtr>(Utils.GetInternalProperty<object>(connection, "ConnectionHandle"), "handle");
 
             // The length is the string's character count, not its byte count. A failure throws and
             // includes the driver's error text.
-            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLSetConnectAttrW(stmtHandle, 16469, applicationName, applicationName.Length)))
+            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLSetConnectAttrW(dbcHandle, 16469, applicationName, applicationName.Length)))
             {
-                throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_allocate_environment_handle__ + GetSqlError(IntPtr.Zero, stmtHandle, IntPtr.Zero));
+                throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_allocate_environment_handle__ + GetSqlError(IntPtr.Zero, dbcHandle, IntPtr.Zero));
             }
         }
         
@@ -258,7 +258,7 @@ namespace OdbcWrapper
                 // Each attempt reuses the same connection handle and output buffer. Both lengths
                 // are cast to short, so the connection string and the completed-string capacity of
                 // 4096 must each fit in a short.
-                result = (SqlReturnCode)Odbc64InteropWrapper.SQLDriverConnectW(dbcHandle, IntPtr.Zero, connectionString, (short)connectionString.Length, completedConnString, (short)completedConnString.Capacity, out completedConnStringLenPtr, (int)UtilsConstants.DriverCompleteOptions.SqlDriverNoPrompt);
+                result = (SqlReturnCode)Odbc64InteropWrapper.SQLDriverConnectW(dbcHandle, IntPtr.Zero, connectionString, (short)connectionString.Length, completedConnString, (short)completedConnString.Capacity, out completedConnStringLenPtr, UtilsConstants.DriverCompleteOptions.SqlDriverNoPrompt);
 
                 // No warning or sleep follows the last attempt. Its failing code is returned as is
                 // and the caller decides what to throw.
@@ -282,7 +282,7 @@ namespace OdbcWrapper
             IntPtr environmentHandle = System.IntPtr.Zero;
             IntPtr dbcHandle = System.IntPtr.Zero;
             IntPtr stmtHandle = System.IntPtr.Zero;
-            IntPtr fieldPtr = System.IntPtr.Zero;
+            IntPtr lengthIndicator = System.IntPtr.Zero;
 
             IntPtr dbNameUnmanaged = System.Runtime.InteropServices.Marshal.AllocHGlobal(2560);
             IntPtr ownerNameUnmanaged = System.Runtime.InteropServices.Marshal.AllocHGlobal(2560);
@@ -358,27 +358,27 @@ namespace OdbcWrapper
                 // Every column is bound as a wide character buffer of 2560 bytes, the same size as
                 // the allocation above. The length indicator is written to a single shared field
                 // and never read.
-                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 1, -8, dbNameUnmanaged, 2560, out fieldPtr);
+                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 1, -8, dbNameUnmanaged, 2560, out lengthIndicator);
 
                 if (!IsOk(returnCode))
                     throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_bind_SQL_column__1___ + GetSqlError(environmentHandle, dbcHandle, stmtHandle));
 
-                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 2, -8, ownerNameUnmanaged, 2560, out fieldPtr);
+                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 2, -8, ownerNameUnmanaged, 2560, out lengthIndicator);
 
                 if (!IsOk(returnCode))
                     throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_bind_SQL_column__2___ + GetSqlError(environmentHandle, dbcHandle, stmtHandle));
 
-                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 3, -8, tableNameUnmanaged, 2560, out fieldPtr);
+                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 3, -8, tableNameUnmanaged, 2560, out lengthIndicator);
 
                 if (!IsOk(returnCode))
                     throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_bind_SQL_column__3___ + GetSqlError(environmentHandle, dbcHandle, stmtHandle));
 
-                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 4, -8, columnNameUnmanaged, 2560, out fieldPtr);
+                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 4, -8, columnNameUnmanaged, 2560, out lengthIndicator);
 
                 if (!IsOk(returnCode))
                     throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_bind_SQL_column__4___ + GetSqlError(environmentHandle, dbcHandle, stmtHandle));
 
-                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 5, -8, columnTypeUnmanaged, 2560, out fieldPtr);
+                returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 5, -8, columnTypeUnmanaged, 2560, out lengthIndicator);
 
                 if (!IsOk(returnCode))
                     throw new Exception(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_ODBC_Wrapper__Unable_to_bind_SQL_column__5___ + GetSqlError(environmentHandle, dbcHandle, stmtHandle));
@@ -387,7 +387,7 @@ namespace OdbcWrapper
                 // unbound, so typeUnmanaged is only read back in that case.
                 if (metadataType == OdbcMetadataType.ColumnList)
                 {
-                    returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 6, -8, typeUnmanaged, 2560, out fieldPtr);
+                    returnCode = (SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, 6, -8, typeUnmanaged, 2560, out lengthIndicator);
 
                     if (!IsOk(returnCode))
                     {
@@ -512,7 +512,7 @@ namespace OdbcWrapper
 
                     var fields = new List<FieldInfo>();
                     for (var i = 0; i < columns.Count; i++)
-                        fields.Add(new FieldInfo(columns[i], table, columnTypes[i], (string)null));
+                        fields.Add(new FieldInfo(columns[i], table, columnTypes[i], null));
                     // The as cast matches only when T is FieldInfo. For any other T the method
                     // returns null.
                     return fields as IList<T>;
@@ -702,7 +702,7 @@ namespace OdbcWrapper
         {
             int dataLength = columnBufferLength - sizeof(long);
 
-            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, columnNumber, columnType, targetColumn, (long)dataLength, targetColumn + dataLength)))
+            if (!IsOk((SqlReturnCode)Odbc64InteropWrapper.SQLBindCol(stmtHandle, columnNumber, columnType, targetColumn, dataLength, targetColumn + dataLength)))
                 throw new Exception($"ODBC Wrapper: Unable to bind SQL column ({columnNumber}): {GetSqlError(environmentHandle, dbcHandle, stmtHandle)}");
         }
 
