@@ -178,7 +178,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             Log(LogType.Info, "AdvancedLDAP:NewConnection establishing:: " + _settings["host"].Value);
             // A new connection is opened and disposed for each query, so every pass of group
             // resolution reconnects.
-            using (var ldapConnection = ldapSearcher.CreateAdvancedLadpConnection())
+            using (var ldapConnection = ldapSearcher.CreateAdvancedLdapConnection())
             {
                 Log(LogType.Info, "AdvancedLDAP:performing SendRequest:: " + _settings["host"].Value);
                 var response = ldapConnection.SendRequest(query);

@@ -19,7 +19,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
         /// <summary>
         /// A shared empty sequence used for attributes that are missing.
         /// </summary>
-        private static readonly IEnumerable<string> _mt = Enumerable.Empty<string>();
+        private static readonly IEnumerable<string> _emptyValues = Enumerable.Empty<string>();
         private const int CRITICAL_NUMBER_OF_USERS_THRESHOLD = 50;
 
         private LDAPRoot _ldapRoot;
@@ -434,7 +434,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
         {
             // A missing attribute, a null set or an empty value list yields an empty list. Values
             // are turned into strings with ToString.
-            return (props != null && props.Contains(propName) && props[propName].Count > 0 ? props[propName].OfType<object>().Select(o => o.ToString()) : _mt).ToList();
+            return (props != null && props.Contains(propName) && props[propName].Count > 0 ? props[propName].OfType<object>().Select(o => o.ToString()) : _emptyValues).ToList();
         }
 
         internal virtual LDAPRoot FindRoot()

@@ -139,7 +139,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 var noUsername = string.IsNullOrEmpty(username);
                 var isSecureLdap = path.StartsWith("ldaps://", StringComparison.InvariantCultureIgnoreCase);
 
-                var match = Regex.Match(path, LDAP_PATTERN, RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+                var match = Regex.Match(path, LDAP_PATTERN, RO);
 
                 // If ldaps:// is used and no port is given, use secure port 636 instead of the default 389.
                 if (isSecureLdap && !match.Groups[5].Success)
@@ -194,7 +194,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
         /// </exception>
         public static GroupCollection ValidateLdapPath(string path, Action<LogType, string> log)
         {
-            var match = Regex.Match(path, LDAP_PATTERN, RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+            var match = Regex.Match(path, LDAP_PATTERN, RO);
             if (!match.Success)
             {
                 log(LogType.Error, string.Format(CultureInfo.InvariantCulture,

@@ -78,8 +78,8 @@ namespace Garvovex.Sense.UserDirectoryConnector
             // Only a plain property access such as () => Res.Key gives a key; any other lambda
             // shape ends as null.
             var body = localizedText?.Body as MemberExpression;
-            var node = body?.Member as PropertyInfo;
-            var key = node?.Name;
+            var property = body?.Member as PropertyInfo;
+            var key = property?.Name;
 
             // A null ResourceManager means no lookup at all, so IsLocalizable is false and GetText
             // uses the lambda's value.

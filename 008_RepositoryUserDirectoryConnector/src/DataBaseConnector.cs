@@ -228,7 +228,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
         {
             // Filtering compares the lower-cased user id column against the supplied values, which
             // are not lower-cased here, so callers must pass lower-case values for a match.
-            var userDirectoryColumn = string.Format(CultureInfo.CurrentUICulture, "b.{0}", COLUMN_USERID);
+            var userIdColumn = string.Format(CultureInfo.CurrentUICulture, "b.{0}", COLUMN_USERID);
             var commandString = string.Format(
                 CultureInfo.CurrentUICulture,
                 BUILDCOMMAND_STRING,
@@ -247,7 +247,7 @@ namespace Repository.UserDirectoryConnectors.ODBC
             if (filters != null && filters.Count > 0)
                 commandString += BuildColumnFilter(
                     command,
-                    AppendLowerCaseDatabaseFunction(userDirectoryColumn),
+                    AppendLowerCaseDatabaseFunction(userIdColumn),
                     filters);
 
 
@@ -431,25 +431,25 @@ namespace Repository.UserDirectoryConnectors.ODBC
         /// </summary>
         private static void AddUser(IDictionary<string, UdcEntity> users, IDataReader reader)
         {
-            var user = GetFieldStringValue(reader, FIELD_INDEX_USERID);
+            var userId = GetFieldStringValue(reader, FIELD_INDEX_USERID);
             var fullName = GetFieldStringValue(reader, FIELD_INDEX_FULLNAME);
             var attributeType = GetFieldStringValue(reader, FIELD_INDEX_ATTRIBUTE_TYPE);
             var attributeValue = GetFieldStringValue(reader, FIELD_INDEX_ATTRIBUTE_VALUE);
 
-            if (user == null) return;
+            if (userId == null) return;
 
-            if (!users.ContainsKey(user))
+            if (!users.ContainsKey(userId))
             {
-                users.Add(user, new UdcEntity
+                users.Add(userId, new UdcEntity
                 {
-                    Account = user,
+                    Account = userId,
                     FullName = fullName,
                     Attributes = new HashSet<UdcAttribute>()
                 });
             }
 
             if (!string.IsNullOrEmpty(attributeType))
-                users[user].Attributes.Add(new UdcAttribute(attributeType, attributeValue ?? string.Empty));
+                users[userId].Attributes.Add(new UdcAttribute(attributeType, attributeValue ?? string.Empty));
         }
 
         private static string GetFieldStringValue(IDataRecord dataRecord, int ordinal)

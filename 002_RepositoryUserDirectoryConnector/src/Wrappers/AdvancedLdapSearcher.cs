@@ -75,7 +75,7 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             ThrowIfInvalidSaslMethod(_settings["sasl"].Value);
         }
 
-        public virtual Connection CreateAdvancedLadpConnection()
+        public virtual Connection CreateAdvancedLdapConnection()
         {
             LdapConnection ldapConnection =
                 new LdapConnection(_ldapDirIdentifier, _networkCredential)
@@ -152,9 +152,9 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             }
             if (_settings["username"].Value.Contains(@"\"))
             {
-                var networkCredential = _settings["username"].Value.Split('\\');
+                var domainAndUser = _settings["username"].Value.Split('\\');
                 Log(LogType.Info, "AdvancedLDAP:[UDC:" + _settings["name"].Value + "] Credential::with domain");
-                return new NetworkCredential(networkCredential[1], _settings["password"].Value, networkCredential[0]);
+                return new NetworkCredential(domainAndUser[1], _settings["password"].Value, domainAndUser[0]);
             }
             Log(LogType.Info, "AdvancedLDAP:[UDC:" + _settings["name"].Value + "] Credential::without domain");
             return new NetworkCredential(_settings["username"].Value, _settings["password"].Value);

@@ -41,14 +41,14 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
 
             //DefaultNamingContext Example: DC=server,DC=domain
-            IEnumerable<string> s = attributeValue.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(part => part.Contains(DC, StringComparison.OrdinalIgnoreCase)).Select(str => str.Replace(DC, "", StringComparison.OrdinalIgnoreCase));
+            IEnumerable<string> dcValues = attributeValue.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(part => part.Contains(DC, StringComparison.OrdinalIgnoreCase)).Select(str => str.Replace(DC, "", StringComparison.OrdinalIgnoreCase));
 
-            if(!s.Any())
+            if(!dcValues.Any())
             {
                 throw new ArgumentException("Invalid attributeValue");
             }
 
-            return s.First();
+            return dcValues.First();
         }
     }
 }
