@@ -73,9 +73,7 @@ namespace GaltaRen
             // never complete.
             saveTask.Start();
 
-            var saved = await saveTask;
-
-            return saved;
+            return await saveTask;
         }
     }
 }

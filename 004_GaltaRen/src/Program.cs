@@ -25,15 +25,15 @@ namespace GaltaRen
                 .UseContentRoot(appDirectory)
                 .ConfigureAppConfiguration((hostingContext, config) =>
                 {
-                    var ctx = hostingContext.HostingEnvironment;
+                    var env = hostingContext.HostingEnvironment;
                     
                     // Later sources override earlier ones: environment variables over the command
                     // line, over the environment-specific JSON, over appsettings.json. Both JSON
                     // files are optional and reload on change.
                     config
-                        .SetBasePath(ctx.ContentRootPath)
+                        .SetBasePath(env.ContentRootPath)
                         .AddJsonFile("appsettings.json", true, true)
-                        .AddJsonFile($"appsettings.{ctx.EnvironmentName}.json", true, true)
+                        .AddJsonFile($"appsettings.{env.EnvironmentName}.json", true, true)
                         .AddCommandLine(args)
                         .AddEnvironmentVariables();
 

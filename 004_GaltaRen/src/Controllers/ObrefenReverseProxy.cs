@@ -107,8 +107,8 @@ namespace GaltaRen.Controllers
                             
                             isValid = isValid && rootCert.RawData.SequenceEqual((new X509Certificate2(config.CertPath)).RawData);
 
-                            bool isValid2 = chain.Build(cert);
-                            return isValid || isValid2;
+                            bool isSystemChainValid = chain.Build(cert);
+                            return isValid || isSystemChainValid;
                         }
                         return false;
                     },
@@ -132,9 +132,9 @@ namespace GaltaRen.Controllers
                 switch (response.StatusCode)
                 {
                     case HttpStatusCode.OK:
-                        string resultHtml = await response.Content.ReadAsStringAsync();
-                        string apiType = response.Content.Headers.ContentType.ToString();
-                        return Content(resultHtml, apiType);
+                        string responseBody = await response.Content.ReadAsStringAsync();
+                        string contentType = response.Content.Headers.ContentType.ToString();
+                        return Content(responseBody, contentType);
                     case HttpStatusCode.Found:
                         {
                             retryCount--;

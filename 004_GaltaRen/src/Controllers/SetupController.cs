@@ -111,16 +111,13 @@ namespace GaltaRen.Controllers
                 switch (section)
                 {
                     case "obrefen":
-                        var obrefen = await GetOBREFENModel();
-                        response = new SetupResponse<OBREFENConfigurationModel>(obrefen) { Result = true, ResultMessage = string.Empty };
+                        response = new SetupResponse<OBREFENConfigurationModel>(await GetOBREFENModel()) { Result = true, ResultMessage = string.Empty };
                         break;
                     case "pg":
-                        var pg = await GetPGModel();
-                        response = new SetupResponse<PGConfigurationModel>(pg) { Result = true, ResultMessage = string.Empty };
+                        response = new SetupResponse<PGConfigurationModel>(await GetPGModel()) { Result = true, ResultMessage = string.Empty };
                         break;
                     case "qrs":
-                        var qrs = await GetQRSModel();
-                        response = new SetupResponse<QRSConfigurationModel>(qrs) { Result = true, ResultMessage = string.Empty };
+                        response = new SetupResponse<QRSConfigurationModel>(await GetQRSModel()) { Result = true, ResultMessage = string.Empty };
                         break;
                     default:
                         response = new FailResponse() { ResultMessage = $"The requested section: {section} is not known" };
@@ -392,7 +389,6 @@ namespace GaltaRen.Controllers
 
             try
             {
-                var configuration = ToQrsConfiguration(body);
                 if (!await _qrsConnectionService.TestConfiguration(ToQrsConfiguration(body)))
                 {
                     throw new Exception("Test failed for the provided QRS information");

@@ -32,9 +32,7 @@ namespace GaltaRen.DataAccess
         {
             var task = new Task<DataConfiguration>(() => _configuration.CreateOrDefault<DataConfiguration>("Postgres", new DataConfiguration()));
             task.Start();
-            var result = await task;
-
-            return result;
+            return await task;
         }
 
         public async Task<bool> SaveConfiguration(DataConfiguration cfg)
@@ -46,9 +44,7 @@ namespace GaltaRen.DataAccess
             pgConfig.Password = cfg.Password.Encrypt(System.Security.Cryptography.DataProtectionScope.LocalMachine);
             pgConfig.Port = cfg.Port;
 
-            var success = await _modifier.Save("Postgres", pgConfig);
-
-            return success;
+            return await _modifier.Save("Postgres", pgConfig);
         }
 
         public async Task<bool> TestConfiguration(DataConfiguration cfg)

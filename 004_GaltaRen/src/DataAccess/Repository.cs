@@ -36,26 +36,22 @@ namespace GaltaRen.DataAccess
 
         public async Task<T> GetById(Guid id)
         {
-            var item = await Query.FirstOrDefaultAsync(x => x.Id == id);
-            return item;
+            return await Query.FirstOrDefaultAsync(x => x.Id == id);
         }
 
         public async Task<IEnumerable<T>> GetAllRaw()
         {
-            var items = await Query.ToListAsync();
-            return items;
+            return await Query.ToListAsync();
         }
 
         public async Task<IEnumerable<T>> GetAll(int? top = PagingConstants.DefaultPageSize, int? skip = PagingConstants.NoSkip)
         {
-            var items = await Query.OrderBy(a => a.ModifiedDate).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToListAsync();
-            return items;
+            return await Query.OrderBy(a => a.ModifiedDate).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToListAsync();
         }
 
         public async Task<IEnumerable<T>> GetWhere(Expression<Func<T, bool>> expression, int? top = PagingConstants.DefaultPageSize, int? skip = PagingConstants.NoSkip)
         {
-            var items = await Query.Where(expression).OrderBy(a=>a.Id).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToListAsync();
-            return items;
+            return await Query.Where(expression).OrderBy(a=>a.Id).Skip(skip == null ? PagingConstants.NoSkip : (int)skip).Take(top == null ? PagingConstants.DefaultPageSize : (int)top).ToListAsync();
         }
     }
 }

@@ -10,15 +10,15 @@ namespace GaltaRen.Model
         public static Expression<Func<T, bool>> All<T>() where T : IPersistentModel
         {
             var entity = Expression.Parameter(typeof(T), "entity");
-            var id = Expression.NotEqual(Expression.Convert(Expression.Property(Expression.Convert(entity, typeof(IPersistentModel)), typeof(IPersistentModel).GetMethod("get_Id")), typeof(Guid?)), Expression.Constant(default(Guid?), typeof(Guid?)));
+            var idNotNull = Expression.NotEqual(Expression.Convert(Expression.Property(Expression.Convert(entity, typeof(IPersistentModel)), typeof(IPersistentModel).GetMethod("get_Id")), typeof(Guid?)), Expression.Constant(default(Guid?), typeof(Guid?)));
 
-            return Expression.Lambda<Func<T, bool>>(id, new[] { entity });
+            return Expression.Lambda<Func<T, bool>>(idNotNull, new[] { entity });
         }
 
         public static Expression<Func<T, bool>> And<T>(this Expression<Func<T, bool>> expr1,
                                                        Expression<Func<T, bool>> expr2) where T : IPersistentModel
         {
-            InvocationExpression invokedExpr = Expression.Invoke(expr2, expr1.Parameters.Cast<Expression>());
+            InvocationExpression invokedExpr = Expression.Invoke(expr2, expr1.Parameters);
             return Expression.Lambda<Func<T, bool>>
                   (Expression.AndAlso(expr1.Body, invokedExpr), expr1.Parameters);
         }

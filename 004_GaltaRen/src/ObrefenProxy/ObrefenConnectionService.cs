@@ -157,8 +157,7 @@ namespace GaltaRen.ObrefenProxy
                             var rootCert = customChain.ChainElements[^1].Certificate;
                             isChainValid = isChainValid && rootCert.RawData.SequenceEqual(new X509Certificate2(path).RawData);
                             var isServerValid = chain.Build(cert);
-                            bool isValid = isChainValid || isServerValid;
-                            return isValid;
+                            return isChainValid || isServerValid;
                         }
                         return false;
                     },
@@ -183,7 +182,7 @@ namespace GaltaRen.ObrefenProxy
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     IEnumerable<string> cookieValues = response.Headers.GetValues("Set-Cookie");
-                    var res = string.Empty;
+                    var cookieHeader = string.Empty;
                     var values = cookieValues.SelectMany(c => c.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                     foreach (var val in values)
                     {
@@ -192,9 +191,9 @@ namespace GaltaRen.ObrefenProxy
                             csrfToken = val.Trim().Substring(11);
                             result.Add(csrfToken);
                         }
-                        res += val + "; ";
+                        cookieHeader += val + "; ";
                     }
-                    result.Add(res);
+                    result.Add(cookieHeader);
                 }
                 return result;
             }
@@ -239,8 +238,7 @@ namespace GaltaRen.ObrefenProxy
                             var rootCert = customChain.ChainElements[^1].Certificate;
                             isChainValid = isChainValid && rootCert.RawData.SequenceEqual(new X509Certificate2(path).RawData);
                             var isServerValid = chain.Build(cert);
-                            bool result = isChainValid || isServerValid;
-                            return result;
+                            return isChainValid || isServerValid;
                         }
                         return false;
                     },
@@ -289,7 +287,7 @@ namespace GaltaRen.ObrefenProxy
                 }
 
                 string sessionCookie = string.Empty;
-                if (httpResponse.StatusCode == HttpStatusCode.Found || httpResponse.StatusCode == HttpStatusCode.Found)
+                if (httpResponse.StatusCode == HttpStatusCode.Found)
                 {
                     var cookies = httpResponse.Headers.GetValues("Set-Cookie");
                     var location = httpResponse.Headers.Location;

@@ -69,8 +69,7 @@ namespace GaltaRen.ObrefenProxy
             var cipherBytes = cipher.DoFinal(plainBytes);
             var cipherTextBytes = Concat(cipherBytes, nonce);
             Console.WriteLine(cipherTextBytes);
-            var v = Convert.ToBase64String(cipherTextBytes);
-            return (v);
+            return Convert.ToBase64String(cipherTextBytes);
         }
         private ICipherParameters CreateKeyParameters(byte[] key, byte[] iv, int macSize)
         {

@@ -35,11 +35,11 @@ public class QrsConnectionService : IQrsConnectionService
     };
 
 
-    public QrsConnectionService(IConfiguration cfg, IConfigurationModifier mod, CertificatesProviderService cert, IHttpClientFactory httpClientFactory, ILoggerFactory factory)
+    public QrsConnectionService(IConfiguration cfg, IConfigurationModifier mod, CertificatesProviderService certificatesProviderService, IHttpClientFactory httpClientFactory, ILoggerFactory factory)
     {
         _configuration = cfg;
         _modifier = mod;
-        _certificatesProviderService = cert;
+        _certificatesProviderService = certificatesProviderService;
         _httpClientFactory = httpClientFactory;
         _logger = factory.CreateLogger<IQrsConnectionService>();
     }
@@ -48,14 +48,12 @@ public class QrsConnectionService : IQrsConnectionService
     {
         var task = new Task<IQrsConfiguration?>(() =>
         {
-            var r = _configuration.CreateOrDefault<QrsConfiguration>("QRS");
-            return r;
+            return _configuration.CreateOrDefault<QrsConfiguration>("QRS");
         });
         // The task is created unstarted, so it must be started here; awaiting it without Start
         // would never complete.
         task.Start();
-        var value = await task;
-        return value;
+        return await task;
     }
 
     public async Task<bool> SaveConfiguration(IQrsConfiguration cfg)
@@ -65,9 +63,7 @@ public class QrsConnectionService : IQrsConnectionService
         var options = _configuration.CreateOrDefault<QrsConfiguration>("QRS");
 
         options.Url = cfg.Url;
-        var r = await _modifier.Save("QRS", options);
-
-        return r;
+        return await _modifier.Save("QRS", options);
     }
 
     /// <summary>

@@ -105,9 +105,8 @@ namespace GaltaRen.Sense
          // SingleOrDefault throw.
          var existingRule = existingRules.SingleOrDefault(r => string.Compare(r.Name, request.Name, StringComparison.InvariantCultureIgnoreCase) == 0);
 
-         // Holds the path, not a verb: "systemrule/" posts a new rule, and "systemrule/{id}" puts
-         // over the existing one.
-         var httpVerb = "systemrule/";
+         // "systemrule/" posts a new rule, and "systemrule/{id}" puts over the existing one.
+         var path = "systemrule/";
          if(existingRule != null)
          {
             // An existing rule is left alone when every requested tag id is already on it.
@@ -118,12 +117,12 @@ namespace GaltaRen.Sense
                return true;
             }
             existingRule.Tags.AddRange(request.Tags);
-            httpVerb += existingRule.Id.ToString();
+            path += existingRule.Id.ToString();
          }
 
          var payload = JsonConvert.SerializeObject(existingRule != null ? existingRule : request);
 
-         uri = QueryHelper.CreateUri(httpVerb, _defaultParameters);
+         uri = QueryHelper.CreateUri(path, _defaultParameters);
 
          _logger.LogDebug($"QrsRestClient::CreateSecurityRule POST|PUT: {uri}");
          _logger.LogDebug($"QrsRestClient::CreateSecurityRule Payload: {payload}");
@@ -644,7 +643,7 @@ namespace GaltaRen.Sense
       /// Taking the call as a delegate puts the send inside the try, so transport failures as well
       /// as status failures are logged with the full address before being rethrown.
       /// </summary>
-      private async Task<HttpResponseMessage> HandleHttpResponse(Func<Task<HttpResponseMessage>> clientCall, string uri, params HttpStatusCode[] ignoreExceptions)
+      private async Task<HttpResponseMessage> HandleHttpResponse(Func<Task<HttpResponseMessage>> clientCall, string uri, params HttpStatusCode[] ignoredStatusCodes)
       {
          HttpResponseMessage response;
          try
@@ -657,9 +656,9 @@ namespace GaltaRen.Sense
                var content = await response.Content.ReadAsStringAsync() ?? "{}";
                _logger.LogWarning("'{statusCode}' BadRequest returned when sending '{method}' request to '{requestUri}' : '{responseContent}'", response.StatusCode, response.RequestMessage.Method, response.RequestMessage.RequestUri, content);
             }
-            // Status codes passed in ignoreExceptions come back to the caller like a success, so
+            // Status codes passed in ignoredStatusCodes come back to the caller like a success, so
             // such callers must check the status themselves.
-            if (!response.IsSuccessStatusCode && !ignoreExceptions.Contains(response.StatusCode))
+            if (!response.IsSuccessStatusCode && !ignoredStatusCodes.Contains(response.StatusCode))
             {
                _logger.LogWarning("Could not '{method}' on '{requestUri}' - Response code: '{responseCode}' Reason phrase: {reason}", response.RequestMessage.Method, response.RequestMessage.RequestUri, response.StatusCode, response.ReasonPhrase);
                WorkflowExceptionStrategy.ThrowException(response);

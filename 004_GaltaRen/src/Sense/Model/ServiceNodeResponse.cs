@@ -14,7 +14,7 @@ namespace GaltaRen.Sense.Model
         public string Name { get; set; }
 
         [JsonProperty("hostName")]
-        public string ConnectionString { get; set; }
+        public string HostName { get; set; }
 
         [JsonProperty("isCentral")]
         public bool IsCentral { get; set; }
