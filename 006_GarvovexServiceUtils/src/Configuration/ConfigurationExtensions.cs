@@ -29,7 +29,7 @@ public static class ConfigurationExtensions
 
 		// File.Exists returns false while the file is missing. A false result schedules another
 		// wait, and true ends the loop.
-		var policy = Policy.HandleResult<bool>(isCertificateUnavailable => isCertificateUnavailable == false) // Repeat if it is unavailable 
+		var policy = Policy.HandleResult<bool>(fileExists => fileExists == false) // Repeat if it is unavailable 
 			.WaitAndRetryForever(
 				( retryAttempt, context ) =>
 				{
@@ -84,7 +84,7 @@ public static class ConfigurationExtensions
 		
 		var logger = LoggingProvider.CreateLogger<IRetryPolicyConfiguration>();
 
-		var policy = ExponentialBackOffRetryPolicy.Create(
+		return ExponentialBackOffRetryPolicy.Create(
 			config.MaxRetries,
 			config.RetryTimeMs,
 			(response, retryCount, maxRetries, exception) =>
@@ -93,8 +93,6 @@ public static class ConfigurationExtensions
 					"Retry attempt: {retryCount}/{maxRetries}. Response: {result}.",
 					retryCount, maxRetries, response != null ? response.StatusCode.ToString() : exception.Message );
 			});
-
-		return policy;
 	}
 
 	/// <summary>
@@ -115,7 +113,7 @@ public static class ConfigurationExtensions
 		
 		var logger = LoggingProvider.CreateLogger<IRetryPolicyConfiguration>();
 
-		var policy = ExponentialBackOffRetryPolicy.Create<T1, T2>(
+		return ExponentialBackOffRetryPolicy.Create<T1, T2>(
 			config.MaxRetries,
 			config.RetryTimeMs,
 			async (response, retryCount, maxRetries, exception) =>
@@ -130,8 +128,6 @@ public static class ConfigurationExtensions
 				}
 			},
 			additionalCodes);
-
-		return policy;
 	}
 
 	public static ICertificateConfiguration Validate(this ICertificateConfiguration config)

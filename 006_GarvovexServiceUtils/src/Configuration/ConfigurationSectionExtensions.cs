@@ -17,18 +17,14 @@ namespace Garvovex.ServiceUtils.Configuration
         public static T CreateOrDefault<T>(this IConfigurationSection section, T defaultValue = null)
             where T : class, new()
         {
-            T instance = section.Get<T>()
-                         ?? defaultValue;
-
-            return instance;
+            return section.Get<T>()
+                   ?? defaultValue;
         }
 
         public static T CreateOrDefault<T>(this IConfiguration config, string section, T defaultValue = null)
             where T : class, new()
         {
-            IConfigurationSection configSection = config.GetSection(section);
-
-            return configSection.CreateOrDefault(defaultValue);
+            return config.GetSection(section).CreateOrDefault(defaultValue);
         }
     }
 }

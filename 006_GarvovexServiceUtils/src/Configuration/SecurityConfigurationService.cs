@@ -148,7 +148,7 @@ namespace Garvovex.ServiceUtils.Configuration
             }
 
             // Put restriction on all API to be accessed by authenticated user only.
-            var policy = new AuthorizationPolicyBuilder("Bearer")
+            var policy = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme)
                             .RequireAuthenticatedUser()
                             .Build();
 
@@ -171,7 +171,7 @@ namespace Garvovex.ServiceUtils.Configuration
             services.AddAuthorization(options => 
             {
                 // Give bearer authentication ability to default policies. 
-                options.DefaultPolicy = new AuthorizationPolicyBuilder("Bearer")
+                options.DefaultPolicy = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme)
                                         .RequireAuthenticatedUser()
                                         .Build();
             });

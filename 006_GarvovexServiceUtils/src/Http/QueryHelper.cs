@@ -23,10 +23,10 @@ namespace Garvovex.ServiceUtils.Http
                 : $"{url}?{queryString}";
         }
 
-        private static string RemoveExtraSlashes(string query)
+        private static string RemoveExtraSlashes(string path)
         {
             // Collapses runs of slashes and trims them at both ends: "//a//b/" becomes "a/b".
-            return Regex.Replace(Regex.Replace(query, "\\/+", "/"), "^\\/+|\\/+$", string.Empty);
+            return Regex.Replace(Regex.Replace(path, "\\/+", "/"), "^\\/+|\\/+$", string.Empty);
         }
     }
 }

@@ -21,8 +21,7 @@ namespace Garvovex.ServiceUtils.Logging
             {
                 JsonFormatter.FormatEvent(logEvent, stringWriter, _valueFormatter);
                 var jObject = JToken.Parse(stringWriter.ToString());
-                var prettFormattedString = jObject.ToString(Newtonsoft.Json.Formatting.Indented);
-                output.WriteLine(prettFormattedString);
+                output.WriteLine(jObject.ToString(Newtonsoft.Json.Formatting.Indented));
             }
         }
     }

@@ -115,14 +115,14 @@ public class MessageQueue : IMessageQueue {
 
         _logger.LogInformation("Removing message subscription for topic '{topic}'.", token.Topic);
         lock (_consumers) {
-            IMessageConsumer commandConsumer = _consumers[token.Topic];
-            commandConsumer.RemoveHandler(token);
-            if (commandConsumer.HandlerCount != 0) {
+            IMessageConsumer consumer = _consumers[token.Topic];
+            consumer.RemoveHandler(token);
+            if (consumer.HandlerCount != 0) {
                 return;
             }
 
             _consumers.Remove(token.Topic);
-            commandConsumer.Dispose();
+            consumer.Dispose();
         }
     }
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Garvovex.ServiceUtils.Mvc;
@@ -7,6 +8,6 @@ namespace Garvovex.ServiceUtils.Mvc;
 /// </summary>
 public class ConflictObjectResult : ObjectResult {
     public ConflictObjectResult(object? value) : base(value) {
-        StatusCode = 409;
+        StatusCode = StatusCodes.Status409Conflict;
     }
 }

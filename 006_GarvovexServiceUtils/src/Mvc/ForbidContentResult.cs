@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Garvovex.ServiceUtils.Mvc;
@@ -8,6 +9,6 @@ namespace Garvovex.ServiceUtils.Mvc;
 internal class ForbidContentResult : ContentResult {
     public ForbidContentResult(string message) {
         Content = message;
-        StatusCode = 403;
+        StatusCode = StatusCodes.Status403Forbidden;
     }
 }

@@ -185,9 +185,9 @@ namespace Garvovex.ServiceUtils.QueryExpressions
 
             // Strips array brackets so string[] uses the System.String converter:
             // "System.String[]" becomes "System.String".
-            var returnType = type.FullName.Replace("[]", string.Empty);
+            var typeName = type.FullName.Replace("[]", string.Empty);
 
-            return TypeConverters.TryGetValue(returnType, out converter);
+            return TypeConverters.TryGetValue(typeName, out converter);
         }
         #endregion
 

@@ -253,7 +253,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
             }
 
             // Keeps the original text for error messages, since expr is rewritten below.
-            var expr1 = expr;
+            var originalExpr = expr;
             var loop = true;
             var inEmbeddedString = false;
             var parens = new Stack<int>();
@@ -284,7 +284,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                     {
                         if (parens.Count == 0)
                         {
-                            throw new InvalidExpressionException("Parentheses mismatch: " + expr1);
+                            throw new InvalidExpressionException("Parentheses mismatch: " + originalExpr);
                         }
 
                         var idxOpenParen = parens.Pop();
@@ -312,7 +312,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
             // Any '(' still on the stack was never closed.
             if (parens.Count > 0)
             {
-                throw new InvalidExpressionException("Parentheses uneven: " + expr1);
+                throw new InvalidExpressionException("Parentheses uneven: " + originalExpr);
             }
 
             // split on spaces while respecting quotes
@@ -460,9 +460,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                 rightExpression = comparisonExpressionEntries[2].CreateConstantExpression(leftType);
             }
 
-            var body = op.Apply(leftExpression, rightExpression);
-
-            return body;
+            return op.Apply(leftExpression, rightExpression);
         }
 
         /// <summary>

@@ -30,8 +30,8 @@ namespace Garvovex.ServiceUtils.Services
         {
             ThrowIfDisposed();
             Logger.LogInformation("Service {serviceName} starting.", GetServiceName());
-            var cancelToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _cts.Token);
-            _task = ExecuteAsync(cancelToken.Token);
+            var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _cts.Token);
+            _task = ExecuteAsync(linkedTokenSource.Token);
             // A task that has already finished is returned, so its exception surfaces during
             // startup. A task still running is not awaited, which lets the host continue.
             return _task.IsCompleted ? _task : Task.CompletedTask;
@@ -51,7 +51,7 @@ namespace Garvovex.ServiceUtils.Services
                 {
                     // Waits for the job to finish or the host's stop token to cancel, whichever
                     // comes first. Neither a timeout nor a faulted job throws here.
-                    await Task.WhenAny(_task, Task.Delay(-1, cancellationToken));
+                    await Task.WhenAny(_task, Task.Delay(Timeout.Infinite, cancellationToken));
                 }
             }
         }

@@ -18,7 +18,6 @@ namespace Garvovex.ServiceUtils.Swagger
             // controller.
             var attr = context.MethodInfo.GetCustomAttributes(false)
                                          .OfType<ApiGovernanceAttribute>()
-                                         .Where(x => x is ApiGovernanceAttribute).Cast<ApiGovernanceAttribute>()
                                          .LastOrDefault();
 
             if (attr == null)

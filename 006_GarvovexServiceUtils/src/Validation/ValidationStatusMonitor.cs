@@ -122,7 +122,7 @@ namespace Garvovex.ServiceUtils.Validation
         {
             var logLevel = LogLevel.Information;
             return Policy .HandleResult<ValidationResult>(result => !result.Succeeded)
-                          .WaitAndRetryForeverAsync(retry => DefaultTimeout,
+                          .WaitAndRetryForeverAsync(retry => RetryInterval,
                                                    (result, time) => 
                                                     {
                                                         // Only the first failure of each Wait logs at
@@ -134,7 +134,7 @@ namespace Garvovex.ServiceUtils.Validation
                                                   );
         }
 
-        private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan RetryInterval = TimeSpan.FromSeconds(5);
     }
 
     internal class StatusChangedEventArgs : EventArgs

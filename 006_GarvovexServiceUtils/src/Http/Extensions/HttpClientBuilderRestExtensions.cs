@@ -32,7 +32,7 @@ public static class HttpClientBuilderRestExtensions
 	/// <summary>
 	/// These header instances are shared by every client that gets the defaults.
 	/// </summary>
-	private static readonly MediaTypeWithQualityHeaderValue ApplicationJsonHeader = new MediaTypeWithQualityHeaderValue("application/json");
+	private static readonly MediaTypeWithQualityHeaderValue ApplicationJsonHeader = new MediaTypeWithQualityHeaderValue(ApplicationJson);
 	private static readonly StringWithQualityHeaderValue GzipHeader = new StringWithQualityHeaderValue("gzip");
 	private static readonly StringWithQualityHeaderValue DefaultLanguageHeader = new StringWithQualityHeaderValue("en-US");
 	

@@ -44,8 +44,7 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
 
         DbConnectionHandler dbConnectionHandler = new(policy);
 
-        NpgsqlConnection connection = await dbConnectionHandler.ConnectAsync(Create(configuration, cancellationToken, validator), cancellationToken);
-        return connection;
+        return await dbConnectionHandler.ConnectAsync(Create(configuration, cancellationToken, validator), cancellationToken);
     }
 
     /// <summary>

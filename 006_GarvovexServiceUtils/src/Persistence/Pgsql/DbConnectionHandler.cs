@@ -14,16 +14,13 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql;
 /// </summary>
 public class DbConnectionHandler(IAsyncPolicy<NpgsqlConnection> policy) {
     public async Task<NpgsqlConnection> ConnectAsync(string connectionString, CancellationToken token) {
-        NpgsqlConnection result = await ConnectAsync(new NpgsqlConnection(connectionString), token);
-        return result;
+        return await ConnectAsync(new NpgsqlConnection(connectionString), token);
     }
 
     public async Task<NpgsqlConnection> ConnectAsync(NpgsqlConnection connection, CancellationToken token) {
-        NpgsqlConnection result = await policy.ExecuteAsync(async ct => {
+        return await policy.ExecuteAsync(async ct => {
             await connection.OpenAsync(ct);
             return connection;
         }, token);
-
-        return result;
     }
 }

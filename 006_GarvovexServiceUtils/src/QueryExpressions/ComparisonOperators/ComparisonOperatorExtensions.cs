@@ -126,8 +126,8 @@ internal static class ComparisonOperatorExtensions {
         }
 
         ConstantExpression arg = Expression.Constant(StringComparison.OrdinalIgnoreCase);
-        MethodCallExpression containsExpress = Expression.Call(left, stringComparisonMethod, right, arg);
+        MethodCallExpression comparisonCall = Expression.Call(left, stringComparisonMethod, right, arg);
 
-        return negate ? Expression.Not(containsExpress) : containsExpress;
+        return negate ? Expression.Not(comparisonCall) : comparisonCall;
     }
 }

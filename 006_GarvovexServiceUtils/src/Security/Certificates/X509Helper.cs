@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
+using Garvovex.ServiceUtils.Security.Cryptography;
 using Garvovex.ServiceUtils.Security.Exceptions;
 
 namespace Garvovex.ServiceUtils.Security.Certificates;
@@ -17,7 +18,7 @@ public static class X509Helper
         switch (garvovexCertificate)
         {
             case GarvovexCertificate.GarvovexServiceCluster:
-                certificateIdentifier = "CN=GarvovexServiceCluster";
+                certificateIdentifier = X509Constants.GarvovexServiceClusterSubject;
                 storeName = StoreName.My;
                 storeLocation = StoreLocation.LocalMachine;
                 break;
@@ -62,11 +63,9 @@ public static class X509Helper
     
         // Only certificates carrying this extension are considered; validOnly is true, so
         // certificates that fail validation are dropped as well.
-        X509Certificate2Collection certsWithKeyUsage = store.Certificates.Find(
+        return store.Certificates.Find(
             X509FindType.FindByExtension,
-            "1.3.6.1.5.5.7.13.3",
+            X509Constants.QvCertExtensionOid,
             true);
-
-        return certsWithKeyUsage;
     }
 }

@@ -12,7 +12,7 @@ public class AlgorithmParser
     {
         if (algorithm.Equals("none", StringComparison.OrdinalIgnoreCase))
         {
-            return new CipherAlgorithmInfo(CipherName.None, 256, CipherMode.SIC, CipherPadding.None, CipherDigest.None);
+            return new CipherAlgorithmInfo(CipherName.None, CipherAlgorithmInfo.DefaultSymmetricBitStrength, CipherMode.SIC, CipherPadding.None, CipherDigest.None);
         }
         else if (AlgorithmWithModeAndPadding.IsMatch(algorithm))
         {

@@ -69,8 +69,7 @@ public class CipherFactory
             throw new ArgumentNullException(nameof(_asymmetricKeyPair));
         }
 
-        var cipherName = _algorithmInfo.Name;
-        if (cipherName == CipherName.RSA)
+        if (_algorithmInfo.Name == CipherName.RSA)
         {
             return new RsaBlindedEngine();
         }

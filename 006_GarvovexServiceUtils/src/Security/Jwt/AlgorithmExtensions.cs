@@ -14,9 +14,7 @@ namespace Garvovex.ServiceUtils.Security.Jwt
         /// </summary>
         public static bool IsHsAlgorithm(this string alg)
         {
-            JwsAlgorithm algorithm = alg.JwsAlgorithm();
-
-            switch (algorithm)
+            switch (alg.JwsAlgorithm())
             {
                 case Jose.JwsAlgorithm.HS256:
                 case Jose.JwsAlgorithm.HS384:
@@ -30,9 +28,7 @@ namespace Garvovex.ServiceUtils.Security.Jwt
 
         public static bool IsRsAlgorithm(this string alg)
         {
-            JwsAlgorithm algorithm = alg.JwsAlgorithm();
-
-            switch (algorithm)
+            switch (alg.JwsAlgorithm())
             {
                 case Jose.JwsAlgorithm.RS256:
                 case Jose.JwsAlgorithm.RS384:
@@ -46,9 +42,7 @@ namespace Garvovex.ServiceUtils.Security.Jwt
 
         public static bool IsEsAlgorithm(this string alg)
         {
-            JwsAlgorithm algorithm = alg.JwsAlgorithm();
-
-            switch (algorithm)
+            switch (alg.JwsAlgorithm())
             {
                 case Jose.JwsAlgorithm.ES256:
                 case Jose.JwsAlgorithm.ES384:

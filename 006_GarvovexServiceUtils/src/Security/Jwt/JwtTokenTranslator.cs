@@ -36,13 +36,11 @@ public class JwtTokenTranslator : IJwtTokenTranslator
         // rsa signatures require public key for verification
         else if (alg.IsRsAlgorithm())
         {
-            var readerRsPublicKey = new StringReader(key);
-            decodeKey = RsaHelper.GetRsaPublicKey(readerRsPublicKey);
+            decodeKey = RsaHelper.GetRsaPublicKey(new StringReader(key));
         }
         else if (alg.IsEsAlgorithm())
         {
-            var readerEsPublicKey = new StringReader(key);
-            decodeKey = EcdsaHelper.GetEcdsaPublicKey(readerEsPublicKey, alg.JwsAlgorithm());
+            decodeKey = EcdsaHelper.GetEcdsaPublicKey(new StringReader(key), alg.JwsAlgorithm());
         }
 
         return decodeKey;
@@ -63,13 +61,11 @@ public class JwtTokenTranslator : IJwtTokenTranslator
         // RsaSHA256 algorithm works with key in RSAParameters format
         else if (_alg.IsRsAlgorithm())
         {
-            var readerRsPrivateKey = new StringReader(_key);
-            key = RsaHelper.GetRsaPrivateKey(readerRsPrivateKey);
+            key = RsaHelper.GetRsaPrivateKey(new StringReader(_key));
         }
         else if (_alg.IsEsAlgorithm())
         {
-            var readerEsPrivateKey = new StringReader(_key);
-            key = EcdsaHelper.GetEcdsaPrivateKey(readerEsPrivateKey, _alg.JwsAlgorithm());
+            key = EcdsaHelper.GetEcdsaPrivateKey(new StringReader(_key), _alg.JwsAlgorithm());
         }
 
         return JWT.Encode(payload, key, key == null ? JwsAlgorithm.none : _alg.JwsAlgorithm(), extraHeaders);
@@ -82,8 +78,7 @@ public class JwtTokenTranslator : IJwtTokenTranslator
     {
         if (_alg.JwsAlgorithm() != JwsAlgorithm.none)
         {
-            var decodeKey = GetDecodeKey(_alg, _key) ;
-            return JWT.Decode<Dictionary<string, object>>(token: token, key: decodeKey, settings: null);
+            return JWT.Decode<Dictionary<string, object>>(token: token, key: GetDecodeKey(_alg, _key), settings: null);
         }
 
         return JWT.Decode<Dictionary<string, object>>(token: token, key: null, settings: null);
