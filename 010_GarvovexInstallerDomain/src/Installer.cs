@@ -161,18 +161,18 @@ namespace Garvovex.Installer.Domain
                 return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = lockedProcesses.Any() ? string.Format(CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED_LOCKING, string.Join(",", lockedProcesses)) : CommonStrings.INSTALLATION_ERROR_DRY_RUN_FAILED }, startServices, hasUi);
             }
 
-            var successfullyAppliedFileActions = ReverseFileActions(installManifest.FileActions, fileOperationManager, hasUi, ref rollback);
+            var successfullyReversedFileActions = ReverseFileActions(installManifest.FileActions, fileOperationManager, hasUi, ref rollback);
             if (rollback)
             {
-                RollbackUninstall(successfullyAppliedFileActions, fileOperationManager);
+                RollbackUninstall(successfullyReversedFileActions, fileOperationManager);
                 return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_APPLY_FILE_ACTIONS }, startServices, hasUi);
             }
 
             _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_UNREGISTER_PACKAGE);
-            var registerSuccessful = _registryManager.UnregisterInstallation(installManifest.ProductName);
-            if (!registerSuccessful)
+            var unregisterSuccessful = _registryManager.UnregisterInstallation(installManifest.ProductName);
+            if (!unregisterSuccessful)
             {
-                RollbackUninstall(successfullyAppliedFileActions, fileOperationManager);
+                RollbackUninstall(successfullyReversedFileActions, fileOperationManager);
                 return RestartServicesAfterFailure(new InstallationResult { Success = false, ErrorMessage = CommonStrings.INSTALLATION_ERROR_COULD_NOT_UNREGISTER }, startServices, hasUi);
             }
 
@@ -368,12 +368,12 @@ namespace Garvovex.Installer.Domain
 
         private bool StopServicesWithGarvovexInstallService(List<ServiceEntity> serviceEntities, int timeoutInSeconds)
         {
-            var stoppedServices = false;
+            var servicesStopped = false;
             Logger.AppendToLog("Entered StopServicesWithGarvovexInstallService");
             Logger.AppendToLog("Trying to stop services by creating GarvovexInstallService");
             IProgramRunner programRunner = new ProgramRunner();
 
-            var tempFilePath = System.IO.Path.GetTempPath().TrimEnd('\\');
+            var tempFolderPath = System.IO.Path.GetTempPath().TrimEnd('\\');
 
             var stdOutput = new List<string>();
             var stdErrOutput = new List<string>();
@@ -384,7 +384,7 @@ namespace Garvovex.Installer.Domain
             try
             {
                 Logger.AppendToLog($"Adding temporary service: {garvovexInstallerServiceName}.");
-                var errorCode = programRunner.RunCommandsUsingProgram("cmd", $"/c sc create {garvovexInstallerServiceName} binpath= \"{tempFilePath}\\GarvovexSenseServiceHelper.exe\"", new List<string>(), stdOutput, stdErrOutput, null);
+                var errorCode = programRunner.RunCommandsUsingProgram("cmd", $"/c sc create {garvovexInstallerServiceName} binpath= \"{tempFolderPath}\\GarvovexSenseServiceHelper.exe\"", new List<string>(), stdOutput, stdErrOutput, null);
                 if (errorCode != 0)
                 {
                     Logger.AppendToLog("Error! Could not create service!");
@@ -403,7 +403,7 @@ namespace Garvovex.Installer.Domain
                 var endTime = currentTime.AddSeconds(timeoutInSeconds);
 
                 Logger.AppendToLog($"Waiting for Garvovex Sense services to be stopped in: {timeoutInSeconds} s...");
-                while (!(stoppedServices = _serviceManager.ServicesAreStopped(services)) && DateTime.Now < endTime)
+                while (!(servicesStopped = _serviceManager.ServicesAreStopped(services)) && DateTime.Now < endTime)
                 {
                     Logger.AppendToLog("Retrying...");
                     Thread.Sleep(2000);
@@ -421,10 +421,10 @@ namespace Garvovex.Installer.Domain
                 DeleteGarvovexInstallerService(programRunner, garvovexInstallerServiceName, stdOutput, stdErrOutput);
             }
 
-            Logger.AppendToLog($"Garvovex Sense services were stopped: {stoppedServices}");
+            Logger.AppendToLog($"Garvovex Sense services were stopped: {servicesStopped}");
 
             Logger.AppendToLog($"StopServicesWithGarvovexInstallService done!");
-            return stoppedServices;
+            return servicesStopped;
         }
 
         private void StopGarvovexInstallerService(IProgramRunner programRunner, string garvovexInstallerServiceName, List<string> stdOutput, List<string> stdErrOutput)
@@ -556,8 +556,7 @@ namespace Garvovex.Installer.Domain
             {
                 _messageManager.RaiseUpdateProgressText(CommonStrings.PROGRESS_UNPACKING_FILES);
                 location = _embeddedFileHelper.UnpackEmbeddedFile("Garvovex.Installer.Payload.zip");
-                var result = fileOperationManager.UnpackInstallerPayload(location);
-                return result;
+                return fileOperationManager.UnpackInstallerPayload(location);
             }
             catch (Exception ex)
             {
@@ -573,8 +572,7 @@ namespace Garvovex.Installer.Domain
             Logger.AppendToLog("InstallDir:" + installDir);
             paths.Add("InstallDir", installDir);
 
-            var fileOperationManager = _fileOperationManagerFactory.CreateFileOperationManager(installManifest.Id, paths);
-            return fileOperationManager;
+            return _fileOperationManagerFactory.CreateFileOperationManager(installManifest.Id, paths);
         }
 
         private IFileOperationManager CreateFileOperationManager(InstallManifest installManifest, string unpackLocation)
@@ -584,8 +582,7 @@ namespace Garvovex.Installer.Domain
             Logger.AppendToLog("InstallDir:" + installDir);
             paths.Add("InstallDir", installDir);
 
-            var fileOperationManager = _fileOperationManagerFactory.CreateFileOperationManager(installManifest.Id, paths,unpackLocation);
-            return fileOperationManager;
+            return _fileOperationManagerFactory.CreateFileOperationManager(installManifest.Id, paths,unpackLocation);
         }
 
         private void ReportInstallationStarted(int totalSteps)
@@ -601,8 +598,7 @@ namespace Garvovex.Installer.Domain
 
         private int CalculateTotalSteps(InstallManifest installManifest)
         {
-            var total = installManifest.Services.Count * 2 + installManifest.FileActions.Count + 1; // + 1 is for unregistration or registration
-            return total;
+            return installManifest.Services.Count * 2 + installManifest.FileActions.Count + 1; // + 1 is for unregistration or registration
         }
 
         public void CheckNetFrameworkVersion(InstallManifest manifest, IFileSystemManager fileSystemManager)

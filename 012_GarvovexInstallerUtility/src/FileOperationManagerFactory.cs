@@ -29,8 +29,7 @@ namespace Garvovex.Installer.Utility
 
         private string GetUnpackFolder()
         {
-            var testLocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            return testLocation;
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         }
     }
 }

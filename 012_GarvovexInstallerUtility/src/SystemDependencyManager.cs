@@ -34,8 +34,7 @@ namespace Garvovex.Installer.Utility
     public bool IsProcessRunning(string processName)
     {
       // Expects the name without ".exe". Any instance in any session counts.
-      var isRunning = Process.GetProcessesByName(processName).Any();
-      return isRunning;
+      return Process.GetProcessesByName(processName).Any();
     }
 
     public void LaunchProgram(string path)

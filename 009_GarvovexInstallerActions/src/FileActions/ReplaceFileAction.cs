@@ -12,8 +12,8 @@ namespace Garvovex.Installer.Actions.FileActions
         /// </summary>
         public override ActionResult Apply(IFileOperationManager fileOperationManager)
         {
-            var picked = fileOperationManager.BackupFile(RootFolder, RelativePath);
-            if (!picked)
+            var backupResult = fileOperationManager.BackupFile(RootFolder, RelativePath);
+            if (!backupResult)
             {
                 Logger.AppendToLog("Error! Replace file action apply: " + RootFolder + RelativePath + " failed!");
                 // The copy has not run, so the file is unchanged and no revert is requested.

@@ -11,19 +11,19 @@ namespace Garvovex.Installer.UI.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var visibilityOnNotNull = false;
+            var visibleOnNull = false;
 
             if (parameter != null)
             {
                 // A parameter that cannot be parsed leaves the default of false, which gives the
                 // non-inverted mapping.
-                bool.TryParse(parameter.ToString(), out visibilityOnNotNull);
+                bool.TryParse(parameter.ToString(), out visibleOnNull);
             }
 
             if (value == null)
-                return visibilityOnNotNull ? Visibility.Visible : Visibility.Collapsed;
+                return visibleOnNull ? Visibility.Visible : Visibility.Collapsed;
 
-            return visibilityOnNotNull ? Visibility.Collapsed : Visibility.Visible;
+            return visibleOnNull ? Visibility.Collapsed : Visibility.Visible;
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace Garvovex.Installer.UI.Logic
         }
 
         public static readonly DependencyProperty CurrentIconBrushProperty = DependencyProperty.Register("CurrentIconBrush", typeof(SolidColorBrush), typeof(GarvovexViewButton), new PropertyMetadata(null));
-        public SolidColorBrush CurrrentIconBrush
+        public SolidColorBrush CurrentIconBrush
         {
             get { return (SolidColorBrush)GetValue(IconBrushProperty); }
             set { SetValue(IconBrushProperty, value); }

@@ -18,7 +18,7 @@ namespace Garvovex.Installer.UI.ViewModels
     /// </summary>
     public class PrerequisiteViewModel : ViewModelBase, IPrerequisiteViewModel
     {
-        private ObservableCollection<PrerequisiteItemViewModel> _prerequisiteViewModels;
+        private ObservableCollection<PrerequisiteItemViewModel> _prerequisiteItemViewModels;
         private bool _nextButtonEnabled;
         private readonly IViewModelLocator _locator;
         private readonly IMessageManager _messageManager;
@@ -36,8 +36,8 @@ namespace Garvovex.Installer.UI.ViewModels
         /// </summary>
         public ObservableCollection<PrerequisiteItemViewModel> PrerequisiteItemViewModels
         {
-            get { return _prerequisiteViewModels; }
-            set { Set(ref _prerequisiteViewModels, value); }
+            get { return _prerequisiteItemViewModels; }
+            set { Set(ref _prerequisiteItemViewModels, value); }
         }
 
         public string NextButton { get; set; }

@@ -18,7 +18,7 @@ namespace Garvovex.Installer.UI.ViewModels
         private int _installValue;
         private string _progressType;
         private readonly IViewModelLocator _locator;
-        private readonly ResourceManager _resourceHandler;
+        private readonly ResourceManager _resourceManager;
         private IMessageManager _messageManager;
         /// <summary>
         /// Set by the total-steps message. Each progress message then counts one step toward it.
@@ -57,7 +57,7 @@ namespace Garvovex.Installer.UI.ViewModels
             _messageManager.UpdateProgressReceived += HandleUpdateProgress;
             _messageManager.UpdateProgressTextReceived += HandleUpdateProgressText;
 
-            _resourceHandler = CommonStrings.ResourceManager;
+            _resourceManager = CommonStrings.ResourceManager;
 
             // Each slide stays up for 15 seconds. Rotation only starts when the welcome screen
             // calls Start.
@@ -74,10 +74,10 @@ namespace Garvovex.Installer.UI.ViewModels
             {
                 var item = new ImageCarouselItemViewModel
                 {
-                    Title = _resourceHandler.GetString($"PROGRESS_VIEW_SLIDE{i}_TITLE"),
-                    Description = _resourceHandler.GetString($"PROGRESS_VIEW_SLIDE{i}_DESCRIPTION"),
-                    LinkTitle = _resourceHandler.GetString($"PROGRESS_VIEW_SLIDE{i}_BUTTON_TITLE"),
-                    LinkUri = new Uri(_resourceHandler.GetString($"PROGRESS_VIEW_SLIDE{i}_LINK")),
+                    Title = _resourceManager.GetString($"PROGRESS_VIEW_SLIDE{i}_TITLE"),
+                    Description = _resourceManager.GetString($"PROGRESS_VIEW_SLIDE{i}_DESCRIPTION"),
+                    LinkTitle = _resourceManager.GetString($"PROGRESS_VIEW_SLIDE{i}_BUTTON_TITLE"),
+                    LinkUri = new Uri(_resourceManager.GetString($"PROGRESS_VIEW_SLIDE{i}_LINK")),
                     Image = new BitmapImage(new Uri($"pack://application:,,,/Garvovex.Installer.UI;component/Install_Images/Progress-Slide-{i}.png"))
                 };
 
@@ -95,7 +95,7 @@ namespace Garvovex.Installer.UI.ViewModels
         private void HandleUpdateProgress(object sender, EventArgs e)
         {
             _actualInstallValue++;
-            var progress = (double)_actualInstallValue / (double)_totalSteps;
+            var progress = (double)_actualInstallValue / _totalSteps;
             InstallValue = Convert.ToInt32(progress * 100);
         }
 

@@ -89,14 +89,14 @@ namespace Garvovex.Installer.UI.ViewModels
                     QuickActionButtonContentText = QuickActionButtonContentText + " " + CommonStrings.OLD_PATCH_INSTALLED_AND_WILL_BE_REMOVED;
                 }
 
-                var warningVersion = ShowWarningTextForVersion(baselineVersion);
+                var latestPatchName = GetLatestPatchNameForBaseline(baselineVersion);
 
                 // The warning appears only when a patch with a matching baseline was found.
-                if (!string.IsNullOrEmpty(warningVersion))
+                if (!string.IsNullOrEmpty(latestPatchName))
                 {
                     WarningText = string.Format(
                         CommonStrings.WELCOME_VIEW_NEED_TO_BE_ON_LATEST_PATCH_WARNING,
-                        warningVersion);
+                        latestPatchName);
 
                     WarningGridVisibility = Visibility.Visible;
                 }
@@ -115,9 +115,9 @@ namespace Garvovex.Installer.UI.ViewModels
         /// Returns the name of the patch whose baseline equals the given version, or an empty
         /// string when none matches.
         /// </summary>
-        private string ShowWarningTextForVersion(string baselineVersion)
+        private string GetLatestPatchNameForBaseline(string baselineVersion)
         {
-            var productVersion = string.Empty;
+            var latestPatchName = string.Empty;
 
             try
             {
@@ -132,14 +132,14 @@ namespace Garvovex.Installer.UI.ViewModels
                     // into an empty result, which means no warning.
                     if (patchInfo.BaselineVersion.Equals(new Version(baselineVersion)))
                     {
-                        productVersion = patchInfo.Name;
+                        latestPatchName = patchInfo.Name;
                     }
                 }
             }
             catch (Exception)
             {}
 
-            return productVersion;
+            return latestPatchName;
         }
     }
 }

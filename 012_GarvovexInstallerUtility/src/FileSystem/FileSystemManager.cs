@@ -27,9 +27,7 @@ namespace Garvovex.Installer.Utility.FileSystem
 
             // Throws NullReferenceException if the property is missing, and the cast throws if the
             // value is not a scalar.
-            var result = (string)o[property][propertyName];
-
-            return result;
+            return (string)o[property][propertyName];
         }
 
         public JObject GetJsonObjectParsed(string path)

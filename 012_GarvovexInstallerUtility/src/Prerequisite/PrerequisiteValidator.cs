@@ -31,7 +31,7 @@ namespace Garvovex.Installer.Utility.Prerequisite
         /// </summary>
         public List<ValidationMessageEntity> DetectRiskyProcesses()
         {
-            var runningProcess = new Dictionary<string, string>
+            var riskyProcesses = new Dictionary<string, string>
             {
                 {
                     "procexp64", CommonStrings.procexp64
@@ -44,8 +44,8 @@ namespace Garvovex.Installer.Utility.Prerequisite
                 }
             };
 
-            var processToDetect = new List<string>();
-            foreach (var process in runningProcess.Keys)
+            var runningProcesses = new List<string>();
+            foreach (var process in riskyProcesses.Keys)
             {
                 var detected = _systemDependencyManager.IsProcessRunning(process);
                 if (!detected)
@@ -53,14 +53,12 @@ namespace Garvovex.Installer.Utility.Prerequisite
                     continue;
                 }
 
-                var message = runningProcess[process];
-                processToDetect.Add(message);
+                var displayName = riskyProcesses[process];
+                runningProcesses.Add(displayName);
             }
 
 
-            var validationMessages = CreateRiskyProcessMessages(processToDetect);
-
-            return validationMessages;
+            return CreateRiskyProcessMessages(runningProcesses);
         }
 
         /// <summary>
@@ -85,8 +83,7 @@ namespace Garvovex.Installer.Utility.Prerequisite
                     string message = string.Format(CommonStrings.PREREQUISITE_ERROR_SERVICE_DISABLED, service);
                     Logger.AppendToLog("ERROR: " + message);
 
-                    var messageTypeEnum = MessageTypeEnum.Error;
-                    validationMessages.Add(new ValidationMessageEntity() { MessageType = messageTypeEnum, Message = message });
+                    validationMessages.Add(new ValidationMessageEntity() { MessageType = MessageTypeEnum.Error, Message = message });
 
                 }
                 catch
@@ -107,9 +104,8 @@ namespace Garvovex.Installer.Utility.Prerequisite
 
             foreach (var process in riskyProcesses)
             {
-                var messageType = MessageTypeEnum.Error;
                 string message = string.Format(CommonStrings.PREREQUISITE_WARNING_PROCESSES, process);
-                validationMessages.Add(new ValidationMessageEntity { MessageType = messageType, Message = message });
+                validationMessages.Add(new ValidationMessageEntity { MessageType = MessageTypeEnum.Error, Message = message });
             }
 
             return validationMessages;

@@ -220,16 +220,16 @@ namespace Garvovex.Installer.Utility.Services
         private static int GetProcessId(string serviceName)
         {
             Debug.Print("Entered ServiceManager: GetProcessId");
-            var mangService = new ManagementObjectSearcher
+            var serviceSearcher = new ManagementObjectSearcher
                 ("Select Name, ProcessId From Win32_Service WHERE Name='" + EscapeWqlString(serviceName) + "'");
 
-            var mangObjCollection = mangService.Get();
-            foreach (var o in mangObjCollection)
+            var results = serviceSearcher.Get();
+            foreach (var o in results)
             {
-                var mgmtObj = (ManagementObject) o;
+                var managementObject = (ManagementObject) o;
 
-                var processId = mgmtObj["ProcessId"];
-                var name = mgmtObj["Name"];
+                var processId = managementObject["ProcessId"];
+                var name = managementObject["Name"];
                 if (processId != null)
                 {
                     Logger.AppendToLog($"Process {processId}: {name}");
@@ -266,10 +266,10 @@ namespace Garvovex.Installer.Utility.Services
             return existingServices.ToList();
         }
 
-        private Dictionary<string, int> MapExistingServicesAndProcessIds(List<string> filterServicesOnExistence)
+        private Dictionary<string, int> MapExistingServicesAndProcessIds(List<string> existingServices)
         {
             // Duplicate names make ToDictionary throw ArgumentException.
-            return filterServicesOnExistence.ToDictionary(x => x, GetProcessId);
+            return existingServices.ToDictionary(x => x, GetProcessId);
         }
 
 

@@ -115,8 +115,7 @@ namespace Garvovex.Installer.Utility.Services
                 try
                 {
                     ServiceController serviceController = new ServiceController(x);
-                    var isStopped = serviceController.Status == ServiceControllerStatus.Stopped;
-                    return isStopped;
+                    return serviceController.Status == ServiceControllerStatus.Stopped;
 
                 }
                 catch (Exception)

@@ -156,9 +156,7 @@ namespace Garvovex.Installer.Utility.VersionInfo
             // The relative path is resolved against the process's current directory, not the
             // assembly's folder. The file is found only when the working directory sits three
             // levels below the folder that contains Garvovex.Installer.Localization.
-            JObject patchInfoJObject = fileSystemManager.GetJsonObjectParsed(@"..\..\..\Garvovex.Installer.Localization\PatchInfo.json");
-
-            return patchInfoJObject;
+            return fileSystemManager.GetJsonObjectParsed(@"..\..\..\Garvovex.Installer.Localization\PatchInfo.json");
         }
     }
 }
