@@ -61,16 +61,13 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 { "customAttributes", GetUdc("Custom Attributes", AttributesCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_customattributes_setting), false, SettingType.String, "")},
             };
 
-            // The node-type attribute name is read here and read again at the start of each
-            // sync, so later changes to the "node" setting value reach the generated queries.
-            UserNodeType = (string)_settings["node"];
-
             Log(LogType.Info, "AdvancedLDAP: Settings initiated");
         }
 
         public string UserDirectoryTypeLocalizedName => string.Empty;
 
-        internal string UserNodeType { get; set; }
+        // Read from the "node" setting on each use, so a later change to it reaches the queries.
+        internal string UserNodeType => (string)_settings["node"];
 
         protected internal virtual AdvancedLdapInstantiator Instantiator { get; }
         internal static Func<CultureInfo, string> ConnectionCategory =>
@@ -100,8 +97,6 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 // bool.Parse throws on anything but "true" or "false" (case-insensitive), so an
                 // empty or mistyped value fails the whole sync.
                 var useOptimizedQuery = bool.Parse(_settings["useOptimizedQuery"].Value);
-
-                UserNodeType = (string)_settings["node"];
 
                 var ldapQuery = useOptimizedQuery ? this.GenerateUserQuery(usersToFilterOn) : this.GenerateGenericQuery(usersToFilterOn);
 
@@ -230,13 +225,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             var query = string.Empty;
-            var rawFilterSetting = (string)_settings["filter"];
-            // One outer pair of parentheses is removed so the filter can be wrapped again below
-            // without doubling them.
-            if (rawFilterSetting.StartsWith("(") && rawFilterSetting.EndsWith(")"))
-            {
-                rawFilterSetting = rawFilterSetting.Substring(1, rawFilterSetting.Length - 2);
-            }
+            var rawFilterSetting = FilterSettingWithoutOuterParentheses();
 
             var isFilterSettingEmpty = string.IsNullOrWhiteSpace(rawFilterSetting);
 
@@ -252,6 +241,21 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             return query;
+        }
+
+        /// <summary>
+        /// One outer pair of parentheses is removed so the filter can be wrapped again without
+        /// doubling them.
+        /// </summary>
+        private string FilterSettingWithoutOuterParentheses()
+        {
+            var rawFilterSetting = (string)_settings["filter"];
+            if (rawFilterSetting.StartsWith("(") && rawFilterSetting.EndsWith(")"))
+            {
+                rawFilterSetting = rawFilterSetting.Substring(1, rawFilterSetting.Length - 2);
+            }
+
+            return rawFilterSetting;
         }
 
         private string GenerateGroupQuery(IEnumerable<string> groupDns, bool fetchAllGroups)
@@ -318,12 +322,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
             else
             {
-                var rawFilterSetting = (string)_settings["filter"];
-                if (!isFilterSettingEmpty && rawFilterSetting.StartsWith("(") && rawFilterSetting.EndsWith(")"))
-                {
-                    rawFilterSetting = rawFilterSetting.Substring(1, rawFilterSetting.Length - 2);
-                }
-                var querySafeFilter = isFilterSettingEmpty ? "" : "(" + rawFilterSetting + ")";
+                var querySafeFilter = isFilterSettingEmpty ? "" : "(" + FilterSettingWithoutOuterParentheses() + ")";
                 // The user filter applies only to the user clause; the group clause sits beside
                 // it, outside the AND.
                 query = "(&" + queryBase + querySafeFilter + ")" + $"{groupQuery}";
