@@ -279,11 +279,15 @@ namespace OdbcWrapper
                 // out at once and ended with "\n". The loop stops on SQL_NO_DATA (100) or any
                 // error; only success codes count as a row. Each buffer starts empty so a NULL
                 // column reads as an empty string.
-                Marshal.WriteByte(col1Ptr, 0);
-                Marshal.WriteByte(col2Ptr, 0);
-                Marshal.WriteByte(col3Ptr, 0);
-                Marshal.WriteByte(col4Ptr, 0);
-                Marshal.WriteByte(col5Ptr, 0);
+                void ClearColumnBuffers()
+                {
+                    foreach (var columnPtr in new[] { col1Ptr, col2Ptr, col3Ptr, col4Ptr, col5Ptr })
+                    {
+                        Marshal.WriteByte(columnPtr, 0);
+                    }
+                }
+
+                ClearColumnBuffers();
                 while (IsOk((SqlReturnCode)Odbc32InteropWrapper.SQLFetch(stmtHandle)))
                 {
                     col3Buf.Append(Marshal.PtrToStringAnsi(col3Ptr));
@@ -301,11 +305,7 @@ namespace OdbcWrapper
                     col5Buf.Append(Marshal.PtrToStringAnsi(col5Ptr));
                     col5Buf.Append("\n");
 
-                    Marshal.WriteByte(col1Ptr, 0);
-                    Marshal.WriteByte(col2Ptr, 0);
-                    Marshal.WriteByte(col3Ptr, 0);
-                    Marshal.WriteByte(col4Ptr, 0);
-                    Marshal.WriteByte(col5Ptr, 0);
+                    ClearColumnBuffers();
                 }
             }
             finally
