@@ -20,7 +20,6 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
     private readonly ILogger<DbConnectionFactory> _logger = loggerFactory.CreateLogger<DbConnectionFactory>();
     private readonly ILogger<DbConnectionStringBuilder> _buildLogger = loggerFactory.CreateLogger<DbConnectionStringBuilder>();
     private PostgresConfiguration _configuration;
-    private ICertificateValidator? _validator;
 
     /// <summary>
     /// Builds the factory with no certificate provider, so _certificateProvider is null.
@@ -64,7 +63,6 @@ public partial class DbConnectionFactory(CertificatesProviderService certificate
         // A validator passed in takes precedence over GetCertificateValidator. The callback is
         // attached only when Security.Enable is true; otherwise the connection gets no callback.
         ICertificateValidator? currentValidator = validator ?? GetCertificateValidator();
-        _validator = currentValidator;
         if (currentValidator == null) {
             return new NpgsqlConnection(ConnectionString);
         }
