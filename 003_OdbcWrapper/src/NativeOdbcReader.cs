@@ -369,7 +369,7 @@ namespace OdbcWrapper
                 _columnInfos[i - 1] = new OdbcColumnInfo() {
                     Name = label,
                     SqlType = type,
-                    ColumnSize = (int)sizeL,
+                    ColumnSize = (int)Math.Min(sizeL, int.MaxValue),
                     Precision = decimalDigits,
                     Nullable = nullable,
                     TypeName = _typeCache[type]
@@ -981,7 +981,7 @@ namespace OdbcWrapper
                     case SqlDataTypes.SQL_LONGVARBINARY:
                         // Hexadecimal text needs two characters per byte plus a terminator, so
                         // VARBINARY(8) takes 17 bytes.
-                        targetBytes = (colInfo.ColumnSize * 2) + 1;
+                        targetBytes = (int)Math.Min((colInfo.ColumnSize * 2L) + 1, int.MaxValue);
                         targetType = SqlCDataTypes.SQL_C_CHAR;
                         break;
 
@@ -1001,7 +1001,7 @@ namespace OdbcWrapper
                         {
                             throw new Exception($"Column size cannot be zero {colIndex} for {colInfo.SqlType}");
                         }
-                        targetBytes = colInfo.ColumnSize + 1;  // This includes terminating character and 1 bytes for each character
+                        targetBytes = (int)Math.Min(colInfo.ColumnSize + 1L, int.MaxValue);  // This includes terminating character and 1 bytes for each character
                         targetType = SqlCDataTypes.SQL_C_CHAR;
                         break;
                 }
@@ -1095,8 +1095,8 @@ namespace OdbcWrapper
 
         /// <summary>
         /// Safe to call more than once, because each handle or pointer is cleared after it is
-        /// freed. The statement is only closed, unbound and reset while the connection is still
-        /// open. In every case the reference is dropped and the native buffers are freed.
+        /// freed. The statement is only closed, unbound, reset and freed while the connection is
+        /// still open. In every case the reference is dropped and the native buffers are freed.
         /// </summary>
         public void Release()
         {
@@ -1109,6 +1109,7 @@ namespace OdbcWrapper
                         Odbc64InteropWrapper.SQLFreeStmt(_stmtHandle, 0 /*SQL_CLOSE*/);
                         Odbc64InteropWrapper.SQLFreeStmt(_stmtHandle, 2); // SQL_UNBIND
                         Odbc64InteropWrapper.SQLFreeStmt(_stmtHandle, 3); // SQL_RESET
+                        Odbc64InteropWrapper.SQLFreeHandle(SqlHandleType.SQL_HANDLE_STMT, _stmtHandle);
                     }
                     else
                     {
@@ -1178,12 +1179,11 @@ namespace OdbcWrapper
         }
 
         /// <summary>
-        /// Only plain SqlSuccess counts as success. SqlSuccessWithInfo is treated as a failure by
-        /// every caller that uses this check.
+        /// SqlSuccessWithInfo counts as success, so driver warnings do not fail the call.
         /// </summary>
         private static bool IsOk(SqlReturnCode ret)
         {
-            return ret == SqlReturnCode.SqlSuccess;
+            return ret == SqlReturnCode.SqlSuccess || ret == SqlReturnCode.SqlSuccessWithInfo;
         }
     }
 }

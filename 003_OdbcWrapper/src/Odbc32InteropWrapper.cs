@@ -101,10 +101,9 @@ namespace OdbcWrapper
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder TargetValue, Int32 BufferLength, out Int32 StrLen_or_Ind);
 
         /// <summary>
-        /// RowStatusArray is a single Int32 here, so only one row status can be received; a rowset
-        /// larger than one would write beyond it.
+        /// RowStatusArray takes one status for each row of the rowset.
         /// </summary>
         [DllImport(Target, CharSet = CharSet.Ansi)]
-        public static extern short SQLExtendedFetch(IntPtr StatementHandle, ushort FetchOrientation, ushort FetchOffset, out IntPtr RowCountPtr, out Int32 RowStatusArray);
+        public static extern short SQLExtendedFetch(IntPtr StatementHandle, ushort FetchOrientation, int FetchOffset, out IntPtr RowCountPtr, [Out] ushort[] RowStatusArray);
     }
 }

@@ -87,7 +87,7 @@ namespace OdbcWrapper
 
         [DllImport(Target, EntryPoint = "SQLBindCol", CallingConvention = DefaultCallingConvention)]
         public static extern short SQLBindCol(nint statementHandle, ushort columnNumber, short targetType, nint  targetValue,
-            int bufferLength, out nint strLenOrInd);
+            long bufferLength, out nint strLenOrInd);
         
         /// <summary>
         /// Unsafe overload for callers that pin their own buffers; bufferLength and the indicator
@@ -104,7 +104,7 @@ namespace OdbcWrapper
         /// </summary>
         [DllImport(Target, EntryPoint = "SQLBindCol", CallingConvention = DefaultCallingConvention)]
         public static extern short SQLBindCol(nint statementHandle, ushort columnNumber, short targetType, HandleRef targetValue,
-            int bufferLength, nint strLenOrInd);
+            long bufferLength, nint strLenOrInd);
 
         [DllImport(Target, EntryPoint = "SQLBindCol", CallingConvention = DefaultCallingConvention)]
         public static extern short SQLBindCol(nint statementHandle, ushort columnNumber, short targetType, [Out] nint targetValue,
@@ -157,7 +157,7 @@ namespace OdbcWrapper
         public static extern short SQLFetch(nint statementHandle);
 
         [DllImport(Target, CallingConvention = DefaultCallingConvention)]
-        public static extern short SQLFetchScroll(nint statementHandle, ushort FetchOrientation, ushort FetchOffset);
+        public static extern short SQLFetchScroll(nint statementHandle, ushort FetchOrientation, long FetchOffset);
 
         [DllImport(Target, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLFreeStmt(nint statementHandle,ushort option);
@@ -195,11 +195,11 @@ namespace OdbcWrapper
         /// </summary>
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetDataA(nint StatementHandle, ushort ColumnNumber, short TargetType,
-             [Out] char[] buffer, int BufferLength, out int StrLen_or_Ind);
+             [Out] char[] buffer, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Unicode, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetDataW(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            [Out] char[] buffer, int BufferLength, out int StrLen_or_Ind);
+            [Out] char[] buffer, long BufferLength, out long StrLen_or_Ind);
 
 
         /// <summary>
@@ -209,38 +209,38 @@ namespace OdbcWrapper
         /// </summary>
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out byte TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out byte TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out short TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out short TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out int TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out int TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out ushort TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out ushort TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out long TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out long TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out ulong TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out ulong TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out float TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out float TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLGetData", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
         public static extern short SQLGetData(nint StatementHandle, ushort ColumnNumber, short TargetType,
-            out double TargetValue, int BufferLength, out int StrLen_or_Ind);
+            out double TargetValue, long BufferLength, out long StrLen_or_Ind);
 
         [DllImport(Target, EntryPoint = "SQLExtendedFetch", CharSet = CharSet.Ansi, CallingConvention = DefaultCallingConvention)]
-        public static extern short SQLExtendedFetch(nint StatementHandle, ushort FetchOrientation, ushort FetchOffset, out nint RowCountPtr, out nint RowStatusArray);
+        public static extern short SQLExtendedFetch(nint StatementHandle, ushort FetchOrientation, long FetchOffset, out nint RowCountPtr, [Out] ushort[] RowStatusArray);
 
 
         /// <summary>

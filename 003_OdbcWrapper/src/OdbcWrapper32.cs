@@ -37,7 +37,7 @@ namespace OdbcWrapper
 
         public override IList<string> GetTablesAndViews(string connectionString, string connectionType, string catalog, string owner, string driverName)
         {
-            return GetDatabaseInfo<string>(connectionString, OdbcMetadataType.TablesAndViewsList, driverName);
+            return GetDatabaseInfo<string>(connectionString, OdbcMetadataType.TablesAndViewsList, driverName, catalog, owner);
         }
 
         public override IList<FieldInfo> GetColumns(string connectionString, string connectionType, string catalog, string owner, string table, string driverName)
@@ -128,11 +128,11 @@ namespace OdbcWrapper
         }
 
         /// <summary>
-        /// Opens a fresh ODBC environment and connection, lists catalogs or schemas through
-        /// SQLTables, and returns the non-blank names. Any failed setup step throws, and its
+        /// Opens a fresh ODBC environment and connection, lists catalogs, schemas or tables and views
+        /// through SQLTables, and returns the non-blank names. Any failed setup step throws, and its
         /// message includes the ODBC error text.
         /// </summary>
-        private IList<TResultType> GetDatabaseInfo<TResultType>(string connectionString, OdbcMetadataType metadataType, string driverName)
+        private IList<TResultType> GetDatabaseInfo<TResultType>(string connectionString, OdbcMetadataType metadataType, string driverName, string catalog = null, string owner = null)
         {
             // http://msdn.microsoft.com/en-us/library/windows/desktop/ms718355(v=vs.85).aspx
             SqlReturnCode sqlRet;
@@ -266,6 +266,11 @@ namespace OdbcWrapper
                         // (TABLE_SCHEM).
                         sqlRet = (SqlReturnCode)Odbc32InteropWrapper.SQLTables(stmtHandle, "", -3, "%", -3, "", -3, "", -3);
                         break;
+                    case OdbcMetadataType.TablesAndViewsList:
+                        // Tables and views of the given catalog and owner; their names arrive in
+                        // column 3 (TABLE_NAME).
+                        sqlRet = (SqlReturnCode)Odbc32InteropWrapper.SQLTables(stmtHandle, catalog, -3, owner, -3, "%", -3, "TABLE,VIEW", -3);
+                        break;
                     default:
                         throw new ArgumentException(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_Unsupported_metadata_type);
                 }
@@ -354,6 +359,9 @@ namespace OdbcWrapper
 
                 case OdbcMetadataType.SchemaList:
                     return (IList<TResultType>)(object)col2Buf.ToString().Split('\n').Where((string x) => !string.IsNullOrWhiteSpace(x.Trim())).ToList();
+
+                case OdbcMetadataType.TablesAndViewsList:
+                    return (IList<TResultType>)(object)col3Buf.ToString().Split('\n').Where((string x) => !string.IsNullOrWhiteSpace(x.Trim())).ToList();
 
                 default:
                     throw new ArgumentException(LocalizableResources.OdbcWrapper32_GetDatabaseInfo_Unsupported_metadata_type);

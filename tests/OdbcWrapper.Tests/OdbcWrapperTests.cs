@@ -20,8 +20,9 @@ public sealed class OdbcDatabases : IDisposable
             $"create view {Name}.parent_names as select name from {Name}.parent",
             $"insert into {Name}.parent values (1, 'one', 1.5, '2024-01-02 03:04:05.678', '2024-01-02'), (2, null, null, null, null), (3, 'three', 3, '2024-03-03 00:00:00', '2024-03-03')");
         Run(Maria, $"create database {Name}",
-            $"create table {Name}.parent (id int primary key) engine=InnoDB",
-            $"create table {Name}.child (id int primary key, parent_id int, foreign key (parent_id) references {Name}.parent(id)) engine=InnoDB");
+            $"create table {Name}.parent (id int primary key, data longblob) engine=InnoDB",
+            $"create table {Name}.child (id int primary key, parent_id int, foreign key (parent_id) references {Name}.parent(id)) engine=InnoDB",
+            $"insert into {Name}.parent values (1, 'ab')");
     }
 
     public static void Run(string connectionString, params string[] statements)
@@ -106,6 +107,20 @@ public class OdbcWrapperTests : IClassFixture<OdbcDatabases>
         Assert.Equal(new object[] { 1, "one", 1.5, new DateTime(2024, 1, 2, 3, 4, 5, 678), new DateTime(2024, 1, 2) }, rows[0]);
         Assert.Equal(new object[] { 2, null, null, null, null }, rows[1]);
         Assert.Equal("three", rows[2][1]);
+    }
+
+    [Fact]
+    public void NativeReaderTakesDriverWarningsAndLongBlobsOnMariaDb()
+    {
+        using var connection = new OdbcConnection(_db.Maria);
+        connection.Open();
+        // MariaDB answers the query timeout with SQL_SUCCESS_WITH_INFO, and reports a longblob's size as 2^32 - 1.
+        var reader = new NativeOdbcReader(connection, null) { Config = new BulkReaderConfig { FetchSize = 2, Timeout = 5 } };
+        reader.ExecuteQuery($"select id, data from {_db.Name}.parent");
+        Assert.True(reader.Read());
+        Assert.Equal(new object[] { 1, "ab" }, reader.GetDataRow());
+        Assert.False(reader.Read());
+        reader.Release();
     }
 
     [Fact]
