@@ -138,6 +138,12 @@ public class SetupRouteTests : IClassFixture<StandIns>, IDisposable
         Assert.Equal(_standIns.ServerCertificatePem.Trim(), ((string)proxy["jwtPublicKeyCertificate"]!).Trim());
         Assert.Equal("Obrefen", (string)proxy["tags"]![0]!["name"]!);
         Assert.All(Qrs("proxyServices"), s => Assert.Contains(s!["settings"]!["virtualProxies"]!.AsArray(), v => (string)v!["id"]! == (string)proxy["id"]!));
+
+        // Again with a new tag while the proxy and tag lists are cached: the same proxy gets the tag, which obrefen_jwt_secure then finds.
+        Assert.True((await Post("obrefen_jwt", Jwt("jwt", "Finance"))).GetProperty("result").GetBoolean());
+        proxy = Qrs("virtualProxies").Single(p => (string)p!["prefix"]! == "jwt")!;
+        Assert.Equal(new[] { "Obrefen", "Finance" }, proxy["tags"]!.AsArray().Select(t => (string)t!["name"]!));
+        Assert.True((await Post("obrefen_jwt_secure", Jwt("jwt", "Finance"))).GetProperty("result").GetBoolean());
     }
 
     [Fact]

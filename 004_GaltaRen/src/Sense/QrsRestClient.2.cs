@@ -373,8 +373,7 @@ namespace GaltaRen.Sense
 
         public async Task<VirtualProxyResponse> CreateVirtualProxy(VirtualProxyRequest request)
         {
-            // The proxy list may come from the cache, so a proxy created since it was cached is
-            // not seen here.
+            // The proxy list may come from the cache; a proxy created below is added to it.
             var existingProxies = await GetVirtualProxies();
             // An existing proxy counts as the same only when both prefix and cookie header name
             // match, case-insensitively.
@@ -416,6 +415,7 @@ namespace GaltaRen.Sense
                     responseContent = await response.Content.ReadAsStringAsync();
                     _logger.LogDebug("QrsRestClient::CreateVirtualProxy Response: " + responseContent);
                     requestedProxy = JsonConvert.DeserializeObject<VirtualProxyResponse>(responseContent);
+                    existingProxies.Add(requestedProxy);
                 }
             } else 
             {
@@ -594,6 +594,11 @@ namespace GaltaRen.Sense
 
                 request = JsonConvert.DeserializeObject<TagItem>(responseContent);
             }
+            TagResponse tags;
+            if (GetCacheEntry("QrsRestClient:GetTags", out tags))
+            {
+                tags.Add(request);
+            }
             return request;
         }
 
@@ -640,17 +645,17 @@ namespace GaltaRen.Sense
             {
                 // The format indexes are swapped on purpose, so that userId reads from part 1 and
                 // userDirectory from part 0.
-                return string.Format("userId eq '{1}' and userDirectory eq '{0}'", userNameParts[0], userNameParts[1]);
+                return string.Format("userId eq '{1}' and userDirectory eq '{0}'", userNameParts[0].Replace("'", "''"), userNameParts[1].Replace("'", "''"));
             } 
             
             if (!string.IsNullOrEmpty(userNameParts[0]))
             {
-                return String.Format("userDirectory eq '{0}'", userNameParts[0]);
+                return String.Format("userDirectory eq '{0}'", userNameParts[0].Replace("'", "''"));
             } 
             
             if (!string.IsNullOrEmpty(userNameParts[1]))
             {
-                return string.Format("userId eq '{0}'", userNameParts[1]);
+                return string.Format("userId eq '{0}'", userNameParts[1].Replace("'", "''"));
             }
             // With both parts empty, the filter is empty.
             return string.Empty;

@@ -369,7 +369,7 @@ namespace GaltaRen.Sense
 
       public async Task<VirtualProxyResponse> CreateVirtualProxy(VirtualProxyRequest request)
       {
-         // The list may be served from the cache.
+         // The list may be served from the cache; a proxy created below is added to it.
          var existingVirtualProxies = await GetVirtualProxies();
 
          // An existing proxy is reused only when both the prefix and the session cookie header
@@ -410,6 +410,7 @@ namespace GaltaRen.Sense
                _logger.LogDebug($"QrsRestClient::CreateVirtualProxy Response: {json}");
 
                requestedProxy = JsonConvert.DeserializeObject<VirtualProxyResponse>(json);
+               existingVirtualProxies.Add(requestedProxy);
             }
          }
          else
@@ -585,6 +586,11 @@ namespace GaltaRen.Sense
             qrsResponse = JsonConvert.DeserializeObject<TagItem>(json);
          }
 
+         if (GetCacheEntry("QrsRestClient:GetTags", out TagResponse tags))
+         {
+            tags.Add(qrsResponse);
+         }
+
          return qrsResponse;
       }
 
@@ -598,8 +604,8 @@ namespace GaltaRen.Sense
       }
 
       /// <summary>
-      /// Without a cache this does nothing. Nothing in this class removes or replaces entries, so
-      /// writes made here do not refresh them.
+      /// Without a cache this does nothing. Nothing in this class removes or replaces entries;
+      /// CreateVirtualProxy and CreateTag add what they create to the cached lists.
       /// </summary>
       private void AddCacheEntry(string key, object value)
       {
