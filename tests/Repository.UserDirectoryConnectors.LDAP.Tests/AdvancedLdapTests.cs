@@ -48,6 +48,8 @@ public class AdvancedLdapTests
         var staff = entities.Single(e => e.FullName == "staff");
         Assert.Contains(staff.Attributes, a => a.TypeAsEnum == AttributeType.Member && a.Id == "cn=sales,ou=groups,dc=example,dc=org");
         Assert.Contains(log, line => line.Contains("Entries:5"));
+        // A page size below the number of entries reads them page by page.
+        Assert.Equal(Names(entities), Names(Connector(("Page size", "2")).SyncUsers()));
     }
 
     [Fact]

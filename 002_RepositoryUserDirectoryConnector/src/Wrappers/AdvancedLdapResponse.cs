@@ -9,11 +9,11 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
     public class AdvancedLdapResponse
     {
         private readonly Logger _logger;
-        private readonly SearchResponse _searchResponse;
+        private readonly List<SearchResponse> _searchResponses;
 
-        public AdvancedLdapResponse(SearchResponse searchResponse, Logger logger)
+        public AdvancedLdapResponse(List<SearchResponse> searchResponses, Logger logger)
         {
-            _searchResponse = searchResponse;
+            _searchResponses = searchResponses;
             _logger = logger;
         }
 
@@ -23,18 +23,23 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
         public virtual string ResultCode
         {
-            get { return _searchResponse.ResultCode.ToString(); }
+            get { return _searchResponses.Last().ResultCode.ToString(); }
         }
 
         public virtual int Count
         {
-            get { return _searchResponse.Entries.Count; }
+            get { return _searchResponses.Sum(searchResponse => searchResponse.Entries.Count); }
         }
 
         public virtual HashSet<string> ConvertToUdcEntities(List<UdcEntity> udcEntities,
             Dictionary<string, UdcSetting> settings)
         {
-            return Convert(_searchResponse.Entries, udcEntities, settings);
+            var addedEntities = new HashSet<string>();
+            foreach (var searchResponse in _searchResponses)
+            {
+                addedEntities.UnionWith(Convert(searchResponse.Entries, udcEntities, settings));
+            }
+            return addedEntities;
         }
 
         private HashSet<string> Convert(SearchResultEntryCollection resultEntryCollection, List<UdcEntity> udcEntities,

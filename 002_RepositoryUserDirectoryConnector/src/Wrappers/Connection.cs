@@ -56,8 +56,17 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             Log(LogType.Info, "AdvancedLDAP: Connection bound with props : " + string.Join(",", _props));
             SearchRequest searchRequest = CreateSearchRequest(_settings["baseDn"].Value, filter,
                 _flags.Contains("allprops") ? null : _props, _settings["syncTimeout"].Value, _settings["pageSize"].Value);
-            SearchResponse searchResponse = (SearchResponse)_ldapConnection.SendRequest(searchRequest);
-            return new AdvancedLdapResponse(searchResponse, _logger);
+            // With a page size the entries come page by page, until the server sends no cookie.
+            var searchResponses = new List<SearchResponse>();
+            var pageRequest = searchRequest.Controls.OfType<PageResultRequestControl>().SingleOrDefault();
+            do
+            {
+                SearchResponse searchResponse = (SearchResponse)_ldapConnection.SendRequest(searchRequest);
+                searchResponses.Add(searchResponse);
+                if (pageRequest != null)
+                    pageRequest.Cookie = searchResponse.Controls.OfType<PageResultResponseControl>().SingleOrDefault()?.Cookie ?? new byte[0];
+            } while (pageRequest?.Cookie.Length > 0);
+            return new AdvancedLdapResponse(searchResponses, _logger);
         }
 
         internal void Log(LogType type, string msg)
@@ -74,7 +83,7 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             };
 
             if (!string.IsNullOrWhiteSpace(pageSize))
-                searchRequest.SizeLimit = int.Parse(pageSize);
+                searchRequest.Controls.Add(new PageResultRequestControl(int.Parse(pageSize)));
 
             Log(LogType.Info,
                 "AdvancedLDAP: Initiating search on base DN " + baseDn + " with filter " + filter);
