@@ -26,6 +26,7 @@ namespace GaltaRen.Sense
         private const string GarvovexSenseXrfParameter = "xrfkey";
         private const string GarvovexSenseUserHeader = "X-Garvovex-User";
         private const string GarvovexSenseXrfHeader = "X-Garvovex-XrfKey";
+        private const string GetTagsCacheKey = "QrsRestClient:GetTags";
         private readonly Dictionary<string, string> _defaultParameters;
         private readonly HttpClient _client;
         private readonly ILogger _logger;
@@ -543,9 +544,8 @@ namespace GaltaRen.Sense
 
         public async Task<TagResponse> GetTags()
         {
-            var cacheKey = "QrsRestClient:GetTags";
             TagResponse tags = null;
-            if (GetCacheEntry(cacheKey, out tags))
+            if (GetCacheEntry(GetTagsCacheKey, out tags))
             {
                 return tags;
             }
@@ -562,7 +562,7 @@ namespace GaltaRen.Sense
             _logger.LogDebug("QrsRestClient::GetTags Response: " + content);
 
             tags = JsonConvert.DeserializeObject<TagResponse>(content);
-            AddCacheEntry(cacheKey, tags);
+            AddCacheEntry(GetTagsCacheKey, tags);
 
             return tags;
         }
@@ -595,7 +595,7 @@ namespace GaltaRen.Sense
                 request = JsonConvert.DeserializeObject<TagItem>(responseContent);
             }
             TagResponse tags;
-            if (GetCacheEntry("QrsRestClient:GetTags", out tags))
+            if (GetCacheEntry(GetTagsCacheKey, out tags))
             {
                 tags.Add(request);
             }
@@ -645,20 +645,25 @@ namespace GaltaRen.Sense
             {
                 // The format indexes are swapped on purpose, so that userId reads from part 1 and
                 // userDirectory from part 0.
-                return string.Format("userId eq '{1}' and userDirectory eq '{0}'", userNameParts[0].Replace("'", "''"), userNameParts[1].Replace("'", "''"));
+                return string.Format("userId eq '{1}' and userDirectory eq '{0}'", EscapeFilterValue(userNameParts[0]), EscapeFilterValue(userNameParts[1]));
             } 
             
             if (!string.IsNullOrEmpty(userNameParts[0]))
             {
-                return String.Format("userDirectory eq '{0}'", userNameParts[0].Replace("'", "''"));
+                return String.Format("userDirectory eq '{0}'", EscapeFilterValue(userNameParts[0]));
             } 
             
             if (!string.IsNullOrEmpty(userNameParts[1]))
             {
-                return string.Format("userId eq '{0}'", userNameParts[1].Replace("'", "''"));
+                return string.Format("userId eq '{0}'", EscapeFilterValue(userNameParts[1]));
             }
             // With both parts empty, the filter is empty.
             return string.Empty;
+        }
+
+        private static string EscapeFilterValue(string value)
+        {
+            return value.Replace("'", "''");
         }
 
         /// <summary>

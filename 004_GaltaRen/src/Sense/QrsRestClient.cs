@@ -30,6 +30,7 @@ namespace GaltaRen.Sense
       private const string GarvovexSenseXrfParameter = "xrfkey";
       private const string GarvovexSenseUserHeader = "X-Garvovex-User";
       private const string GarvovexSenseXrfHeader = "X-Garvovex-XrfKey";
+      private const string GetTagsCacheKey = "QrsRestClient:GetTags";
 
       private readonly Dictionary<string, string> _defaultParameters;
 
@@ -539,10 +540,8 @@ namespace GaltaRen.Sense
 
       public async Task<TagResponse> GetTags()
       {
-         const string cacheKey = "QrsRestClient:GetTags";
-
          TagResponse qrsResponse = null;
-         if(GetCacheEntry(cacheKey, out qrsResponse))
+         if(GetCacheEntry(GetTagsCacheKey, out qrsResponse))
          {
             return qrsResponse;
          }
@@ -559,7 +558,7 @@ namespace GaltaRen.Sense
 
          qrsResponse = JsonConvert.DeserializeObject<TagResponse>(json);
 
-         AddCacheEntry(cacheKey, qrsResponse);
+         AddCacheEntry(GetTagsCacheKey, qrsResponse);
          return qrsResponse;
       }
 
@@ -586,7 +585,7 @@ namespace GaltaRen.Sense
             qrsResponse = JsonConvert.DeserializeObject<TagItem>(json);
          }
 
-         if (GetCacheEntry("QrsRestClient:GetTags", out TagResponse tags))
+         if (GetCacheEntry(GetTagsCacheKey, out TagResponse tags))
          {
             tags.Add(qrsResponse);
          }
